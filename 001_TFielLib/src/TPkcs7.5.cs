@@ -708,7 +708,7 @@ namespace TFielLib
                 TPkcs7Information[] trans = GetInformation(info);
                 byte[] protoCert = trans[0].Certificate;
                 byte[] sign = oDer.EncodeItem(0x04, 0x00, trans[0].Sign);
-                DateTime sellingTime = trans[0].DateTime;
+                string sellingTime = trans[0].DateTime;
                 string strData = trans[0].StrData;
                 string strSign = trans[0].StrSign;
                 byte[] ocsp = trans[0].Ocsp;

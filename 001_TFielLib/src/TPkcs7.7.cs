@@ -2,7 +2,7 @@ using System.Text;
 using System.IO;
 namespace TFielLib
 {
-	public class TPkcs7
+	public partial class TPkcs7
 	{
 		private byte[] Version = new byte[]{0x2,0x1,0x1};
 		private byte[] SignedData = new byte[]{ 0x06,0x09,0x2A,0x86,0x48,0x86,0xF7,0x0D, 0x01,0x07,0x02};

@@ -20,7 +20,7 @@ namespace TFielLib
             if (Certificate == null)
                 return -32; // -0x20 incompatible certificate
 
-            byte[] AuthenticatedAttributes = AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
+            byte[] AuthenticatedAttributes = this.AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(Certificate, AuthenticatedAttributes, TPkcs1.TDigest.Sha1);
             if (Signature == null)
@@ -48,7 +48,7 @@ namespace TFielLib
             if (Certificate == null)
                 return -32; // -0x20 incompatible certificate
 
-            byte[] AuthenticatedAttributes = AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
+            byte[] AuthenticatedAttributes = this.AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(Certificate, AuthenticatedAttributes, digest);
             if (Signature == null)
@@ -76,7 +76,7 @@ namespace TFielLib
             if (Certificate == null)
                 return -32; // -0x20 incompatible certificate
 
-            byte[] AuthenticatedAttributes = AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
+            byte[] AuthenticatedAttributes = this.AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(Certificate, AuthenticatedAttributes, digest);
             if (Signature == null)
@@ -111,7 +111,7 @@ namespace TFielLib
             if (Certificate == null)
                 return -32; // -0x20 incompatible certificate
 
-            byte[] AuthenticatedAttributes = AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
+            byte[] AuthenticatedAttributes = this.AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(Certificate, AuthenticatedAttributes, TPkcs1.TDigest.Sha1);
             if (Signature == null)
@@ -138,7 +138,7 @@ namespace TFielLib
             if (Certificate == null)
                 return -32; // -0x20 incompatible certificate
 
-            byte[] AuthenticatedAttributes = AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
+            byte[] AuthenticatedAttributes = this.AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(Certificate, AuthenticatedAttributes, digest);
             if (Signature == null)
@@ -165,7 +165,7 @@ namespace TFielLib
             if (Certificate == null)
                 return -32; // -0x20 incompatible certificate
 
-            byte[] AuthenticatedAttributes = AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
+            byte[] AuthenticatedAttributes = this.AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(Certificate, AuthenticatedAttributes, digest);
             if (Signature == null)
@@ -196,7 +196,7 @@ namespace TFielLib
             if (MessageDigest == null)
                 return -25;
 
-            byte[] AuthenticatedAttributes = AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
+            byte[] AuthenticatedAttributes = this.AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(context, AuthenticatedAttributes, TPkcs1.TDigest.Sha1);
             if (Signature == null)
@@ -219,7 +219,7 @@ namespace TFielLib
             if (MessageDigest == null)
                 return -25;
 
-            byte[] AuthenticatedAttributes = AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
+            byte[] AuthenticatedAttributes = this.AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(context, AuthenticatedAttributes, digest);
             if (Signature == null)
@@ -242,7 +242,7 @@ namespace TFielLib
             if (MessageDigest == null)
                 return -25;
 
-            byte[] AuthenticatedAttributes = AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
+            byte[] AuthenticatedAttributes = this.AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(context, AuthenticatedAttributes, digest);
             if (Signature == null)
@@ -272,7 +272,7 @@ namespace TFielLib
             if (MessageDigest == null)
                 return -25;
 
-            byte[] AuthenticatedAttributes = AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
+            byte[] AuthenticatedAttributes = this.AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(context, AuthenticatedAttributes, digest);
             if (Signature == null)
@@ -302,7 +302,7 @@ namespace TFielLib
                 return null; // -0x20 incompatible certificate
 
             TPkcs1 Pkcs1 = new TPkcs1();
-            byte[] AuthenticatedAttributes = AuthenticatedAttributes(GetDateZ(), messageDigest, data, signedData);
+            byte[] AuthenticatedAttributes = this.AuthenticatedAttributes(GetDateZ(), messageDigest, data, signedData);
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(Certificate, AuthenticatedAttributes, digest);
             if (Signature == null)
@@ -357,7 +357,7 @@ namespace TFielLib
                 throw new ArgumentException("-0x19", "Context"); // -0x20 incompatible certificate
 
             TPkcs1 Pkcs1 = new TPkcs1();
-            byte[] AuthenticatedAttributes = AuthenticatedAttributes(GetDateZ(), messageDigest, data, signedData);
+            byte[] AuthenticatedAttributes = this.AuthenticatedAttributes(GetDateZ(), messageDigest, data, signedData);
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(Certificate, AuthenticatedAttributes, digest);
             if (Signature == null)

@@ -87,7 +87,7 @@ namespace ToPfx
                 // The key travels from the Chilkat object to the .NET provider as XML, so it must
                 // be an RSA key; any other type makes this block return -5.
                 provider.FromXmlString(priKey);
-                request.PrivateKey = provider;
+                request = request.CopyWithPrivateKey(provider);
                 pfxBuffer = request.Export(X509ContentType.Pfx, newPassword);      
             
                 instance = request;

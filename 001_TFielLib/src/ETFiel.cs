@@ -1,0 +1,15 @@
+namespace TFielLib
+{
+	/// <summary>
+	/// Códigos de estado de las operaciones de firma, los mismos que sus gemelas regresan como literales.
+	/// </summary>
+	public enum ETFiel
+	{
+		Correcto = 0,
+		AccesoDenegado = -3,
+		FirmaConClaveIncorrecta = -24,
+		Criptográfico = -32,
+		FicheroIntermedioInaccesible = -34,
+		FaltanExtensionesOcsp = -64
+	}
+}
