@@ -19,6 +19,22 @@ namespace TFielLib
             Sha512
         }
 
+        // Without a container to reopen (a key loaded from a PFX under Mono) the key itself signs,
+        // through a copy that is not persisted.
+        private static bool HasContainer(CspParameters csp)
+        {
+            return !string.IsNullOrEmpty(csp.KeyContainerName);
+        }
+
+        private static RSACryptoServiceProvider OpenKey(RSACryptoServiceProvider key, CspParameters csp)
+        {
+            if (HasContainer(csp))
+                return new RSACryptoServiceProvider(csp);
+            RSACryptoServiceProvider copy = new RSACryptoServiceProvider();
+            copy.ImportParameters(key.ExportParameters(true));
+            return copy;
+        }
+
         public byte[] SignatureExt(X509Certificate2 instance, byte[] digest)
         {
             byte[] signature = null;
@@ -44,9 +60,9 @@ namespace TFielLib
                 else if (digest.Length == 64)
                     oidDigest = "SHA512";
 
-                using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(csp))
+                using (RSACryptoServiceProvider rsa = OpenKey(rsaCsp, csp))
                 {
-                    rsa.PersistKeyInCsp = true;
+                    rsa.PersistKeyInCsp = HasContainer(csp);
                     signature = rsa.SignHash(digest, CryptoConfig.MapNameToOID(oidDigest));
                 }
 
@@ -98,9 +114,9 @@ namespace TFielLib
                 else if (digest.Length == 64)
                     oidDigest = "SHA512";
 
-                using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(csp))
+                using (RSACryptoServiceProvider rsa = OpenKey(rsaCsp, csp))
                 {
-                    rsa.PersistKeyInCsp = true;
+                    rsa.PersistKeyInCsp = HasContainer(csp);
                     signature = rsa.SignHash(digest, CryptoConfig.MapNameToOID(oidDigest));
                 }
 
@@ -154,9 +170,9 @@ namespace TFielLib
                 else if (digest == TDigest.Sha512)
                     oidDigest = "SHA512";
 
-                using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(csp))
+                using (RSACryptoServiceProvider rsa = OpenKey(rsaCsp, csp))
                 {
-                    rsa.PersistKeyInCsp = true;
+                    rsa.PersistKeyInCsp = HasContainer(csp);
                     signature = rsa.SignData(buffer, oidDigest);
                 }
 
@@ -208,9 +224,9 @@ namespace TFielLib
                 else if (digest == TDigest.Sha512)
                     oidDigest = "SHA512";
 
-                using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(csp))
+                using (RSACryptoServiceProvider rsa = OpenKey(rsaCsp, csp))
                 {
-                    rsa.PersistKeyInCsp = true;
+                    rsa.PersistKeyInCsp = HasContainer(csp);
                     signature = rsa.SignData(buffer, oidDigest);
                 }
 
@@ -264,9 +280,9 @@ namespace TFielLib
                 else if (digest == TDigest.Sha512)
                     oidDigest = "SHA512";
 
-                using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(csp))
+                using (RSACryptoServiceProvider rsa = OpenKey(rsaCsp, csp))
                 {
-                    rsa.PersistKeyInCsp = true;
+                    rsa.PersistKeyInCsp = HasContainer(csp);
                     signature = rsa.SignData(buffer, oidDigest);
                 }
 
@@ -377,7 +393,7 @@ namespace TFielLib
 
                 RSACryptoServiceProvider rsaCsp = (RSACryptoServiceProvider)instance.PublicKey.Key;
 
-                bool validate = rsaCsp.VerifyHash(hash, tabla[i], sign);
+                bool validate = rsaCsp.VerifyHash(hash, CryptoConfig.MapNameToOID(tabla[i]), sign);
                 if (validate == true)
                 {
                     return 0;
@@ -405,7 +421,7 @@ namespace TFielLib
 
                 RSACryptoServiceProvider rsaCsp = (RSACryptoServiceProvider)instance.PublicKey.Key;
 
-                bool validate = rsaCsp.VerifyHash(digest, tabla[i], sign);
+                bool validate = rsaCsp.VerifyHash(digest, CryptoConfig.MapNameToOID(tabla[i]), sign);
                 if (validate == true)
                 {
                     return 0;
@@ -434,7 +450,7 @@ namespace TFielLib
 
             RSACryptoServiceProvider rsaCsp = (RSACryptoServiceProvider)instance.PublicKey.Key;
 
-            bool validate = rsaCsp.VerifyHash(digest, tabla[index], sign);
+            bool validate = rsaCsp.VerifyHash(digest, CryptoConfig.MapNameToOID(tabla[index]), sign);
             if (validate == true)
             {
                 return 0;

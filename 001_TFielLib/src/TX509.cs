@@ -546,7 +546,7 @@ namespace TFielLib
 				pfxBuffer = null;
 				RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
 				rsa.FromXmlString(key);			//establece la llave privada al rsa
-				uskey.PrivateKey = rsa;		//establece el rsa al certificado
+				uskey = uskey.CopyWithPrivateKey(rsa);		//establece el rsa al certificado
 				pfxBuffer = uskey.Export(X509ContentType.Pfx,newPassword);
 				instance = uskey;
 			}catch {return -5;}
@@ -569,7 +569,7 @@ namespace TFielLib
 			try {
 				RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
 				rsa.FromXmlString(key);			//establece la llave privada al rsa
-				uskey.PrivateKey = rsa;		//establece el rsa al certificado
+				uskey = uskey.CopyWithPrivateKey(rsa);		//establece el rsa al certificado
 				uskey.Export(X509ContentType.Pfx,"12121212");
 				instance = uskey;
 			}catch {return -5;}
@@ -593,7 +593,7 @@ namespace TFielLib
 				pfxBuffer = null;
 				RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
 				rsa.FromXmlString(key);		//establece la llave privada al rsa
-				uskey.PrivateKey = rsa;		//establece el rsa al certificado
+				uskey = uskey.CopyWithPrivateKey(rsa);		//establece el rsa al certificado
 				pfxBuffer = uskey.Export(X509ContentType.Pfx,newPassword);
 			}catch {return -5;}
 			return 0;
