@@ -323,7 +323,7 @@ namespace TFielLib
 					byte[] dataType = null;
 					byte[] data = null;
 					der.Separate2Block(val,out dataType,out data);
-					if(data==null) return der.DecodeItem(dataType);
+					if(data==null || data.Length==0) return der.DecodeItem(dataType);
 					return der.DecodeItem(data);
 				}
 			}

@@ -47,14 +47,14 @@ namespace TFielLib.Tests
             return System.IO.Path.Combine(Dir, name);
         }
 
-        public static Party Make(string name, string subject, Party issuer, string section, long serial)
+        public static Party Make(string name, string subject, Party issuer, string section, long serial, int days = 365)
         {
             Party p = new Party { Name = name };
             Openssl($"req -new -newkey rsa:2048 -nodes -keyout {name}.key -out {name}.csr -subj \"{subject}\"");
             if (issuer == null)
                 Openssl($"x509 -req -in {name}.csr -signkey {name}.key -days 3650 -set_serial {serial} -extfile ext.cnf -extensions {section} -out {name}.pem");
             else
-                Openssl($"x509 -req -in {name}.csr -CA {issuer.Name}.pem -CAkey {issuer.Name}.key -days 365 -set_serial {serial} -extfile ext.cnf -extensions {section} -out {name}.pem");
+                Openssl($"x509 -req -in {name}.csr -CA {issuer.Name}.pem -CAkey {issuer.Name}.key -days {days} -set_serial {serial} -extfile ext.cnf -extensions {section} -out {name}.pem");
             Openssl($"x509 -in {name}.pem -outform DER -out {name}.cer");
             Openssl($"pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -inkey {name}.key -in {name}.pem -out {name}.pfx -passout pass:{p.Password}");
             Openssl($"pkcs8 -topk8 -v2 des3 -in {name}.key -outform DER -out {name}.p8 -passout pass:{p.Password}");
