@@ -755,6 +755,7 @@ namespace TFielLib {
         /// </summary>
 		public byte[] EncodeUnionBlocks(byte header, byte[] block1, byte[] block2) {
             byte[] block = UnionBlocks(block1,block2);
+            if (block==null) return null;
             TDer oDer = new TDer();
             return oDer.EncodeItem(header,0,block);
 		}

@@ -50,7 +50,9 @@ namespace TFielLib.Tests
         public static Party Make(string name, string subject, Party issuer, string section, long serial, int days = 365)
         {
             Party p = new Party { Name = name };
-            Openssl($"req -new -newkey rsa:2048 -nodes -keyout {name}.key -out {name}.csr -subj \"{subject}\"");
+            do
+                Openssl($"req -new -newkey rsa:2048 -nodes -keyout {name}.key -out {name}.csr -subj \"{subject}\"");
+            while (!FullLength(name + ".key"));
             if (issuer == null)
                 Openssl($"x509 -req -in {name}.csr -signkey {name}.key -days 3650 -set_serial {serial} -extfile ext.cnf -extensions {section} -out {name}.pem");
             else
@@ -62,6 +64,21 @@ namespace TFielLib.Tests
             p.Pfx = File.ReadAllBytes(Path(name + ".pfx"));
             p.Pkcs8 = File.ReadAllBytes(Path(name + ".p8"));
             return p;
+        }
+
+        /// <summary>
+        /// Mono's PKCS#12 writer pads a private exponent or CRT value shorter than full length into
+        /// a DER integer that Mono then refuses to read (about one key in ten): the tests use keys
+        /// without such values.
+        /// </summary>
+        public static bool FullLength(string key)
+        {
+            int[] full = { 0, 0, 0, 256, 128, 128, 128, 128, 128 };
+            string[] integers = Array.FindAll(Openssl($"asn1parse -in {key} -strparse 22").Split('\n'), l => l.Contains("INTEGER"));
+            for (int i = 3; i < full.Length; i++)
+                if (int.Parse(integers[i].Split(new[] { " l=" }, StringSplitOptions.None)[1].Trim().Split(' ')[0]) < full[i])
+                    return false;
+            return true;
         }
 
         public static string Openssl(string args)
