@@ -30,6 +30,9 @@ namespace TFielLib.Tests
 
         static Pki()
         {
+            // Mono's certificate store (CurrentUser/My) for this run lives under a HOME of its own.
+            Environment.SetEnvironmentVariable("HOME", Path("home"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path("home/.config"));
             File.WriteAllText(Path("ext.cnf"),
                 "[ca]\nbasicConstraints=critical,CA:TRUE\nkeyUsage=critical,keyCertSign,cRLSign,digitalSignature\nsubjectKeyIdentifier=hash\n" +
                 "[user]\nbasicConstraints=CA:FALSE\nkeyUsage=critical,digitalSignature,nonRepudiation,keyEncipherment,dataEncipherment\n" +
