@@ -271,7 +271,7 @@ namespace TFielLib
 				return IntPtr.Zero;
 			}
 
-			byte []uPassword = System.Text.Encoding.Unicode.GetBytes(password);
+			byte []uPassword = System.Text.Encoding.Unicode.GetBytes(password + "\0");
 			if(PFXVerifyPassword(ref pfx,uPassword,0) == 0)
 			{
 				Marshal.FreeHGlobal(pfx.pbData);
