@@ -396,7 +396,7 @@ namespace TFielLib {
 				//----------------------------------------------------------
 				int i;
 				for (i=1;i<=4;i++) {
-					if (sizeData<=Math.Pow(2,(i*8))) break;
+					if (sizeData<Math.Pow(2,(i*8))) break;
 				}
 				//----------------------------------------------------------
 				//  Recalcular posición dentro del size	

@@ -546,7 +546,7 @@ namespace TFielLib
       byte[] datosF = EncodeShower(fisico.Nombre, fisico.Paterno, fisico.Materno, fisico.TipoId, fisico.DescripcionId);
       byte[] noCF = der.EncodeItem(19, 0, System.Text.Encoding.ASCII.GetBytes(fisico.NoCertificado));
       byte[] datosM = EncodeShower(fisico.RepresentanteNombre, fisico.RepresentantePaterno, fisico.RepresentanteMaterno, fisico.RepresentanteTipoId, fisico.RepresentanteDescripcionId);
-      byte[] salida = der.UnionBlocks(NOMFisica, datosF);
+      byte[] salida = der.UnionBlocks(NOMFisica, der.DecodeItem(datosF));
       salida = der.UnionBlocks(salida, noCF);
       if (datosM != null)
         salida = der.UnionBlocks(salida, datosM);
@@ -697,7 +697,7 @@ namespace TFielLib
       else
         return;
       
-      if (dataCoded == null || dataCoded.Length < 0) 
+      if (dataCoded == null || dataCoded.Length <= 0) 
         return;
       
       byte[] blockF = null;

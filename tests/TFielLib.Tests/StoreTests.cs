@@ -10,7 +10,7 @@ namespace TFielLib.Tests
     // J5: Mono's certificate store (CurrentUser/My), and signing by the name the store gives.
     public class StoreTests
     {
-        static readonly Party Signer = Stored();
+        internal static readonly Party Signer = Stored();
 
         // certmgr puts the certificate and its key in the store, as a user of Mono does.
         static Party Stored()
