@@ -61,6 +61,9 @@ namespace TFielLib.Tests
             RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
             rsa.FromXmlString(x509.GetPrivateKey(File.ReadAllBytes(Pki.Path("user.rsa"))));
             Assert.Equal(((RSA)Pki.User.X509.PrivateKey).ExportParameters(true).D, rsa.ExportParameters(true).D);
+            X509Certificate2 plain = null;
+            Assert.Equal(0, x509.Pkcs82Pfx(Pki.User.Cert, File.ReadAllBytes(Pki.Path("user.rsa")), ref plain));
+            AssertKeyPair(plain, Pki.User.Cert);
         }
 
         // See Pki.FullLength.
