@@ -26,10 +26,7 @@ namespace TFielLib.Tests
             File.WriteAllText(Pki.Path("ca.cnf"), "[ca]\ndefault_ca=ac\n[ac]\ndatabase=index.txt\ndefault_md=sha256\ndefault_crl_days=30\n");
             Pki.Openssl("ca -gencrl -config ca.cnf -keyfile ca.key -cert ca.pem -out ac.crl");
 
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = FreePort();
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TsaOcsp.exe");
             process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" port={Port} tsa=tsa.pfx tsapass={Pki.Tsa.Password} " +
                 $"user={User} password={Password} ca=ca.cer crl=ac.crl responder=ca.pfx resppass={Pki.Ca.Password}")
@@ -49,11 +46,16 @@ namespace TFielLib.Tests
         /// <summary>A port of 127.0.0.1 where nothing listens.</summary>
         public static string DeadUrl(string path)
         {
+            return "http://127.0.0.1:" + FreePort() + path;
+        }
+
+        static int FreePort()
+        {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            return "http://127.0.0.1:" + port + path;
+            return port;
         }
 
         public void Dispose()
