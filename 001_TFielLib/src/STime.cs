@@ -123,7 +123,7 @@ namespace TFielLib
 			this.min = int.Parse(System.Text.Encoding.ASCII.GetString(sTime, 8, 2));
 			this.sec = int.Parse(System.Text.Encoding.ASCII.GetString(sTime, 10, 2));
 
-			if (kindDate != STime.KindDate.GMT)
+			if (kindDate != STime.KindDate.GMT && kindDate != STime.KindDate.Extended)
 			{
 				DateTime dt = new DateTime(this.year, this.month, this.day, this.hour, this.min, this.sec,0,DateTimeKind.Utc);
 				DateTime converted = dt.ToLocalTime();

@@ -380,11 +380,11 @@ namespace TFielLib
             TDer der = new TDer();
             ArrayList listOcsp = new ArrayList();
             byte[] temp = pkcs7V3Descript.Ocsps;
-            do {
+            while (temp != null && temp.Length > 0) {
                 byte[] ocsp = null;
                 der.Separate2Block(temp, out ocsp, out temp);
                 listOcsp.Add(ocsp);
-            } while (temp != null && temp.Length > 0);
+            }
             return listOcsp;
         }
 

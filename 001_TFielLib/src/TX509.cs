@@ -101,7 +101,7 @@ namespace TFielLib
 					certificate.kSing = 1;
 				else if(strAlg == "SHA1RSA")
 					certificate.kSing = 2;
-				else if(strAlg == "SHA2RSA")
+				else if(strAlg == "SHA256RSA")
 					certificate.kSing = 3;
 				else
 					certificate.kSing = 0;

@@ -75,6 +75,8 @@ namespace TFielLib.Tests
             Assert.Equal(0, back.Compare("260304050607Z"));
             Assert.True(back.Compare("270101000000Z") < 0);
             Assert.Equal(-10, back.Compare("x"));
+            byte[] generalized = new TDer().EncodeItem(0x18, 0, Encoding.ASCII.GetBytes("20251214103000Z"));
+            Assert.Equal(new STime(2025, 12, 14, 10, 30, 0), new STime(generalized, STime.KindDate.Extended));
 
             TSerial serial = new TSerial("0a.ff");
             Assert.Equal(new byte[] { 0x0a, 0xff }, serial.serial);

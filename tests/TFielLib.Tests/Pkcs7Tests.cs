@@ -231,6 +231,7 @@ namespace TFielLib.Tests
                 }
                 Assert.Equal(2, pkcs7.GetSigners(descript).Count);
                 Assert.Equal(2, pkcs7.GetSigns(descript).Count);
+                Assert.Empty(pkcs7.GetOcsps(descript));
                 Assert.Equal(info[1].DateTime, pkcs7.GetTimes(descript)[1]);
             }
             Assert.Equal(Pki.User.Cert, pkcs7.GetInformation(pkcs7.DecodeSinglePkcs7(Base()))[0].Certificate);

@@ -24,6 +24,7 @@ namespace TFielLib.Tests
             Assert.Equal("MX", der.Subject.Country);
             Assert.Equal("AC de Pruebas", der.Issuer.CommonName);
             Assert.Equal(new X509Certificate2(Pki.User.Cert).NotAfter, der.End);
+            Assert.Equal(3, der.kSing); // sha256WithRSAEncryption
 
             foreach (TX509.CertificateProperties other in new[] {
                 x509.DecodeCertificate(File.ReadAllBytes(Pki.User.CertPem)),
