@@ -39,11 +39,18 @@ namespace TFielLib
          TDer der = new TDer();
          TPkcs1.TDigest digest = TPkcs1.TDigest.None;
 
-         // Pulls the message digest value and the signing time out of the signed attributes.
+         // Pulls the message digest value and an OID out of the signed attributes. The digest
+         // still has its DER header at this point, which the next steps strip off.
          DecodeVectorsDocument(authenticatedAttributes, ref digestValue, ref OID);
 
          trace = trace + "au: " + System.Convert.ToBase64String(authenticatedAttributes) + "\n";
          trace = trace + "DecodeVectorsDocumento" + digestValue.Length + "\n";
+
+         // Strips the DER header so that only the digest bytes remain. The branches below rely on
+         // this length, so both trace lines show the size before and after decoding.
+         digestValue = der.DecodeItem(digestValue);
+
+         trace = trace + "DecodeItem" + digestValue.Length + "\n";
 
           // The digest algorithm is inferred only from the digest length: 16 bytes means MD5, 20
           // means SHA-1 and 32 means SHA-256.

@@ -814,7 +814,7 @@ namespace TFielLib
 			attributesSequence = der.DecodeItem(attributesSequence);
 			der.Separate2Block(attributesSequence, out attributesSequence76, out attributesSequence);
 			digest = der.DecodeItem(attributesSequence);
-			digest = der.DecodeItem(digest);
+			digest = der.DecodeItem(attributesSequence);
 		}
 	}
 }

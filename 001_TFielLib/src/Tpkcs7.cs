@@ -433,6 +433,7 @@ namespace TFielLib
             // Obtenemos el tipo de algoritmo
             TPkcs1.TDigest alg = TPkcs1.TDigest.None;
             DecodeVectorsDocument(authenticatedAttributes, ref Digest, ref Error);
+            Digest = Der.DecodeItem(Digest);
             if (Digest.Length == 0x10)
                 alg = TPkcs1.TDigest.Md5;
             else if (Digest.Length == 0x14)
@@ -497,6 +498,7 @@ namespace TFielLib
             // Obtenemos el tipo de algoritmo
             TPkcs1.TDigest alg = TPkcs1.TDigest.None;
             DecodeVectorsDocument(authenticatedAttributes, ref Digest, ref Error);
+            Digest = Der.DecodeItem(Digest);
             if (Digest.Length == 0x10)
                 alg = TPkcs1.TDigest.Md5;
             else if (Digest.Length == 0x14)
@@ -570,6 +572,7 @@ namespace TFielLib
             // Obtenemos el tipo de algoritmo
             TPkcs1.TDigest alg = TPkcs1.TDigest.None;
             DecodeVectorsDocument(authenticatedAttributes, ref Digest, ref Error);
+            Digest = Der.DecodeItem(Digest);
             if (Digest.Length == 0x10)
                 alg = TPkcs1.TDigest.Md5;
             else if (Digest.Length == 0x14)

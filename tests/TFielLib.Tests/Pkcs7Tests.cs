@@ -196,7 +196,7 @@ namespace TFielLib.Tests
             byte[] digest = null;
             string time = "";
             pkcs7.DecodeVectorsDocument(vectors, ref digest, ref time);
-            Assert.Equal(hash, digest);
+            Assert.Equal(hash, new TDer().DecodeItem(digest)); // still with its DER header
             Assert.Equal("261214101500Z", time);
         }
 
