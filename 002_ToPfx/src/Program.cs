@@ -100,7 +100,7 @@ namespace ToPfx
             return 0;
         }
 
-        public static void SaveFile(string fileName, byte[] buffer)
+        public static bool SaveFile(string fileName, byte[] buffer)
         {
             try
             {
@@ -110,13 +110,14 @@ namespace ToPfx
             }
             catch
             {
-
+                return false;
             }
+            return true;
         } 
 
         /// <summary>
-        /// Argument errors return -16 or -17 and unreadable files -18 or -19, while conversion
-        /// errors pass through as -1 to -5, so every failure has its own code.
+        /// Argument errors return -16 or -17, unreadable files -18 or -19 and an unwritable target
+        /// -20, while conversion errors pass through as -1 to -5, so every failure has its own code.
         /// </summary>
         static int Main(string[] args)
         {
@@ -147,10 +148,10 @@ namespace ToPfx
             byte[] buf = null;
             X509Certificate2 inst = null;
             int value = Pkcs82Pfx(cert, pri, pass, pass, ref buf, ref inst);
-            if (value == 0)
+            if (value == 0 && !SaveFile(args[3], buf))
             {
-                // A failure while writing is swallowed, so the exit code stays 0.
-                SaveFile(args[3], buf);
+                Console.WriteLine("Bad Target");
+                return -20;
             }
             return value;
         }

@@ -9,7 +9,7 @@ namespace TFielLib.Tests
     // J1: mono ToPfx.exe CERT KEY PASSWORD TARGET
     public class ToPfxTests
     {
-        static int ToPfx(params string[] args)
+        public static int ToPfx(params string[] args)
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ToPfx.exe");
             string output;
@@ -40,6 +40,7 @@ namespace TFielLib.Tests
             Assert.Equal(-3, ToPfx(Pki.User.CertFile, Pki.User.KeyPem, Pki.User.Password, target));
             Assert.Equal(-4, ToPfx(Pki.User.CertFile, Pki.Path("user.p8"), "otra", target));
             Assert.False(File.Exists(target));
+            Assert.Equal(-20, ToPfx(Pki.User.CertFile, Pki.Path("user.p8"), Pki.User.Password, Pki.Path("no-existe/bad.pfx")));
         }
     }
 }
