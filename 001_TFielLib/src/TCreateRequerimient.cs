@@ -46,7 +46,7 @@ namespace TFielLib
 			Compendio = CreateCompendio(subjectDER, PublicKey, bChallenge);
 			byte[] ReqSigned = SignData(kindSign, Compendio);
 
-			Requerimient = CreateRequeriment(kindSign, Compendio, ReqSigned);
+			Requerimient = ReqSigned == null ? null : CreateRequeriment(kindSign, Compendio, ReqSigned);
 		}
 
 		public TCreateRequerimient(byte[] requeriment, OidData[] oidData, string strChallengePassword)
@@ -83,7 +83,7 @@ namespace TFielLib
 			Compendio = CreateCompendio(subjectDER, PublicKey, bChallenge);
 			byte[] ReqSigned = SignData(kindSign, Compendio);
 
-			Requerimient = CreateRequeriment(kindSign, Compendio, ReqSigned);
+			Requerimient = ReqSigned == null ? null : CreateRequeriment(kindSign, Compendio, ReqSigned);
 		}
 		public TCreateRequerimient(byte[] subject, byte[] challengePassword, byte[] module, byte[] exponent) 
 		{
@@ -217,19 +217,21 @@ namespace TFielLib
 			int t1 = 1;
 			if (oid[0] >= 0x50)
 				t1 = 2;
+			if (oid[0] < 0x28)
+				t1 = 0;
 			int t2 = oid[0] - 40 * t1;
 			string ListOid = "" + t1 + " " + t2 + " ";
 			int BytesOid = 1;
 			while (BytesOid < oid.Length)
 			{
-				if (oid[BytesOid] > 0x80 && oid[BytesOid + 1] > 0x80)
+				if (oid[BytesOid] >= 0x80 && oid[BytesOid + 1] >= 0x80)
 				{
 					int val = (oid[BytesOid] - 0x80) * 128 * 128 + (oid[BytesOid + 1] - 0x80) * 128 + oid[BytesOid + 2];
 					ListOid += "" + val + " ";
 					BytesOid += 3;
 				}
 				else
-					if (oid[BytesOid] > 0x80)
+					if (oid[BytesOid] >= 0x80)
 				{
 					int val = (oid[BytesOid] - 0x80) * 128 + oid[BytesOid + 1];
 					ListOid += "" + val + " ";
@@ -255,6 +257,8 @@ namespace TFielLib
 				int val = int.Parse(oidNum[i]);
 				ArrayList vAux = new ArrayList();
 				int b = 0;
+				if (val == 0)
+					vAux.Add(0);
 				while (val != 0)
 				{
 					if (b == 0)
@@ -394,16 +398,16 @@ namespace TFielLib
 			a2 = ObjTDer.EncodeItem(0x30, 0x00, a2);
 			
 
-			byte[] keyDESx = ObjTDer.UnionBlocks(wordEncrypt, a2);
-
 			MD5CryptoServiceProvider oMD5 = new MD5CryptoServiceProvider();
-			byte[] md5 = oMD5.ComputeHash(keyDESx);
 
+			//sal al azar; la llave sale de 2048 rondas de MD5 (PBES1)
 			byte[] keyDES8 = new byte[8]; 
-			Array.Copy(md5, 0, keyDES8, 0, 8);
+			new RNGCryptoServiceProvider().GetBytes(keyDES8);
 			
 			byte[] keyDESB16 = ObjTDer.UnionBlocks(wordEncrypt, keyDES8);
-			md5 = oMD5.ComputeHash(keyDESB16);
+			byte[] md5 = oMD5.ComputeHash(keyDESB16);
+			for (int i = 1; i < 2048; i++)
+				md5 = oMD5.ComputeHash(md5);
 
 
 			//clave final y para la operacion
@@ -453,6 +457,7 @@ namespace TFielLib
 			
 			//ahora encryptando
 			DESCryptoServiceProvider DES = new DESCryptoServiceProvider();
+			DES.Padding = PaddingMode.None;
 			ICryptoTransform Encrypt = DES.CreateEncryptor(keyDES8B, VitKey);
 
 			byte[] encrypt = Encrypt.TransformFinalBlock(subKey, 0, subKey.Length);
@@ -461,8 +466,7 @@ namespace TFielLib
 
 
 			//de aqui hay que sacar la ultima oper
-			byte uno = 0x01;
-			byte[] a3 = ObjTDer.EncodeItem(0x02, 0x00, new byte[] { uno });
+			byte[] a3 = ObjTDer.EncodeItem(0x02, 0x00, new byte[] { 0x08, 0x00 });
 			byte[] a4 = ObjTDer.EncodeItem(0x04, 0x00, keyDES8);
 			byte[] a5 = ObjTDer.EncodeUnionBlocks(0x30, a4, a3);
 			a5 = ObjTDer.EncodeUnionBlocks(0x30, TOids.RSADesCbc, a5);

@@ -171,7 +171,7 @@ namespace TFielLib
             byte[] evidenc1 = EncodeChallengePassword(challengePassword);
             Compendio = CreateCompendio(evidenc, PublicKey, evidenc1);
             byte[] evidenc2 = SignData(kindSign, Compendio);
-            Requerimient = CreateRequeriment(kindSign, Compendio, evidenc2);
+            Requerimient = evidenc2 == null ? null : CreateRequeriment(kindSign, Compendio, evidenc2);
         }
 
         public TPkcs10(int sizeKey, byte[] subject, byte[] challengePassword, string secretWord, byte kindSign)
@@ -187,7 +187,7 @@ namespace TFielLib
             Compendio = CreateCompendio(evidenc, PublicKey, evidenc1);
 
             byte[] evidenc2 = SignData(kindSign, Compendio);
-            Requerimient = CreateRequeriment(kindSign, Compendio, evidenc2);
+            Requerimient = evidenc2 == null ? null : CreateRequeriment(kindSign, Compendio, evidenc2);
         }
 
         public TPkcs10( byte[] subject, byte[] challengePassword, byte[] module, byte[] exponent )
@@ -364,7 +364,11 @@ namespace TFielLib
         {
             int l, v;
 
-            if (oid[0] < 80)
+            if (oid[0] < 40)
+            {
+                l = 0;
+            }
+            else if (oid[0] < 80)
             {
                 l = 1;
             }
@@ -380,13 +384,13 @@ namespace TFielLib
 
             for (int index = 1; index < oid.Length; )
             {
-                if (oid[index] > 128 && oid[index+1] > 128)
+                if (oid[index] >= 128 && oid[index+1] >= 128)
                 {
                     int hcalc = (oid[index]-128) * 128 * 128 + (oid[index + 1] - 128) * 128 + oid[index + 2];
                     strOid += String.Format("{0} ", hcalc);
                     index += 3;
                 }
-                else if (oid[index] > 128)
+                else if (oid[index] >= 128)
                 {
                     int lcalc = (oid[index] - 128) * 128 + oid[index + 1];
                     strOid += String.Format("{0} ", lcalc);
@@ -416,6 +420,10 @@ namespace TFielLib
                 ArrayList bin = new ArrayList();
                 int indexBin = 0;
 
+                if (val == 0)
+                {
+                    bin.Add(0);
+                }
                 while (val != 0)
                 {
                     if (indexBin == 0)
@@ -662,17 +670,16 @@ namespace TFielLib
             privateKeyInfodata = der.UnionBlocks(privateKeyInfodata, der.EncodeItem(0x04, 0x00, PrivateKeyInfo));
             privateKeyInfodata = der.EncodeItem(0x30, 0x00, privateKeyInfodata);            
             
-            byte[] temporal = der.UnionBlocks(wordEncrypt, privateKeyInfodata);
-
             TPkcs1 evidence = new TPkcs1();
 
 
-			byte[] hash = evidence.Digest(temporal, TPkcs1.TDigest.Md5 );
-            // Fix wordEncrypt With 8 chars
+            // Random salt; the key comes from 2048 rounds of MD5 (PBES1)
             byte[] temporalWordEncrypt = new byte[8];
-            Array.Copy(hash, 0, temporalWordEncrypt, 0, 8);
-            temporal = der.UnionBlocks(wordEncrypt, temporalWordEncrypt);
-			hash = evidence.Digest(temporal, TPkcs1.TDigest.Md5);
+            new RNGCryptoServiceProvider().GetBytes(temporalWordEncrypt);
+            byte[] temporal = der.UnionBlocks(wordEncrypt, temporalWordEncrypt);
+			byte[] hash = evidence.Digest(temporal, TPkcs1.TDigest.Md5);
+            for (int i = 1; i < 2048; i++)
+                hash = evidence.Digest(hash, TPkcs1.TDigest.Md5);
 
             // Key
             byte[] key = new byte[8];
@@ -714,11 +721,12 @@ namespace TFielLib
                 dataDes[numBytes] = Convert.ToByte(evidence3);
             }
             DESCryptoServiceProvider DES = new DESCryptoServiceProvider();
+            DES.Padding = PaddingMode.None;
             ICryptoTransform des = DES.CreateEncryptor(key, iV);
             byte[] privateKeyEncrypt = des.TransformFinalBlock(dataDes, 0, dataDes.Length);
             privateKeyEncrypt = der.EncodeItem(0x04, 0x00, privateKeyEncrypt);
 
-            byte[] x509EncryptedKeyInfo = der.EncodeItem(2, 0x00, new byte[1] {0x01});
+            byte[] x509EncryptedKeyInfo = der.EncodeItem(2, 0x00, new byte[2] {0x08, 0x00});
             byte[] y509EncryptedKeyInfo = der.EncodeItem(0x04, 0x00, temporalWordEncrypt);
             byte[] v509EncryptedKeyInfo = der.EncodeUnionBlocks(0x30, y509EncryptedKeyInfo, x509EncryptedKeyInfo);
             v509EncryptedKeyInfo = der.EncodeUnionBlocks(0x30, RSADesCbc, v509EncryptedKeyInfo);

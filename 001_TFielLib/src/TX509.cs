@@ -474,6 +474,9 @@ namespace TFielLib
 				buffer2 = der.UnionBlocks(Encoding.ASCII.GetBytes(password), seed);
 				MD5 md5 = new MD5CryptoServiceProvider();
 				byte[] md5_sum = md5.ComputeHash(buffer2);
+				byte[] count = der.DecodeItem(dummy);
+				for(int round = 1; round < der.ByteToInt(count, 0, count.Length); round++)
+					md5_sum = md5.ComputeHash(md5_sum);
 				byte[] tt = new byte[8];
 				Array.Copy(md5_sum,0,tt,0,8);
 				for(int index=0; index<8; index++) {
@@ -681,8 +684,8 @@ namespace TFielLib
 		/// </summary>
 		public class CertificateProperties {
 			public byte[] Serie;
-			public TSubject Issuer;
-			public TSubject Subject;
+			public TSubject Issuer = new TSubject();
+			public TSubject Subject = new TSubject();
 			public byte[] IssuerBin;
 			public byte[] SubjectBin;
 			public byte[] PublicKey;

@@ -40,6 +40,7 @@ namespace TFielLib.Tests
             Pki.Openssl("x509 -req -in nueva.csr -CA ca.pem -CAkey ca.key -set_serial 99 -days 30 -outform DER -out nueva.cer");
             byte[] cert = File.ReadAllBytes(Pki.Path("nueva.cer"));
             byte[] key = File.ReadAllBytes(Pki.Path("nueva.key"));
+            RequestTests.AssertToPfxOpensKey("nueva.cer", "nueva.key", "palabra");
 
             TX509 x509 = new TX509();
             byte[] pfx = null;
@@ -55,6 +56,11 @@ namespace TFielLib.Tests
             Assert.Equal(-4, x509.Pkcs82Pfx(cert, key, "mala", "nueva", ref pfx, ref instance));
             Assert.Equal(-1, x509.Pkcs82Pfx(key, key, "palabra", "nueva", ref pfx, ref instance));
             Assert.Equal(-3, x509.Pkcs82Pfx(cert, Encoding.ASCII.GetBytes("-----BEGIN"), "palabra", "nueva", ref pfx, ref instance));
+
+            // A key that openssl encrypted with the same scheme and its usual 2048 rounds.
+            Pki.Openssl("pkcs8 -topk8 -v1 PBE-MD5-DES -iter 2048 -in user.key -outform DER -out user.md5 -passout pass:clave123 -provider legacy -provider default");
+            Assert.Equal(0, x509.Pkcs82Pfx(Pki.User.Cert, File.ReadAllBytes(Pki.Path("user.md5")), Pki.User.Password, "nueva", ref pfx, ref instance));
+            AssertKeyPair(instance, Pki.User.Cert);
 
             // The key already decrypted, in the RSAPrivateKey form that GetPrivateKey reads.
             Pki.Openssl("rsa -in user.key -traditional -outform DER -out user.rsa");

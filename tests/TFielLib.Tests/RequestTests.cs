@@ -34,6 +34,13 @@ namespace TFielLib.Tests
             return output;
         }
 
+        /// <summary>A saved key (PKCS#8, pbeWithMD5AndDES-CBC, 2048 rounds) opens in ToPfx beside its certificate.</summary>
+        public static void AssertToPfxOpensKey(string cert, string key, string word)
+        {
+            Assert.Contains("INTEGER           :0800", Pki.Openssl($"asn1parse -inform DER -in {key}"));
+            Assert.Equal(0, ToPfxTests.ToPfx(Pki.Path(cert), Pki.Path(key), word, Pki.Path(key + ".pfx")));
+        }
+
         [Theory]
         [InlineData(1)]
         [InlineData(2)]
@@ -60,6 +67,9 @@ namespace TFielLib.Tests
             Assert.Equal(0, request.SavePublicKey(Pki.Path("p10.pub")));
             Assert.Equal(request.PublicKey, File.ReadAllBytes(Pki.Path("p10.pub")));
             Assert.Equal(-1, request.SavePrivateKey(Pki.Path("no-existe/p10.key")));
+
+            // A request that cannot be signed is not made.
+            Assert.Equal(-1, new TPkcs10(1024, Subject, Challenge, "palabra", 9).SaveRequeriment(Pki.Path("sin-firma.req")));
         }
 
         [Fact]
@@ -127,6 +137,7 @@ namespace TFielLib.Tests
             Assert.Equal(0, made.SavePrivateKey(Pki.Path("cr.key")));
             Pki.Openssl("req -inform DER -in cr.req -out cr.csr");
             Pki.Openssl("x509 -req -in cr.csr -CA ca.pem -CAkey ca.key -set_serial 98 -days 30 -outform DER -out cr.cer");
+            AssertToPfxOpensKey("cr.cer", "cr.key", "secreta");
             byte[] pfx = null;
             X509Certificate2 instance = null;
             TX509 x509 = new TX509();

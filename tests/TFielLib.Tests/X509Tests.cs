@@ -37,6 +37,7 @@ namespace TFielLib.Tests
             Assert.Null(x509.DecodeCertificate(""));
             Assert.Null(x509.DecodeCertificate("no es base64"));
             Assert.Equal("", x509.DecodeCertificate(new byte[] { 0x30, 0x03, 0x02, 0x01, 0x01 }).HexSerie);
+            Assert.Equal("", x509.DecodeCertificate(new byte[] { 0x30, 0x03, 0x02, 0x01, 0x01 }).Subject.CommonName);
 
             Assert.True(x509.CheckCertificate(Pki.User.Cert));
             Assert.False(x509.CheckCertificate(Pki.User.Pkcs8));
