@@ -136,7 +136,9 @@ public class TOcsp
 		}
 	}
 	
-	public TOcspState DecodeResponse (byte[] response)
+	// Given the authority and the id of the certificate asked for, the response must be signed by
+	// the authority or by a responder it issued for OCSP signing, and must answer for that certificate.
+	public TOcspState DecodeResponse (byte[] response, byte[] authorityCertificate = null, byte[] certId = null)
 	{
 		TOcspState state = new TOcspState();
 		state.Response = response;
@@ -210,6 +212,11 @@ public class TOcsp
 			return new TOcspState(-1, "Firma no verificada con el certificado");
 		}
 
+		if(authorityCertificate != null && !der.CompareArray(cert, authorityCertificate) && !IssuedResponder(cert, authorityCertificate))
+		{
+			return new TOcspState(-1, "Respondedor no emitido por la autoridad");
+		}
+
 		blockName = der.DecodeItem(blockName);
 
 		byte[] blockCert = null;
@@ -240,6 +247,18 @@ public class TOcsp
 		byte[] identifResp = null;
 		der.Separate2Block(blockResp, out identifResp, out blockResp);
 
+		if(certId != null)
+		{
+			byte[] hashAlg = null;
+			byte[] asked = null;
+			der.Separate2Block(der.DecodeItem(der.DecodeItem(der.DecodeItem(certId))), out hashAlg, out asked);
+			der.Separate2Block(der.DecodeItem(identifResp), out hashAlg, out identifResp);
+			if(!der.CompareArray(identifResp, asked))
+			{
+				return new TOcspState(-38, "La respuesta Ocsp no es del certificado solicitado");
+			}
+		}
+
 		byte[] stateResp = null;
 		der.Separate2Block(blockResp, out stateResp, out blockResp);
 		
@@ -265,6 +284,31 @@ public class TOcsp
 		}
 
 		return state;
+	}
+
+	private bool IssuedResponder(byte[] responder, byte[] authorityCertificate)
+	{
+		if(new TX509().ValidateX509Integrity(responder, authorityCertificate) != 0)
+		{
+			return false;
+		}
+		foreach(X509Extension extension in new X509Certificate2(responder).Extensions)
+		{
+			X509EnhancedKeyUsageExtension usage = extension as X509EnhancedKeyUsageExtension;
+			if(usage != null && usage.EnhancedKeyUsages["1.3.6.1.5.5.7.3.9"] != null)
+			{
+				return true;
+			}
+		}
+		return false;
+	}
+
+	// A fresh value for each request, so that no two requests carry the same nonce.
+	private static int NewNonce()
+	{
+		byte[] value = new byte[4];
+		new RNGCryptoServiceProvider().GetBytes(value);
+		return BitConverter.ToInt32(value, 0) & 0x7FFFFFFF;
 	}
 	
 	private class TPropertiesIp
@@ -399,7 +443,7 @@ public class TOcsp
 				IPEndPoint ipDestino = 
 					new IPEndPoint(ipCabecera.AddressList[0], properties.Port);
 
-				socket = new Socket(AddressFamily.InterNetwork, 
+				socket = new Socket(ipDestino.AddressFamily, 
                                     SocketType.Stream,
                                     ProtocolType.Tcp);	
 
@@ -450,7 +494,7 @@ public class TOcsp
 
 		Array.Copy(bufferRespond, ind+4, ocspRespond, 0, ocspRespond.Length);
 		
-		TOcspState state = DecodeResponse(ocspRespond);
+		TOcspState state = DecodeResponse(ocspRespond, authorityCertificate, GetCertId(authorityCertificate, serie, 2));
 		state.Response = ocspRespond;
 
 		return state;
@@ -478,7 +522,7 @@ public class TOcsp
                                                                      url);
 			}
 
-			byte[] request = RequestOCSP(authorityCertificate, serie, 234566);
+			byte[] request = RequestOCSP(authorityCertificate, serie, NewNonce());
 		
 			if(request == null)
 			{
@@ -559,7 +603,7 @@ public class TOcsp
 			response = der.EncodeItem((byte)48, 0, response);
 			SaveLog("ya se decodifico");
 
-			TOcspState ocspState = DecodeResponse(response);
+			TOcspState ocspState = DecodeResponse(response, authorityCertificate, GetCertId(authorityCertificate, serie, 2));
 			ocspState.Response = response;
 			SaveLog("Se ha decodificado: "+ocspState.State+" :: "+ocspState.Descrip);
 			state = ocspState;
@@ -658,7 +702,7 @@ public class TOcsp
 		TDer der = new TDer();
 		response = der.EncodeItem((byte)48, 0, response);
 
-		TOcspState state = DecodeResponse(response);
+		TOcspState state = DecodeResponse(response, authorityCertificate, GetCertId(authorityCertificate, serie, kindDigest));
 		state.Response = response;
 
 		return state;
@@ -681,7 +725,7 @@ public class TOcsp
                                               "Se ha producido una excepcion en la respuesta OCSP");
 		}
 
-		byte[] request = RequestOCSP(authorityCertificate, serie, 234566, kindDigest);
+		byte[] request = RequestOCSP(authorityCertificate, serie, NewNonce(), kindDigest);
 		
 		if(request == null)
 		{
@@ -700,7 +744,7 @@ public class TOcsp
 
 			ServicePointManager.Expect100Continue      = true;
 			ServicePointManager.DefaultConnectionLimit = 9999;
-			ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls;		
+			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;		
 						
 			srv = (HttpWebRequest)WebRequest.Create(url);
 			srv.Method = "POST";
@@ -759,7 +803,7 @@ public class TOcsp
 		TDer der = new TDer();
 		response = der.EncodeItem((byte)48, 0, response);
 
-		TOcspState state = DecodeResponse(response);
+		TOcspState state = DecodeResponse(response, authorityCertificate, GetCertId(authorityCertificate, serie, kindDigest));
 		state.Response = response;
 
 		return state;

@@ -54,6 +54,7 @@ namespace TFielLib
 			authenticatedAttributes[0] = 0xA0;
 			sign = der.EncodeItem(0x04,0x00,sign);
 			byte[] signerInfo = this.SignerInfo(issuerBin,serie,digest,authenticatedAttributes,sign,extended);
+			if(signerInfo==null) return null;
 			byte[] signerInfos = der.EncodeUnionBlocks(0x31,pkcs7V3Descript.SignerInfos,signerInfo);
 			byte[] dataType = der.EncodeItem(0x30,Data.Length);
 			byte[] digest1 = der.EncodeItem(0x31,0,GetKindDigest(digest));
@@ -267,7 +268,7 @@ namespace TFielLib
 				}
 				catch{itemFile.SizeBuffer = 0;}
 			}
-			if(itemFile.SizeBuffer == 128)
+			else if(itemFile.SizeBuffer == 128)
 				itemFile.SizeBuffer = 0;
 			if(itemFile.SizeBuffer < 0 || (fileStream.CanSeek && itemFile.SizeBuffer > fileStream.Length - fileStream.Position))
 				itemFile.SizeBuffer = 0;

@@ -193,6 +193,7 @@ namespace TFielLib {
       der.Separate2Block(body, out identifAlgo, out sign);
       sign = der.DecodeItem(sign);
       attributes[0] = 0x31;
+      if (!TokenDigestMatches(timeStampingToken, kindAlgorithm, attributes)) return -6;
 
       return 0;
     }
@@ -260,6 +261,7 @@ namespace TFielLib {
       X509Certificate2 X509Cert2 = new X509Certificate2(certificate);
       int resp = pkcs1.Verify(X509Cert2, attributes, sign);
       if (resp != 0) return -6;
+      if (!TokenDigestMatches(timeStampingToken, kindAlgorithm, attributes)) return -6;
       return 0;
     }
     public int TimeStampingResponse(byte[] response, ref byte[] certificate, ref byte[] timeStampingToken, ref byte[] sign) {
@@ -325,6 +327,7 @@ namespace TFielLib {
       X509Certificate2 X509Cert2 = new X509Certificate2(certificate);
       int resp = pkcs1.Verify(X509Cert2, attributes, sign);
       if (resp != 0) return -6;
+      if (!TokenDigestMatches(timeStampingToken, kindAlgorithm, attributes)) return -6;
       return 0;
     }
     public int TimeStampingResponseSearchinDigest(byte[] response, ref byte[] certificate, ref byte[] timeStampingToken, ref byte[] sign) {
@@ -394,6 +397,7 @@ namespace TFielLib {
       if (resp != 0)
         resp = pkcs1.Verify(X509Cert2, attributes, sign, TPkcs1.TDigest.Sha2);
       if (resp != 0) return -6;
+      if (!TokenDigestMatches(timeStampingToken, kindAlgorithm, attributes)) return -6;
       return 0;
     }
 
@@ -419,7 +423,7 @@ namespace TFielLib {
       else {
         System.Net.IPHostEntry oIPHostEntry = System.Net.Dns.GetHostEntry(propIp.Ip);
         System.Net.IPEndPoint oIPEndPoint = new System.Net.IPEndPoint(oIPHostEntry.AddressList[0], propIp.Port);
-        socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        socket = new Socket(oIPEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
         socket.Connect(oIPEndPoint);
       }
       // Comprobar su conexion
@@ -442,6 +446,7 @@ namespace TFielLib {
       while (true) {
         int leidos = socket.Receive(buffer, 1, SocketFlags.None);
         if (leidos > 0) { strRespuesta += (buffer[0] != 0x0d) ? ((char)buffer[0]).ToString() : "";  }
+        else { socket.Close(); return -144; }
         int fin = strRespuesta.IndexOf("\n\n");
         if (fin > 0) break;
         lea++;
@@ -495,7 +500,7 @@ namespace TFielLib {
       else {
         System.Net.IPHostEntry oIPHostEntry = System.Net.Dns.GetHostEntry(propIp.Ip);
         System.Net.IPEndPoint oIPEndPoint = new System.Net.IPEndPoint(oIPHostEntry.AddressList[0], propIp.Port);
-        socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        socket = new Socket(oIPEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
         socket.Connect(oIPEndPoint);
       }
       // Comprobar su conexion
@@ -518,6 +523,7 @@ namespace TFielLib {
       while (true) {
         int leidos = socket.Receive(buffer, 1, SocketFlags.None);
         if (leidos > 0) { strRespuesta += (buffer[0] != 0x0d) ? ((char)buffer[0]).ToString() : ""; }
+        else { socket.Close(); return -144; }
         int fin = strRespuesta.IndexOf("\n\n");
         if (fin > 0) break;
         lea++;
@@ -562,7 +568,7 @@ namespace TFielLib {
         // create a new HttpWebRequest
         webRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
         webRequest.Method = "POST";
-        webRequest.ContentType = "timestamp-query";
+        webRequest.ContentType = "application/timestamp-query";
         webRequest.ContentLength = dataPost.Length;
         webRequest.AllowAutoRedirect = false;
         System.IO.Stream oWebsStream = (System.IO.Stream)webRequest.GetRequestStream();
@@ -577,16 +583,17 @@ namespace TFielLib {
       if (webResponse.StatusCode != System.Net.HttpStatusCode.OK) return -131;
       // Get the resposne from the webserver
       long responseLength = webResponse.ContentLength;
+      System.IO.Stream stm = KnownLength(webResponse.GetResponseStream(), ref responseLength);
       response = new byte[responseLength];
       int bytesRead = 0;
-      System.IO.Stream stm = webResponse.GetResponseStream();
       int bytesLeyendo;
       do {
         bytesLeyendo = stm.Read(response, bytesRead, response.Length - bytesRead);
         bytesRead += bytesLeyendo;
-      } while (bytesRead < responseLength);
+      } while (bytesLeyendo > 0 && bytesRead < responseLength);
       stm.Close();
       webResponse.Close();
+      if (bytesRead < responseLength) return -144;
       if (response.Length <= 0) return -132;
       return 0;
     }
@@ -609,6 +616,7 @@ namespace TFielLib {
         webRequest.Method = "POST";
         webRequest.ContentType = "text/xml; charset=utf-8";
         webRequest.Headers["Accept-Encoding"] = "gzip,deflate";
+        webRequest.AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate;
         webRequest.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; MS Web Services Client Protocol 2.0.50727.4927)";
         webRequest.Headers.Add("SOAPAction", "\"http://tempuri.org/GeneraEstampilla\"");
         webRequest.ContentLength = dataPost.Length;
@@ -642,7 +650,7 @@ namespace TFielLib {
       TPkcs1 pkcs = new TPkcs1();
       byte[] digest = pkcs.Digest(data, kindDigest);
       if (digest == null) return -146;
-      return ConnectTSA(url, digest, ref response);
+      return ConnectTSASecure(url, digest, ref response);
     }
     #endregion
     #region PrivateFunction
@@ -659,18 +667,64 @@ namespace TFielLib {
       }
 
       private byte[] GetResponse(System.Net.HttpWebResponse webResponse) {
-        //Get the resposne from the webserver
-        long responseLength = webResponse.ContentLength;
+        //Get the resposne from the webserver, to its end: with automatic decompression the
+        //Content-Length is that of the compressed body, or -1 (chunked)
+        long responseLength = -1;
+        System.IO.Stream stm = KnownLength(webResponse.GetResponseStream(), ref responseLength);
         byte[] respuestaObt = new byte[responseLength];
         int bytesRead = 0;
-        System.IO.Stream stm = webResponse.GetResponseStream();
+        int bytesLeyendo;
         do {
-          int bytesLeyendo = stm.Read(respuestaObt, bytesRead, respuestaObt.Length - bytesRead);
+          bytesLeyendo = stm.Read(respuestaObt, bytesRead, respuestaObt.Length - bytesRead);
           bytesRead += bytesLeyendo;
-        } while (bytesRead < responseLength);
+        } while (bytesLeyendo > 0 && bytesRead < responseLength);
         stm.Close();
         webResponse.Close();
         return respuestaObt;
+      }
+
+      // A reply of unknown length is read whole, so that its length is known.
+      private System.IO.Stream KnownLength(System.IO.Stream stm, ref long length) {
+        if (length >= 0) return stm;
+        System.IO.MemoryStream whole = new System.IO.MemoryStream();
+        stm.CopyTo(whole);
+        stm.Close();
+        whole.Position = 0;
+        length = whole.Length;
+        return whole;
+      }
+
+      // The token's digest, taken with the signer's digest algorithm, must be the messageDigest of
+      // the signed attributes.
+      private bool TokenDigestMatches(byte[] token, byte[] kindAlgorithm, byte[] attributes) {
+        byte[] MessageDigest = {0x06, 0x09, 0x2A, 0x86, 0x48, 0x86, 0xF7, 0x0D, 0x01, 0x09, 0x04};
+        byte[] Md5 = {0x06, 0x08, 0x2A, 0x86, 0x48, 0x86, 0xF7, 0x0D, 0x02, 0x05};
+        byte[] Sha1 = {0x06, 0x05, 0x2B, 0x0E, 0x03, 0x02, 0x1A};
+        byte[] Sha256 = {0x06, 0x09, 0x60, 0x86, 0x48, 0x01, 0x65, 0x03, 0x04, 0x02, 0x01};
+        byte[] Sha384 = {0x06, 0x09, 0x60, 0x86, 0x48, 0x01, 0x65, 0x03, 0x04, 0x02, 0x02};
+        byte[] Sha512 = {0x06, 0x09, 0x60, 0x86, 0x48, 0x01, 0x65, 0x03, 0x04, 0x02, 0x03};
+        TDer der = new TDer();
+        byte[] oid = null;
+        byte[] parameters = null;
+        der.Separate2Block(der.DecodeItem(kindAlgorithm), out oid, out parameters);
+        TPkcs1.TDigest kind = TPkcs1.TDigest.None;
+        if (der.CompareArray(oid, Md5)) kind = TPkcs1.TDigest.Md5;
+        else if (der.CompareArray(oid, Sha1)) kind = TPkcs1.TDigest.Sha1;
+        else if (der.CompareArray(oid, Sha256)) kind = TPkcs1.TDigest.Sha2;
+        else if (der.CompareArray(oid, Sha384)) kind = TPkcs1.TDigest.Sha384;
+        else if (der.CompareArray(oid, Sha512)) kind = TPkcs1.TDigest.Sha512;
+        else return false;
+        byte[] set = der.DecodeItem(attributes);
+        while (set.Length > 0) {
+          byte[] attribute = null;
+          byte[] type = null;
+          byte[] values = null;
+          der.Separate2Block(set, out attribute, out set);
+          der.Separate2Block(der.DecodeItem(attribute), out type, out values);
+          if (der.CompareArray(type, MessageDigest))
+            return der.CompareArray(der.DecodeItem(der.DecodeItem(values)), new TPkcs1().Digest(token, kind));
+        }
+        return false;
       }
       private bool OnValidateCertificate(object sender, X509Certificate certificate, X509Chain chaing, SslPolicyErrors sslPolicyErrors) {
         return sslPolicyErrors == SslPolicyErrors.None;

@@ -4,7 +4,8 @@
 //
 //   mono TsaOcsp.exe port=8077 tsa=TSA.pfx tsapass=PW user=USER password=PW ca=CA.cer crl=CA.crl responder=RESP.pfx resppass=PW
 //
-// POST /tsa   application/timestamp-query, or the SOAP 1.2 envelope of GeneraEstampilla
+// POST /tsa   application/timestamp-query (any other type is refused with 415), or the SOAP 1.2
+//             envelope of GeneraEstampilla
 // POST /ocsp  application/ocsp-request
 using System;
 using System.Collections.Generic;
@@ -103,6 +104,8 @@ namespace TsaOcsp
                         Answer(stream, 200, "application/ocsp-response", Ocsp(body));
                     else if (path.StartsWith("/tsa") && body.Length > 0 && body[0] == '<')
                         Soap(stream, Encoding.UTF8.GetString(body));
+                    else if (path.StartsWith("/tsa") && (!headers.TryGetValue("content-type", out value) || value != "application/timestamp-query"))
+                        Answer(stream, 415, "text/plain", Encoding.ASCII.GetBytes("unsupported media type"));
                     else if (path.StartsWith("/tsa"))
                         Answer(stream, 200, "application/timestamp-reply", TimeStamp(new TimeStampRequest(body)));
                     else

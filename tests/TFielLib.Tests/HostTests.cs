@@ -2,8 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace TFielLib.Tests
@@ -63,9 +69,74 @@ namespace TFielLib.Tests
             Assert.StartsWith("0: Estampilla correcta", ts.GetError(0));
             Assert.StartsWith("-6:", ts.GetError(-6));
 
+            // A token changed after it was signed no longer has the digest its signer signed.
+            byte[] tampered = (byte[])response.Clone();
+            tampered[Enumerable.Range(0, tampered.Length - digest.Length).First(i => tampered.Skip(i).Take(digest.Length).SequenceEqual(digest))] ^= 1;
+            byte[] certificate = null, token = null;
+            Assert.Equal(-6, ts.TimeStampingResponse(tampered, ref certificate, ref token));
+
             // The request itself is RFC 3161: openssl reads it back.
             Pki.Write("consulta.tsq", ts.RequestTimeStamping(digest, 0, true));
             Assert.Contains("Certificate required: yes", Pki.Openssl("ts -query -in consulta.tsq -text"));
+        }
+
+        /// <summary>A host on a port of 127.0.0.1 that reads one request and answers it with these bytes.</summary>
+        static string OneReply(string head, byte[] body)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(() =>
+            {
+                using (Socket peer = listener.AcceptSocket())
+                using (NetworkStream stream = new NetworkStream(peer))
+                {
+                    string request = "";
+                    int b;
+                    while (!request.EndsWith("\r\n\r\n") && (b = stream.ReadByte()) >= 0)
+                        request += (char)b;
+                    if (request.Contains("100-continue"))
+                        stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"), 0, 25);
+                    for (int left = int.Parse(Regex.Match(request, "Content-Length: (\\d+)").Groups[1].Value); left > 0; left--)
+                        stream.ReadByte();
+                    byte[] reply = Encoding.ASCII.GetBytes(head).Concat(body).ToArray();
+                    stream.Write(reply, 0, reply.Length);
+                    peer.Shutdown(SocketShutdown.Both);
+                }
+                listener.Stop();
+            });
+            return "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/tsa";
+        }
+
+        [Fact]
+        public void TimeStampRepliesThatCloseEarlyComeInChunksOrCompressed()
+        {
+            TTimeStamping ts = new TTimeStamping();
+            byte[] digest = SHA1.Create().ComputeHash(Data);
+            byte[] reply = null, response = null;
+            Assert.Equal(0, ts.ConnectTSA(hosts.Url("/tsa"), digest, ref reply));
+
+            // Closed before the headers, or before the length announced: an error, not a wait without end.
+            Task<int> call = Task.Run(() => ts.ConnectTSA(OneReply("", new byte[0]), digest, ref response));
+            Assert.True(call.Wait(10000));
+            Assert.Equal(-144, call.Result);
+            call = Task.Run(() => ts.ConnectTSASecure(OneReply("HTTP/1.1 200 OK\r\nContent-Length: 5000\r\n\r\n", reply), digest, ref response));
+            Assert.True(call.Wait(10000));
+            Assert.Equal(-144, call.Result);
+
+            string chunked = "HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n" + reply.Length.ToString("x") + "\r\n";
+            Assert.Equal(0, ts.ConnectTSASecure(OneReply(chunked, reply.Concat(Encoding.ASCII.GetBytes("\r\n0\r\n\r\n")).ToArray()), digest, ref response));
+            Assert.Equal(reply, response);
+
+            MemoryStream soap = new MemoryStream();
+            using (GZipStream zip = new GZipStream(soap, CompressionMode.Compress))
+            {
+                byte[] envelope = Encoding.UTF8.GetBytes("<soap:Envelope><soap:Body><GeneraEstampillaResponse><GeneraEstampillaResult>" +
+                    Convert.ToBase64String(reply) + "</GeneraEstampillaResult></GeneraEstampillaResponse></soap:Body></soap:Envelope>");
+                zip.Write(envelope, 0, envelope.Length);
+            }
+            string compressed = "HTTP/1.1 200 OK\r\nContent-Encoding: gzip\r\nContent-Length: " + soap.ToArray().Length + "\r\n\r\n";
+            Assert.Equal(0, ts.ConnectTSAAdv(OneReply(compressed, soap.ToArray()), digest, Hosts.User, Hosts.Password, ref response));
+            Assert.Equal(reply, response);
         }
 
         [Fact]
@@ -88,7 +159,10 @@ namespace TFielLib.Tests
                 TOcsp.TOcspState revoked = request(Hosts.Revoked.Serial, Pki.Ca.Cert);
                 Assert.Equal(-129, revoked.State);
                 Assert.Equal(DateTime.UtcNow.AddDays(-1).ToString("yyyyMMdd"), Encoding.ASCII.GetString(revoked.DateRevocate).Substring(0, 8));
-                Assert.Equal(-130, request(Pki.User.Serial, Hosts.Stranger.Cert).State);
+                // The responder answers for the test CA only, so the stranger's status is not trusted.
+                TOcsp.TOcspState stranger = request(Pki.User.Serial, Hosts.Stranger.Cert);
+                Assert.Equal(-1, stranger.State);
+                Assert.Equal(-130, ocsp.DecodeResponse(stranger.Response).State);
             }
 
             TOcsp.TOcspState state = ocsp.RequestStateCertificate(url, Pki.User.Serial, Pki.Ca.Cert, 1234);
@@ -129,6 +203,9 @@ namespace TFielLib.Tests
             Assert.Equal(-64, pkcs7.CreateSign(document, Pki.Path("sin-ocsp.p7"), Pki.User.Pfx, Pki.User.Password, TPkcs1.TDigest.Sha2, "datos", "firma", dead));
             TPkcs7.TExtended noTsa = new TPkcs7.TExtended { TsRequest = true, TsUrl = Hosts.DeadUrl("/tsa"), Mode = 1 };
             Assert.Equal(-65, pkcs7.CreateSign(document, Pki.Path("sin-sello.p7"), Pki.User.Pfx, Pki.User.Password, TPkcs1.TDigest.Sha2, "datos", "firma", noTsa));
+            byte[] hash = SHA256.Create().ComputeHash(Data);
+            byte[] single = pkcs7.CreateSign(hash, Pki.User.X509, TPkcs1.TDigest.Sha2, "datos", "firma");
+            Assert.Null(pkcs7.AddSign(single, hash, Pki.Other.X509, TPkcs1.TDigest.Sha2, "datos", "firma", noTsa));
         }
     }
 }
