@@ -53,7 +53,7 @@ namespace TFielLib
          trace = trace + "DecodeItem" + digestValue.Length + "\n";
 
           // The digest algorithm is inferred only from the digest length: 16 bytes means MD5, 20
-          // means SHA-1 and 32 means SHA-256.
+          // means SHA-1, 32 SHA-256, 48 SHA-384 and 64 SHA-512.
           if (digestValue.Length == 16)
           {
                digest = TPkcs1.TDigest.Md5;
@@ -66,6 +66,14 @@ namespace TFielLib
           else if (digestValue.Length == 32)
           {
                digest = TPkcs1.TDigest.Sha256;
+          }
+          else if (digestValue.Length == 48)
+          {
+               digest = TPkcs1.TDigest.Sha384;
+          }
+          else if (digestValue.Length == 64)
+          {
+               digest = TPkcs1.TDigest.Sha512;
           }
           else
           {
@@ -328,7 +336,7 @@ namespace TFielLib
       /// <summary>
       /// Signs a file with a certificate loaded from PFX bytes and a password. The file contents
       /// are embedded in the envelope. Returns null when the digest cannot be computed, signing
-      /// fails, or the file cannot be opened.
+      /// fails, or the file cannot be opened or read.
       /// </summary>
       public byte[] CreateSign(string fileName, byte[] pfx, string password, TPkcs1.TDigest digest, string data, string signedData)
       {
@@ -438,6 +446,7 @@ namespace TFielLib
          catch(Exception error)
          {
             error.ToString();
+            memoryStream = null;
          }
          
          // The file is closed after copying whether or not the writes succeeded. Errors on close
@@ -451,7 +460,7 @@ namespace TFielLib
          error.ToString();
          }
 
-         return memoryStream.ToArray();
+         return memoryStream == null ? null : memoryStream.ToArray();
       } // End function
 
 
@@ -574,6 +583,7 @@ namespace TFielLib
          catch(Exception error)
          {
             error.ToString();
+            memoryStream = null;
          }
          
          try
@@ -585,7 +595,7 @@ namespace TFielLib
          error.ToString();
          }
 
-         return memoryStream.ToArray();
+         return memoryStream == null ? null : memoryStream.ToArray();
       } // End function
 
 

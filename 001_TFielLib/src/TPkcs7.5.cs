@@ -1040,6 +1040,8 @@ namespace TFielLib
                         }
                         flen -= bufLen;
                     } while (flen != 0);
+                    for (int i = 0; i < idsd; i++)
+                        DecodeFileBuffer(ptr);
                 }
                 if (mt.Id == 0x24)
                 {
@@ -1110,11 +1112,14 @@ namespace TFielLib
                 {
                     if (mt.SizeBuffer == 0)
                     {
-                        byte[] Item = DecodeFileBuffer(ptr);
-                        if (Item.Length == 0)
-                            break;
-                        Item = oDer.EncodeItem(0x30, 0x00, Item);
-                        Ocsps = oDer.UnionBlocks(Ocsps, Item);
+                        while (true)
+                        {
+                            byte[] Item = DecodeFileBuffer(ptr);
+                            if (Item.Length == 0)
+                                break;
+                            Item = oDer.EncodeItem(0x30, 0x00, Item);
+                            Ocsps = oDer.UnionBlocks(Ocsps, Item);
+                        }
                     }
                     else
                     {

@@ -57,7 +57,7 @@ namespace TFielLib
                         continue;
                     }
                     catch {
-                        return new TPkcs7V3Descript(0, version, certificates, signerInfos, ocsps);
+                        continue;
                     }
                 }
                 else if (temp[0] == 0xa1) {
@@ -208,6 +208,8 @@ namespace TFielLib
                 der.Separate2Block(temp2, out digestAlgorithm, out temp2);
                 der.Separate2Block(temp2, out autAttrib, out temp2);
                 //obtiene la fecha firma
+                int dates = listBinDateTime.Count;
+                int digests = listDigest.Count;
                 try {
                     //decodifica todos los atributos
                     block = der.DecodeItem(autAttrib);
@@ -243,6 +245,11 @@ namespace TFielLib
                 catch (Exception ex) {
                     ex.ToString();
                     }
+                //un firmante sin fecha o digest conserva su lugar en las listas
+                if (listBinDateTime.Count == dates)
+                    listBinDateTime.Add(null);
+                if (listDigest.Count == digests)
+                    listDigest.Add(null);
 
                 signAlgorithm = null;
                 mac = null;

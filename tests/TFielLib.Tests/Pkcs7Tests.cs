@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -198,6 +199,53 @@ namespace TFielLib.Tests
             pkcs7.DecodeVectorsDocument(vectors, ref digest, ref time);
             Assert.Equal(hash, new TDer().DecodeItem(digest)); // still with its DER header
             Assert.Equal("261214101500Z", time);
+        }
+
+        /// <summary>
+        /// The PKCS#7 rewritten with its content info in indefinite-length form around the primitive
+        /// OCTET STRING, and with a block put before the signer infos.
+        /// </summary>
+        static byte[] Ber(byte[] pkcs7, byte[] block)
+        {
+            TDer der = new TDer();
+            byte[] oid, signedData, version, algorithms, contentInfo, certificates, signers, type, content;
+            der.Separate2Block(der.DecodeItem(pkcs7), out oid, out signedData);
+            der.Separate2Block(der.DecodeItem(der.DecodeItem(signedData)), out version, out signedData);
+            der.Separate2Block(signedData, out algorithms, out signedData);
+            der.Separate2Block(signedData, out contentInfo, out signedData);
+            der.Separate2Block(signedData, out certificates, out signers);
+            der.Separate2Block(der.DecodeItem(contentInfo), out type, out content);
+            contentInfo = new byte[] { 0x30, 0x80 }.Concat(type).Concat(new byte[] { 0xA0, 0x80 }).Concat(der.DecodeItem(content)).Concat(new byte[4]).ToArray();
+            signedData = der.EncodeItem(0x30, 0, version.Concat(algorithms).Concat(contentInfo).Concat(certificates).Concat(block).Concat(signers).ToArray());
+            return der.EncodeUnionBlocks(0x30, oid, der.EncodeItem(0xA0, 0, signedData));
+        }
+
+        static void AssertFileReads(string file, byte[] content, int ocsps)
+        {
+            TPkcs7 pkcs7 = new TPkcs7();
+            string extracted = NewName(".txt");
+            TPkcs7.TPkcs7V3Descript descript = pkcs7.DecodePkcs7(file, extracted);
+            Assert.Equal(0, descript.State);
+            Assert.Equal(content, File.ReadAllBytes(extracted));
+            TPkcs7.TPkcs7Information signer = pkcs7.GetInformation(descript)[0];
+            Assert.Equal(Pki.User.Cert, signer.Certificate);
+            Assert.Equal(0, signer.State);
+            Assert.Equal(ocsps, pkcs7.GetOcsps(descript).Count);
+        }
+
+        [Fact]
+        public void DecodePkcs7FileReadsLongAndIndefiniteLengths()
+        {
+            // Content of exactly 128 bytes: its OCTET STRING has the long-form length 81 80.
+            byte[] content = Enumerable.Repeat((byte)'a', 128).ToArray();
+            string document = Pki.Write("doc128.txt", content);
+            string signed = NewName();
+            Assert.Equal(0, new TPkcs7().CreateSign(document, signed, Pki.User.Pfx, Pki.User.Password, TPkcs1.TDigest.Sha2, "datos", "firma"));
+            AssertFileReads(signed, content, 0);
+
+            // BER: an indefinite content info, and an indefinite OCSP block of two responses.
+            byte[] ocsps = { 0xA1, 0x80, 0x30, 0x03, 0x02, 0x01, 0x00, 0x30, 0x03, 0x02, 0x01, 0x01, 0x00, 0x00 };
+            AssertFileReads(Pki.Write("ber.p7", Ber(Base(), ocsps)), Content, 2);
         }
 
         [Fact]
