@@ -769,29 +769,30 @@ namespace TFielLib {
 			int part1 = 1;
 
 			// The first byte packs the first two arcs as 40*X+Y; 0x50 (80) or more is taken as arc
-			// 2, and anything lower as arc 1.
+			// 2, below 0x28 (40) arc 0, and anything between as arc 1.
 			if  (oid[0] >= 0x28+0x28) part1 = 2;
+			if  (oid[0] < 0x28) part1 = 0;
 			
 			int part0 = oid[0] - part1*0x28;
 			string oidPublic = String.Format("{0}.{1}.",part1,part0);
 			//------------------------------------------------------------------
 			int start = 1;
-			// A second byte above 0x80 is read as a two-byte base-128 number: 0x86 0x48 gives
+			// A second byte of 0x80 or more is read as a two-byte base-128 number: 0x86 0x48 gives
 			// 6*128+72 = 840.
-			if (oid[1]>0x080) {
+			if (oid[1]>=0x080) {
 				int number = (oid[1]-0x080)*0x080 + oid[2];
 				oidPublic +=String.Format("{0}.",number);
 				start = 3;
 			}
 			//------------------------------------------------------------------
 			while(start<oid.Length) {
-				// Reads a component of up to three base-128 bytes; a byte of exactly 0x80 is
-				// treated as the last byte of its component.
-				if (oid[start]>0x080 && oid[start+1]>0x080)  {
+				// Reads a component of up to three base-128 bytes; a byte of 0x80 or more is
+				// followed by another byte of its component.
+				if (oid[start]>=0x080 && oid[start+1]>=0x080)  {
 					int number = (oid[start]-0x080)*0x080*0x080 + (oid[start+1]-0x080)*0x080 + oid[start+2];
 					oidPublic +=String.Format("{0}.",number);
 					start+=3;
-				} else if (oid[start]>0x080) {
+				} else if (oid[start]>=0x080) {
 					int number = (oid[start]-0x080)*0x080 + oid[start+1];
 					oidPublic +=String.Format("{0}.",number);
 					start+=2;
@@ -827,7 +828,8 @@ namespace TFielLib {
 				ArrayList nveces = new ArrayList();
 				int pos=0;
 				// Splits the number into 7-bit groups, high group first, with 0x80 set on all
-				// groups but the last: 840 becomes 0x86 0x48. A 0 component adds no byte.
+				// groups but the last: 840 becomes 0x86 0x48. A 0 component is the byte 0x00.
+				if (item==0) nveces.Add(0);
 				while (item!=0) {
 					if (pos==0) {
 						// toma último byte

@@ -15,6 +15,10 @@ namespace TFielLib
 			(byte)0x2a,(byte)0x86,(byte)0x48,(byte)0x86,(byte)0xf7,(byte)0x0d,
 			(byte)0x01,(byte)0x01,(byte)0x05,(byte)0x05,(byte)0x00 };
 
+		static public byte []RSASha256Ex = {(byte)0x30,(byte)0x0d,(byte)0x06,(byte)0x09,
+			(byte)0x2a,(byte)0x86,(byte)0x48,(byte)0x86,(byte)0xf7,(byte)0x0d,
+			(byte)0x01,(byte)0x01,(byte)0x0b,(byte)0x05,(byte)0x00 };
+
 		static public byte []VerCrlEx  = {(byte)0x02,(byte)0x01,(byte)0x01};
 		static public byte []NoCrlEx  = {(byte)0x06,(byte)0x03,(byte)0x55,(byte)0x1d,
 			(byte)0x14};
@@ -179,6 +183,10 @@ namespace TFielLib
 			if(kindDigest == 2)
 			{
 				oidDigest = RSASha1Ex;
+			}
+			if(kindDigest == 3)
+			{
+				oidDigest = RSASha256Ex;
 			}
 			STime stimeNow = new STime(now, STime.KindDate.GMT);
 			byte []timeNow = stimeNow.EncodeDate();

@@ -453,7 +453,7 @@ namespace TFielLib
 				//Def of Issuer structure
 				TDecoCert decoCert=new TDecoCert(recipients[n].certificate);
 
-				Byte[] issuer=decoCert.Subject.AttributeBin;
+				Byte[] issuer=decoCert.Issuer.AttributeBin;
 				Byte[] serie=octStr.EncodeItem(0x02,0,decoCert.Serial.serial);
 
 				Byte[] issSn=octStr.EncodeUnionBlocks(0x30,issuer,serie);
@@ -600,7 +600,7 @@ namespace TFielLib
 				//Def of Issuer structure
 				TDecoCert decoCert=new TDecoCert(recipients[n].certificate);
 
-				Byte[] issuer=decoCert.Subject.AttributeBin;
+				Byte[] issuer=decoCert.Issuer.AttributeBin;
 				Byte[] serie=octStr.EncodeItem(0x02,0,decoCert.Serial.serial);
 
 				Byte[] issSn=octStr.EncodeUnionBlocks(0x30,issuer,serie);

@@ -381,7 +381,7 @@ namespace TFielLib
       while (true)
       {
         n = fs.Read(data, 0, data.Length);
-        if (n <= 0)
+        if (n < 0)
           break;
         
         switch (digest)

@@ -46,7 +46,9 @@ namespace TFielLib
                 
                 CspParameters csp = new CspParameters();
                 csp.KeyContainerName = rsaCsp.CspKeyContainerInfo.KeyContainerName;                
-                csp.KeyNumber = 1;
+                csp.KeyNumber = (int)rsaCsp.CspKeyContainerInfo.KeyNumber;
+                csp.ProviderName = rsaCsp.CspKeyContainerInfo.ProviderName;
+                csp.ProviderType = rsaCsp.CspKeyContainerInfo.ProviderType;
 
                 string oidDigest = "";
                 if (digest.Length == 16)
@@ -446,7 +448,7 @@ namespace TFielLib
             else if (digest.Length == 64)
                 index = 4;
             else
-                index = -1;
+                return -4;
 
             RSACryptoServiceProvider rsaCsp = (RSACryptoServiceProvider)instance.PublicKey.Key;
 

@@ -19,14 +19,15 @@ namespace TFielLib.Tests
 
             TCrl crl = new TCrl(table);
             byte[] issuer = new TX509().DecodeCertificate(Pki.Ca.Cert).SubjectBin;
-            byte[] tbs = crl.CreateCompendio(issuer, "2026-12-14 00:00:00", "2027-01-14 00:00:00", 2, 300);
-            byte[] der = crl.CreateCrl(new TPkcs1().Signature(Pki.Ca.X509, tbs, TPkcs1.TDigest.Sha1));
+            byte[] tbs = crl.CreateCompendio(issuer, "2026-12-14 00:00:00", "2027-01-14 00:00:00", 3, 300);
+            byte[] der = crl.CreateCrl(new TPkcs1().Signature(Pki.Ca.X509, tbs, TPkcs1.TDigest.Sha2));
             Pki.Write("tcrl.crl", der);
             Assert.Contains("verify OK", Pki.Openssl("crl -inform DER -in tcrl.crl -CAfile ca.pem -noout"));
             string text = Pki.Openssl("crl -inform DER -in tcrl.crl -noout -text");
             Assert.Contains("Serial Number: 1A2B3C", text);
             Assert.Contains("Serial Number: 4D5E6F", text);
             Assert.Contains("X509v3 CRL Number: \n                300", text);
+            Assert.Contains("Signature Algorithm: sha256WithRSAEncryption", text);
 
             TCrl read = new TCrl(der);
             Assert.Equal(Utc("2026-12-14 00:00:00"), read.DateNow);

@@ -59,6 +59,7 @@ namespace TFielLib.Tests
             Assert.Throws<ArgumentException>(() => der.Separate2Block(new byte[] { 0x30, 0x84, 0x7f, 0xff, 0xff, 0xff, 0x00 }, out first, out rest));
 
             Assert.Equal("1.2.840.113549.1.7.2", der.GetOidPublic(new byte[] { 0x2A, 0x86, 0x48, 0x86, 0xF7, 0x0D, 0x01, 0x07, 0x02 }));
+            Assert.Equal("0.4.0.127.0.7", der.GetOidPublic(new byte[] { 0x04, 0x00, 0x7F, 0x00, 0x07 }));
             Assert.Equal(0x13, der.GetKindData(Encoding.ASCII.GetBytes("Juan Perez")));
             Assert.Equal(0x16, der.GetKindData(Encoding.ASCII.GetBytes("juan@correo.mx")));
             Assert.Equal(0x1234, der.ByteToInt(new byte[] { 0, 0x12, 0x34 }, 1, 2));
