@@ -524,7 +524,7 @@ namespace TFielLib
       return tipoId;
     }
 
-    private byte[] EncodeShower(string nombre, string paterno, string materno, byte tipoId, string descripcionId)
+    private byte[] EncodeSigner(string nombre, string paterno, string materno, byte tipoId, string descripcionId)
     {
       if (nombre == "" || paterno == "" || materno == "" || nombre == null || paterno == null || materno == null)
         return null;
@@ -543,9 +543,9 @@ namespace TFielLib
     private byte[] EncodePersonFisica(TNom151.SFisico fisico)
     {
       TDer der = new TDer();
-      byte[] datosF = EncodeShower(fisico.Nombre, fisico.Paterno, fisico.Materno, fisico.TipoId, fisico.DescripcionId);
+      byte[] datosF = EncodeSigner(fisico.Nombre, fisico.Paterno, fisico.Materno, fisico.TipoId, fisico.DescripcionId);
       byte[] noCF = der.EncodeItem(19, 0, System.Text.Encoding.ASCII.GetBytes(fisico.NoCertificado));
-      byte[] datosM = EncodeShower(fisico.RepresentanteNombre, fisico.RepresentantePaterno, fisico.RepresentanteMaterno, fisico.RepresentanteTipoId, fisico.RepresentanteDescripcionId);
+      byte[] datosM = EncodeSigner(fisico.RepresentanteNombre, fisico.RepresentantePaterno, fisico.RepresentanteMaterno, fisico.RepresentanteTipoId, fisico.RepresentanteDescripcionId);
       byte[] salida = der.UnionBlocks(NOMFisica, der.DecodeItem(datosF));
       salida = der.UnionBlocks(salida, noCF);
       if (datosM != null)
@@ -563,7 +563,7 @@ namespace TFielLib
       byte[] kindIdF = EncodeKindIdMoral(moral.TipoId);
       byte[] descId = der.EncodeItem(12, 0, System.Text.Encoding.UTF8.GetBytes(moral.DescripcionId));
       byte[] noCM = der.EncodeItem(19, 0, System.Text.Encoding.ASCII.GetBytes(moral.NoCertificado));
-      byte[] datosR = EncodeShower(moral.RepresentanteNombre, moral.RepresentantePaterno, moral.RepresentanteMaterno, moral.RepresentanteTipoId, moral.RepresentanteDescripcionId);
+      byte[] datosR = EncodeSigner(moral.RepresentanteNombre, moral.RepresentantePaterno, moral.RepresentanteMaterno, moral.RepresentanteTipoId, moral.RepresentanteDescripcionId);
       byte[] salida = der.UnionBlocks(NOMMoral, razonS);
       salida = der.UnionBlocks(salida, kindIdF);
       salida = der.UnionBlocks(salida, descId);
@@ -621,21 +621,21 @@ namespace TFielLib
       TNom151.SIndex[] salida = new TNom151.SIndex[list.Count];
       for (int i = 0; i < salida.Length; i++)
       {
-        byte[] block1 = null;
-        byte[] block2 = (byte[])list[i];
-        der.Separate2Block(block2, out block1, out block2);
-        block1 = der.DecodeItem(block1);
-        block2 = der.DecodeItem(block2);
-        byte[] block3 = null;
-        byte[] block4 = null;
-        der.Separate2Block(block2, out block3, out block4);
-        block4 = der.DecodeItem(block4, 1);
-        if (der.CompareArray(block3, OBJSHA2))
+        byte[] fileName = null;
+        byte[] digestInfo = (byte[])list[i];
+        der.Separate2Block(digestInfo, out fileName, out digestInfo);
+        fileName = der.DecodeItem(fileName);
+        digestInfo = der.DecodeItem(digestInfo);
+        byte[] digestAlgorithm = null;
+        byte[] digest = null;
+        der.Separate2Block(digestInfo, out digestAlgorithm, out digest);
+        digest = der.DecodeItem(digest, 1);
+        if (der.CompareArray(digestAlgorithm, OBJSHA2))
         {
           salida[i].KindDigest = "SHA2";
         }
-        salida[i].FileName = System.Text.Encoding.UTF8.GetString(block1);
-        salida[i].Digest = Convert.ToBase64String(block4);
+        salida[i].FileName = System.Text.Encoding.UTF8.GetString(fileName);
+        salida[i].Digest = Convert.ToBase64String(digest);
       }
       return salida;
     }
@@ -681,17 +681,17 @@ namespace TFielLib
       {
         byte[] razon = null;
         byte[] kindForm = null;
-        byte[] descecr = null;
+        byte[] descripcion = null;
         byte[] noCertificado = null;
         
         der.Separate2Block(dataCoded, out razon, out dataCoded);
         der.Separate2Block(dataCoded, out kindForm, out dataCoded);
-        der.Separate2Block(dataCoded, out descecr, out dataCoded);
+        der.Separate2Block(dataCoded, out descripcion, out dataCoded);
         der.Separate2Block(dataCoded, out noCertificado, out dataCoded);
 
         moral.RazonSocial = System.Text.Encoding.UTF8.GetString(der.DecodeItem(razon));
         moral.TipoId = DecodeKindIdMoral(kindForm);
-        moral.DescripcionId = System.Text.Encoding.UTF8.GetString(der.DecodeItem(descecr));
+        moral.DescripcionId = System.Text.Encoding.UTF8.GetString(der.DecodeItem(descripcion));
         moral.NoCertificado = System.Text.Encoding.UTF8.GetString(der.DecodeItem(noCertificado));
       }
       else
@@ -700,36 +700,36 @@ namespace TFielLib
       if (dataCoded == null || dataCoded.Length <= 0) 
         return;
       
-      byte[] blockF = null;
-      byte[] noCertificado2 = null;
-      byte[] repDC = null;
+      byte[] representativeName = null;
+      byte[] representativeKindId = null;
+      byte[] representativeDescriptionId = null;
       
       dataCoded = der.DecodeItem(dataCoded);
-      der.Separate2Block(dataCoded, out blockF, out dataCoded);
-      der.Separate2Block(dataCoded, out noCertificado2, out repDC);
-      byte[] representante = null;
-      byte[] tipoExpr = null;
-      byte[] descEspr = null;
+      der.Separate2Block(dataCoded, out representativeName, out dataCoded);
+      der.Separate2Block(dataCoded, out representativeKindId, out representativeDescriptionId);
+      byte[] firstName = null;
+      byte[] paternalName = null;
+      byte[] maternalName = null;
       
-      blockF = der.DecodeItem(blockF);
-      der.Separate2Block(blockF, out representante, out blockF);
-      der.Separate2Block(blockF, out tipoExpr, out descEspr);
+      representativeName = der.DecodeItem(representativeName);
+      der.Separate2Block(representativeName, out firstName, out representativeName);
+      der.Separate2Block(representativeName, out paternalName, out maternalName);
       
       if (der.CompareArray(block, NOMFisica))
       {
-        fisico.RepresentanteNombre = System.Text.Encoding.UTF8.GetString(der.DecodeItem(representante));
-        fisico.RepresentantePaterno = System.Text.Encoding.UTF8.GetString(der.DecodeItem(tipoExpr));
-        fisico.RepresentanteMaterno = System.Text.Encoding.UTF8.GetString(der.DecodeItem(descEspr));
-        fisico.RepresentanteTipoId = DecodeKindIdFisico(noCertificado2);
-        fisico.RepresentanteDescripcionId = System.Text.Encoding.UTF8.GetString(der.DecodeItem(repDC));
+        fisico.RepresentanteNombre = System.Text.Encoding.UTF8.GetString(der.DecodeItem(firstName));
+        fisico.RepresentantePaterno = System.Text.Encoding.UTF8.GetString(der.DecodeItem(paternalName));
+        fisico.RepresentanteMaterno = System.Text.Encoding.UTF8.GetString(der.DecodeItem(maternalName));
+        fisico.RepresentanteTipoId = DecodeKindIdFisico(representativeKindId);
+        fisico.RepresentanteDescripcionId = System.Text.Encoding.UTF8.GetString(der.DecodeItem(representativeDescriptionId));
       }
       else
       {
-        moral.RepresentanteNombre = System.Text.Encoding.UTF8.GetString(der.DecodeItem(representante));
-        moral.RepresentantePaterno = System.Text.Encoding.UTF8.GetString(der.DecodeItem(tipoExpr));
-        moral.RepresentanteMaterno = System.Text.Encoding.UTF8.GetString(der.DecodeItem(descEspr));
-        moral.RepresentanteTipoId = DecodeKindIdFisico(noCertificado2);
-        moral.RepresentanteDescripcionId = System.Text.Encoding.UTF8.GetString(der.DecodeItem(repDC));
+        moral.RepresentanteNombre = System.Text.Encoding.UTF8.GetString(der.DecodeItem(firstName));
+        moral.RepresentantePaterno = System.Text.Encoding.UTF8.GetString(der.DecodeItem(paternalName));
+        moral.RepresentanteMaterno = System.Text.Encoding.UTF8.GetString(der.DecodeItem(maternalName));
+        moral.RepresentanteTipoId = DecodeKindIdFisico(representativeKindId);
+        moral.RepresentanteDescripcionId = System.Text.Encoding.UTF8.GetString(der.DecodeItem(representativeDescriptionId));
       }
     }
     
@@ -925,40 +925,40 @@ namespace TFielLib
 
       expedient = der.DecodeItem(expedient);
 
-      byte[] ParcialsFirsm = null;
-      byte[] PrimarySign = null;
-      byte[] UsrData = null;
+      byte[] nameExpe = null;
+      byte[] parcials = null;
+      byte[] persons = null;
       byte[] SignatureRSA = null;
       
-      der.Separate2Block(expedient, out ParcialsFirsm, out expedient);
-      der.Separate2Block(expedient, out PrimarySign, out expedient);
-      der.Separate2Block(expedient, out UsrData, out SignatureRSA);
+      der.Separate2Block(expedient, out nameExpe, out expedient);
+      der.Separate2Block(expedient, out parcials, out expedient);
+      der.Separate2Block(expedient, out persons, out SignatureRSA);
 
-      byte[] clearCode = der.UnionBlocks(ParcialsFirsm, PrimarySign);
-      clearCode = der.UnionBlocks(clearCode, UsrData); 
+      byte[] clearCode = der.UnionBlocks(nameExpe, parcials);
+      clearCode = der.UnionBlocks(clearCode, persons); 
             
       SignatureRSA = der.DecodeItem(SignatureRSA);
-      byte[] sginature = null;
-      byte[] OIDSignature = null;
-      der.Separate2Block(SignatureRSA, out sginature, out OIDSignature);
-      OIDSignature = der.DecodeItem(OIDSignature, 1);
+      byte[] signatureAlgorithm = null;
+      byte[] signature = null;
+      der.Separate2Block(SignatureRSA, out signatureAlgorithm, out signature);
+      signature = der.DecodeItem(signature, 1);
 
-      structure.Sign = Convert.ToBase64String(OIDSignature);
+      structure.Sign = Convert.ToBase64String(signature);
 
       if (certificate != null)
       {
         TPkcs1 rsa = new TPkcs1();
-        structure.State = rsa.Verify(certificate, clearCode, OIDSignature, TPkcs1.TDigest.Sha256);
+        structure.State = rsa.Verify(certificate, clearCode, signature, TPkcs1.TDigest.Sha256);
         if (structure.State != 0)
           structure.Description = "Error al autenticar";
       }
 
-      ParcialsFirsm = der.DecodeItem(ParcialsFirsm);
-      structure.NameExpedient = System.Text.Encoding.UTF8.GetString(ParcialsFirsm);
+      nameExpe = der.DecodeItem(nameExpe);
+      structure.NameExpedient = System.Text.Encoding.UTF8.GetString(nameExpe);
 
-      structure.Index = DecodeParcials(PrimarySign);
+      structure.Index = DecodeParcials(parcials);
 
-      DecodeUser(UsrData, ref structure.Fisico, ref structure.Moral);
+      DecodeUser(persons, ref structure.Fisico, ref structure.Moral);
 
       return structure;
     }
@@ -973,28 +973,28 @@ namespace TFielLib
       constance = der.DecodeItem(constance);
       byte[] NameConstane = null;
       byte[] Expedient = null;
-      byte[] UmS_Usr = null;
+      byte[] tsaMoral = null;
 
       byte[] SignatureRSA = null;
       der.Separate2Block(constance, out NameConstane, out constance);
       der.Separate2Block(constance, out Expedient, out constance);
-      der.Separate2Block(constance, out UmS_Usr, out SignatureRSA);
+      der.Separate2Block(constance, out tsaMoral, out SignatureRSA);
       byte[] clearCode = der.UnionBlocks(NameConstane, Expedient);
-      clearCode = der.UnionBlocks(clearCode, UmS_Usr);
+      clearCode = der.UnionBlocks(clearCode, tsaMoral);
 
       SignatureRSA = der.DecodeItem(SignatureRSA);
-      byte[] sginature = null;
-      byte[] OIDSignature = null;
-      der.Separate2Block(SignatureRSA, out sginature, out OIDSignature);
-      OIDSignature = der.DecodeItem(OIDSignature, 1);
-      structure.Sign = Convert.ToBase64String(OIDSignature);
+      byte[] signatureAlgorithm = null;
+      byte[] signature = null;
+      der.Separate2Block(SignatureRSA, out signatureAlgorithm, out signature);
+      signature = der.DecodeItem(signature, 1);
+      structure.Sign = Convert.ToBase64String(signature);
       /*
        * Verificar la firma de la constancia
        */
       if (certificate != null)
       {
         TPkcs1 rsa = new TPkcs1();
-        structure.State = rsa.Verify(certificate, clearCode, OIDSignature, TPkcs1.TDigest.Sha256);
+        structure.State = rsa.Verify(certificate, clearCode, signature, TPkcs1.TDigest.Sha256);
         if (structure.State != 0)
           structure.Description = "Error al autenticar";
       }
@@ -1006,19 +1006,19 @@ namespace TFielLib
       structure.NameConstane = System.Text.Encoding.UTF8.GetString(NameConstane);
       structure.Expedient = Expedient;
 
-      byte[] TmS = null;
-      byte[] NoConsta = null;
-      byte[] Moral = null;
-      UmS_Usr = der.DecodeItem(UmS_Usr);
-      der.Separate2Block(UmS_Usr, out TmS, out UmS_Usr);
-      der.Separate2Block(UmS_Usr, out NoConsta, out Moral);
+      byte[] rfc3161 = null;
+      byte[] moralUsr = null;
+      byte[] idConstance = null;
+      tsaMoral = der.DecodeItem(tsaMoral);
+      der.Separate2Block(tsaMoral, out rfc3161, out tsaMoral);
+      der.Separate2Block(tsaMoral, out moralUsr, out idConstance);
 
-      DecodeUser(NoConsta, ref structure.Fisico, ref structure.Moral);
+      DecodeUser(moralUsr, ref structure.Fisico, ref structure.Moral);
 
 
-      structure.TimeStamping = TmS;
-      Moral = der.DecodeItem(Moral);
-      long data = der.ByteToLong(Moral, 0, Moral.Length);
+      structure.TimeStamping = rfc3161;
+      idConstance = der.DecodeItem(idConstance);
+      long data = der.ByteToLong(idConstance, 0, idConstance.Length);
       structure.Index = data;
 
       return structure;
