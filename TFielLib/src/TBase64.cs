@@ -282,18 +282,18 @@ namespace TFielLib
 			byte[] hash = null;
 			if ( kindDigest == 1 )
 			{
-				MD5CryptoServiceProvider MD5Money = new MD5CryptoServiceProvider();
-				hash = MD5Money.ComputeHash(bData);
+				MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
+				hash = md5.ComputeHash(bData);
 			}
 			else if ( kindDigest == 2 )
 			{
-				SHA1CryptoServiceProvider SHA1Money = new SHA1CryptoServiceProvider();
-				hash = SHA1Money.ComputeHash(bData);				
+				SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
+				hash = sha1.ComputeHash(bData);				
 			}
 			else if ( kindDigest == 3 )
 			{
-				SHA256Managed SHA256Money = new SHA256Managed();
-				hash = SHA256Money.ComputeHash(bData);
+				SHA256Managed sha256 = new SHA256Managed();
+				hash = sha256.ComputeHash(bData);
 			}
 			else
 				hash = bData;

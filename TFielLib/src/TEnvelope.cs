@@ -1020,9 +1020,9 @@ namespace TFielLib
 			fileSource.Read(key1,0,2);
 			s=fileSource.Read(key1,0,key1[1]-128);
 			s=CheckLength(fileSource,der.ByteToInt(key1,0,s));
-			Byte[] reci=new Byte[s];
+			Byte[] recipients=new Byte[s];
 			//Read recipients block
-			fileSource.Read(reci,0,s);
+			fileSource.Read(recipients,0,s);
 			//Read data needed to recognize the algorithm and IV
 			fileSource.Read(key1,0,2);
 			if(key1[1]>128)
@@ -1034,19 +1034,19 @@ namespace TFielLib
 
 			//Read key identifier
 			fileSource.Read(key1,0,2);
-			Byte[] iv=new Byte[(Int32)key1[1]];
-			fileSource.Read(iv,0,(Int32)key1[1]);
-			Byte[] idKey=null;
-			der.Separate2Block(iv,out idIterm,out idKey);
+			Byte[] encryptionAlgorithm=new Byte[(Int32)key1[1]];
+			fileSource.Read(encryptionAlgorithm,0,(Int32)key1[1]);
+			Byte[] iv=null;
+			der.Separate2Block(encryptionAlgorithm,out idIterm,out iv);
 
-			idKey=der.DecodeItem(idKey);
+			iv=der.DecodeItem(iv);
 
 			fileSource.Read(key1,0,2);
 			if(key1[1]>128)
 				fileSource.Read(key1,0,key1[1]-128);
 
 			System.Security.Cryptography.TripleDESCryptoServiceProvider provider=new System.Security.Cryptography.TripleDESCryptoServiceProvider();
-			System.Security.Cryptography.ICryptoTransform encryptor=provider.CreateDecryptor(key,idKey);
+			System.Security.Cryptography.ICryptoTransform encryptor=provider.CreateDecryptor(key,iv);
 
 			System.Security.Cryptography.CryptoStream streamEncrypt=new System.Security.Cryptography.CryptoStream(fileSource,encryptor,System.Security.Cryptography.CryptoStreamMode.Read);
 
@@ -1091,9 +1091,9 @@ namespace TFielLib
 			fileSource.Read(key1,0,2);
 			s=fileSource.Read(key1,0,key1[1]-128);
 			s=CheckLength(fileSource,der.ByteToInt(key1,0,s));
-			Byte[] reci=new Byte[s];
+			Byte[] recipients=new Byte[s];
 			//Read recipients block
-			fileSource.Read(reci,0,s);
+			fileSource.Read(recipients,0,s);
 			//Read data needed to recognize the algorithm and IV
 			fileSource.Read(key1,0,2);
 			if(key1[1]>128)
@@ -1105,30 +1105,30 @@ namespace TFielLib
 
 			//Read key identifier
 			fileSource.Read(key1,0,2);
-			Byte[] iv=new Byte[(Int32)key1[1]];
-			fileSource.Read(iv,0,(Int32)key1[1]);
-			Byte[] idKey=null;
-			Byte[] olda=null;
-			der.Separate2Block(iv,out olda,out idKey);
+			Byte[] encryptionAlgorithm=new Byte[(Int32)key1[1]];
+			fileSource.Read(encryptionAlgorithm,0,(Int32)key1[1]);
+			Byte[] iv=null;
+			Byte[] algorithmOid=null;
+			der.Separate2Block(encryptionAlgorithm,out algorithmOid,out iv);
 
 			fileSource.Read(key1,0,2);
 			if(key1[1]>128)
 				fileSource.Read(key1,0,key1[1]-128);
 				
-			idKey=der.DecodeItem(idKey);
+			iv=der.DecodeItem(iv);
 			System.Security.Cryptography.ICryptoTransform encryptor=null;
-			Byte[] ideaTripledes=new Byte[]{0x06,0x08,0x2A,0x86,0x48,0x86,0xF7,0x0D,0x03,0x07};
-			Byte[] ideaAes=new Byte[]{0x06,0x09,0x60,0x86,0x48,0x01,0x65,0x03,0x04,0x01,0x02};
-			if(der.CompareArray(olda,ideaTripledes))
+			Byte[] oidTripleDes=new Byte[]{0x06,0x08,0x2A,0x86,0x48,0x86,0xF7,0x0D,0x03,0x07};
+			Byte[] oidAes=new Byte[]{0x06,0x09,0x60,0x86,0x48,0x01,0x65,0x03,0x04,0x01,0x02};
+			if(der.CompareArray(algorithmOid,oidTripleDes))
 			{
 				System.Security.Cryptography.TripleDESCryptoServiceProvider provider=new System.Security.Cryptography.TripleDESCryptoServiceProvider();
-				encryptor=provider.CreateDecryptor(key,idKey);
+				encryptor=provider.CreateDecryptor(key,iv);
 			}
 
-			if(der.CompareArray(olda,ideaAes))
+			if(der.CompareArray(algorithmOid,oidAes))
 			{
 				System.Security.Cryptography.RijndaelManaged provider=new System.Security.Cryptography.RijndaelManaged();
-				encryptor=provider.CreateDecryptor(key,idKey);
+				encryptor=provider.CreateDecryptor(key,iv);
 			}
 
 			System.Security.Cryptography.CryptoStream streamEncrypt=new System.Security.Cryptography.CryptoStream(fileSource,encryptor,System.Security.Cryptography.CryptoStreamMode.Read);
@@ -1175,9 +1175,9 @@ namespace TFielLib
 			fileSource.Read(key1,0,2);
 			s=fileSource.Read(key1,0,key1[1]-128);
 			s=CheckLength(fileSource,der.ByteToInt(key1,0,s));
-			Byte[] reci=new Byte[s];
+			Byte[] recipients=new Byte[s];
 			//Read recipients block
-			fileSource.Read(reci,0,s);
+			fileSource.Read(recipients,0,s);
 			//Read data needed to recognize the algorithm and IV
 			fileSource.Read(key1,0,2);
 			if(key1[1]>128)
@@ -1189,30 +1189,30 @@ namespace TFielLib
 
 			//Read key identifier
 			fileSource.Read(key1,0,2);
-			Byte[] iv=new Byte[(Int32)key1[1]];
-			fileSource.Read(iv,0,(Int32)key1[1]);
-			Byte[] idKey=null;
-			Byte[] olda=null;
-			der.Separate2Block(iv,out olda,out idKey);
+			Byte[] encryptionAlgorithm=new Byte[(Int32)key1[1]];
+			fileSource.Read(encryptionAlgorithm,0,(Int32)key1[1]);
+			Byte[] iv=null;
+			Byte[] algorithmOid=null;
+			der.Separate2Block(encryptionAlgorithm,out algorithmOid,out iv);
 			
 			fileSource.Read(key1,0,2);
 			if(key1[1]>128)
 				fileSource.Read(key1,0,key1[1]-128);
 
-			idKey=der.DecodeItem(idKey);
+			iv=der.DecodeItem(iv);
 			System.Security.Cryptography.ICryptoTransform encryptor=null;
-			Byte[] ideaTripledes=new Byte[]{0x06,0x08,0x2A,0x86,0x48,0x86,0xF7,0x0D,0x03,0x07};
-			Byte[] ideaAes=new Byte[]{0x06,0x09,0x60,0x86,0x48,0x01,0x65,0x03,0x04,0x01,0x02};
-			if(der.CompareArray(olda,ideaTripledes))
+			Byte[] oidTripleDes=new Byte[]{0x06,0x08,0x2A,0x86,0x48,0x86,0xF7,0x0D,0x03,0x07};
+			Byte[] oidAes=new Byte[]{0x06,0x09,0x60,0x86,0x48,0x01,0x65,0x03,0x04,0x01,0x02};
+			if(der.CompareArray(algorithmOid,oidTripleDes))
 			{
 				System.Security.Cryptography.TripleDESCryptoServiceProvider provider=new System.Security.Cryptography.TripleDESCryptoServiceProvider();
-				encryptor=provider.CreateDecryptor(key,idKey);
+				encryptor=provider.CreateDecryptor(key,iv);
 			}
 
-			if(der.CompareArray(olda,ideaAes))
+			if(der.CompareArray(algorithmOid,oidAes))
 			{
 				System.Security.Cryptography.RijndaelManaged provider=new System.Security.Cryptography.RijndaelManaged();
-				encryptor=provider.CreateDecryptor(key,idKey);
+				encryptor=provider.CreateDecryptor(key,iv);
 			}
 
 			System.Security.Cryptography.CryptoStream streamEncrypt=new System.Security.Cryptography.CryptoStream(fileSource,encryptor,System.Security.Cryptography.CryptoStreamMode.Read);

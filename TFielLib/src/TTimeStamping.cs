@@ -57,7 +57,7 @@ namespace TFielLib {
       byte[] Sha256 = { 0x30, 0x0D, 0x06, 0x09, 0x60, 0x86, 0x48, 0x01,
                       0x65, 0x03, 0x04, 0x02, 0x01, 0x05, 0x00};
       byte[] Nonce = {0x00, 0x99, 0x20, 0x51, 0xfd, 0xcd, 0xfd, 0x52, 0xa5 };
-      byte[] Certificado = { 0x02, 0x01, 0x01 };
+      byte[] Version = { 0x02, 0x01, 0x01 };
       byte[] PropertiesCert = {0x30, 0x1d, 0x06, 0x03, 0x55,  //30
                                  0x1d,    0x25,    0x04,    0x16,    0x30,
                                  0x14,    0x06,    0x08,    0x2b,    0x06,
@@ -78,7 +78,7 @@ namespace TFielLib {
       PropertiesCert = der.EncodeItem(0x30, 0x00, PropertiesCert);
       PropertiesCert = der.EncodeItem(0xA3, 0x00, PropertiesCert);
       byte[] requestTimeStamping = der.EncodeUnionBlocks(0x30, Algoritmo, digest);
-      requestTimeStamping = der.UnionBlocks(Certificado, requestTimeStamping);
+      requestTimeStamping = der.UnionBlocks(Version, requestTimeStamping);
       requestTimeStamping = der.UnionBlocks(requestTimeStamping, Nonce);
       if (requestCertificate)
         requestTimeStamping = der.UnionBlocks(requestTimeStamping, RequestCert);
@@ -88,19 +88,19 @@ namespace TFielLib {
 
     public int DecodeTimeStampingToken(byte[] timeStampingToken, ref byte[] digest, ref byte[] dateTime) {
       byte[] Algoritmo = null;
-      byte[] Certificado = null;
+      byte[] Version = null;
       TDer der = new TDer();
 
       timeStampingToken = der.DecodeItem(timeStampingToken);
-      der.Separate2Block(timeStampingToken, out Certificado, out timeStampingToken);
+      der.Separate2Block(timeStampingToken, out Version, out timeStampingToken);
       der.Separate2Block(timeStampingToken, out Algoritmo, out timeStampingToken);
       digest = null;
       der.Separate2Block(timeStampingToken, out digest, out timeStampingToken);
       digest = der.DecodeItem(digest);
       der.Separate2Block(digest, out Algoritmo, out digest);
       digest = der.DecodeItem(digest);
-      byte[] Nonce = null;
-      der.Separate2Block(timeStampingToken, out Nonce, out timeStampingToken);
+      byte[] SerialNumber = null;
+      der.Separate2Block(timeStampingToken, out SerialNumber, out timeStampingToken);
       dateTime = null;
       der.Separate2Block(timeStampingToken, out dateTime, out timeStampingToken);
       dateTime = der.DecodeItem(dateTime);
@@ -108,11 +108,11 @@ namespace TFielLib {
     }
     public int DecodeTimeStampingToken(byte[] timeStampingToken, ref byte[] digest, ref byte[] dateTime, ref Int64 index) {
       byte[] Algoritmo = null;
-      byte[] Certificado = null;
+      byte[] Version = null;
       TDer der = new TDer();
 
       timeStampingToken = der.DecodeItem(timeStampingToken);
-      der.Separate2Block(timeStampingToken, out Certificado, out timeStampingToken);
+      der.Separate2Block(timeStampingToken, out Version, out timeStampingToken);
       der.Separate2Block(timeStampingToken, out Algoritmo, out timeStampingToken);
       digest = null;
       der.Separate2Block(timeStampingToken, out digest, out timeStampingToken);
@@ -135,11 +135,11 @@ namespace TFielLib {
       return 0;
     }
     public int TimeStampingResponse(byte[] response, ref byte[] timeStampingToken) {
-      byte[] ProtocoloOlder = {0x06, 0x09, 0x2a, 0x86, 0x48, 0x86, 0xf7,
+      byte[] oidSignedData = {0x06, 0x09, 0x2a, 0x86, 0x48, 0x86, 0xf7,
                                0x0d, 0x01, 0x07, 0x02};
-      byte[] ProtocoloNew = {0x06, 0x0b, 0x2a, 0x86, 0x48, 0x86, 0xf7, 0x0d,
+      byte[] oidTstInfo = {0x06, 0x0b, 0x2a, 0x86, 0x48, 0x86, 0xf7, 0x0d,
                              0x01, 0x09, 0x10, 0x01, 0x04};
-      byte[] Certificado = {0x02, 0x01, 0x03};
+      byte[] signedDataVersion = {0x02, 0x01, 0x03};
       TDer der = new TDer();
       
       response = der.DecodeItem(response);
@@ -153,35 +153,35 @@ namespace TFielLib {
       body = der.DecodeItem(body);
       byte[] protocol = null;
       der.Separate2Block(body, out protocol, out body);
-      if (!der.CompareArray(protocol, ProtocoloOlder)) return -8;
+      if (!der.CompareArray(protocol, oidSignedData)) return -8;
       body = der.DecodeItem(body);
       body = der.DecodeItem(body);
-      byte[] certificado = null;
-      der.Separate2Block(body, out certificado, out body);
-      if (!der.CompareArray(certificado, Certificado)) return -2;
-      byte[] nonce = null;
-      der.Separate2Block(body, out nonce, out body);
+      byte[] version = null;
+      der.Separate2Block(body, out version, out body);
+      if (!der.CompareArray(version, signedDataVersion)) return -2;
+      byte[] digestAlgorithms = null;
+      der.Separate2Block(body, out digestAlgorithms, out body);
       try {
-        nonce = der.DecodeItem(nonce);
+        digestAlgorithms = der.DecodeItem(digestAlgorithms);
       } catch { }
       timeStampingToken = null;
       der.Separate2Block(body, out timeStampingToken, out body);
       timeStampingToken = der.DecodeItem(timeStampingToken);
-      byte[] protCert = null;
-      der.Separate2Block(timeStampingToken, out protCert, out timeStampingToken);
-      if (!der.CompareArray(protCert, ProtocoloNew)) return -3;
+      byte[] contentType = null;
+      der.Separate2Block(timeStampingToken, out contentType, out timeStampingToken);
+      if (!der.CompareArray(contentType, oidTstInfo)) return -3;
       timeStampingToken = der.DecodeItem(timeStampingToken);
       timeStampingToken = der.DecodeItem(timeStampingToken);
       TPkcs1 pkcs1 = new TPkcs1();
       byte[] digest = pkcs1.Digest(timeStampingToken, TPkcs1.TDigest.Sha1);
       if (body[0] == 0xa0) {
-        byte[] codigo = null;
-        der.Separate2Block(body, out codigo, out body);
+        byte[] certificates = null;
+        der.Separate2Block(body, out certificates, out body);
       }
       body = der.DecodeItem(body);
       body = der.DecodeItem(body);
-      certificado = null;
-      der.Separate2Block(body, out certificado, out body);
+      version = null;
+      der.Separate2Block(body, out version, out body);
       byte[] signerId = null;
       der.Separate2Block(body, out signerId, out body);
       byte[] kindAlgorithm = null;
@@ -198,11 +198,11 @@ namespace TFielLib {
       return 0;
     }
     public int TimeStampingResponse(byte[] response, ref byte[] certificate, ref byte[] timeStampingToken) {
-      byte[] ProtocoloOlder = {0x06, 0x09, 0x2a, 0x86, 0x48, 0x86, 0xf7,
+      byte[] oidSignedData = {0x06, 0x09, 0x2a, 0x86, 0x48, 0x86, 0xf7,
                                0x0d, 0x01, 0x07, 0x02};
-      byte[] ProtocoloNew = {0x06, 0x0b, 0x2a, 0x86, 0x48, 0x86, 0xf7, 0x0d,
+      byte[] oidTstInfo = {0x06, 0x0b, 0x2a, 0x86, 0x48, 0x86, 0xf7, 0x0d,
                              0x01, 0x09, 0x10, 0x01, 0x04};
-      byte[] Certificado = {0x02, 0x01, 0x03};
+      byte[] signedDataVersion = {0x02, 0x01, 0x03};
       TDer der = new TDer();
 
       response = der.DecodeItem(response);
@@ -216,37 +216,37 @@ namespace TFielLib {
       body = der.DecodeItem(body);
       byte[] protocol = null;
       der.Separate2Block(body, out protocol, out body);
-      if (!der.CompareArray(protocol, ProtocoloOlder)) return -8;
+      if (!der.CompareArray(protocol, oidSignedData)) return -8;
       body = der.DecodeItem(body);
       body = der.DecodeItem(body);
-      byte[] certificado = null;
-      der.Separate2Block(body, out certificado, out body);
-      if (!der.CompareArray(certificado, Certificado)) return -2;
-      byte[] nonce = null;
-      der.Separate2Block(body, out nonce, out body);
+      byte[] version = null;
+      der.Separate2Block(body, out version, out body);
+      if (!der.CompareArray(version, signedDataVersion)) return -2;
+      byte[] digestAlgorithms = null;
+      der.Separate2Block(body, out digestAlgorithms, out body);
       try {
-        nonce = der.DecodeItem(nonce);
+        digestAlgorithms = der.DecodeItem(digestAlgorithms);
       } catch { }
       timeStampingToken = null;
       der.Separate2Block(body, out timeStampingToken, out body);
       timeStampingToken = der.DecodeItem(timeStampingToken);
-      byte[] protCert = null;
-      der.Separate2Block(timeStampingToken, out protCert, out timeStampingToken);
-      if (!der.CompareArray(protCert, ProtocoloNew)) return -3;
+      byte[] contentType = null;
+      der.Separate2Block(timeStampingToken, out contentType, out timeStampingToken);
+      if (!der.CompareArray(contentType, oidTstInfo)) return -3;
       timeStampingToken = der.DecodeItem(timeStampingToken);
       timeStampingToken = der.DecodeItem(timeStampingToken);
       TPkcs1 pkcs1 = new TPkcs1();
       byte[] digest = pkcs1.Digest(timeStampingToken, TPkcs1.TDigest.Sha1);
       if (body[0] == 0xa0) {
-        byte[] codigo = null;
-        der.Separate2Block(body, out codigo, out body);
+        byte[] certificates = null;
+        der.Separate2Block(body, out certificates, out body);
         if (certificate == null)
-          certificate = der.DecodeItem(codigo);
+          certificate = der.DecodeItem(certificates);
       }
       body = der.DecodeItem(body);
       body = der.DecodeItem(body);
-      certificado = null;
-      der.Separate2Block(body, out certificado, out body);
+      version = null;
+      der.Separate2Block(body, out version, out body);
       byte[] signerId = null;
       der.Separate2Block(body, out signerId, out body);
       byte[] kindAlgorithm = null;
@@ -265,11 +265,11 @@ namespace TFielLib {
       return 0;
     }
     public int TimeStampingResponse(byte[] response, ref byte[] certificate, ref byte[] timeStampingToken, ref byte[] sign) {
-      byte[] ProtocoloOlder = {0x06, 0x09, 0x2a, 0x86, 0x48, 0x86, 0xf7,
+      byte[] oidSignedData = {0x06, 0x09, 0x2a, 0x86, 0x48, 0x86, 0xf7,
                                0x0d, 0x01, 0x07, 0x02};
-      byte[] ProtocoloNew = {0x06, 0x0b, 0x2a, 0x86, 0x48, 0x86, 0xf7, 0x0d,
+      byte[] oidTstInfo = {0x06, 0x0b, 0x2a, 0x86, 0x48, 0x86, 0xf7, 0x0d,
                              0x01, 0x09, 0x10, 0x01, 0x04};
-      byte[] Certificado = {0x02, 0x01, 0x03};
+      byte[] signedDataVersion = {0x02, 0x01, 0x03};
       TDer der = new TDer();
 
       response = der.DecodeItem(response);
@@ -283,37 +283,37 @@ namespace TFielLib {
       body = der.DecodeItem(body);
       byte[] protocol = null;
       der.Separate2Block(body, out protocol, out body);
-      if (!der.CompareArray(protocol, ProtocoloOlder)) return -8;
+      if (!der.CompareArray(protocol, oidSignedData)) return -8;
       body = der.DecodeItem(body);
       body = der.DecodeItem(body);
-      byte[] certificado = null;
-      der.Separate2Block(body, out certificado, out body);
-      if (!der.CompareArray(certificado, Certificado)) return -2;
-      byte[] nonce = null;
-      der.Separate2Block(body, out nonce, out body);
+      byte[] version = null;
+      der.Separate2Block(body, out version, out body);
+      if (!der.CompareArray(version, signedDataVersion)) return -2;
+      byte[] digestAlgorithms = null;
+      der.Separate2Block(body, out digestAlgorithms, out body);
       try {
-        nonce = der.DecodeItem(nonce);
+        digestAlgorithms = der.DecodeItem(digestAlgorithms);
       } catch { }
       timeStampingToken = null;
       der.Separate2Block(body, out timeStampingToken, out body);
       timeStampingToken = der.DecodeItem(timeStampingToken);
-      byte[] protCert = null;
-      der.Separate2Block(timeStampingToken, out protCert, out timeStampingToken);
-      if (!der.CompareArray(protCert, ProtocoloNew)) return -3;
+      byte[] contentType = null;
+      der.Separate2Block(timeStampingToken, out contentType, out timeStampingToken);
+      if (!der.CompareArray(contentType, oidTstInfo)) return -3;
       timeStampingToken = der.DecodeItem(timeStampingToken);
       timeStampingToken = der.DecodeItem(timeStampingToken);
       TPkcs1 pkcs1 = new TPkcs1();
       byte[] digest = pkcs1.Digest(timeStampingToken, TPkcs1.TDigest.Sha1);
       if (body[0] == 0xa0) {
-        byte[] codigo = null;
-        der.Separate2Block(body, out codigo, out body);
+        byte[] certificates = null;
+        der.Separate2Block(body, out certificates, out body);
         if (certificate == null)
-          certificate = der.DecodeItem(codigo);
+          certificate = der.DecodeItem(certificates);
       }
       body = der.DecodeItem(body);
       body = der.DecodeItem(body);
-      certificado = null;
-      der.Separate2Block(body, out certificado, out body);
+      version = null;
+      der.Separate2Block(body, out version, out body);
       byte[] signerId = null;
       der.Separate2Block(body, out signerId, out body);
       byte[] kindAlgorithm = null;
@@ -331,11 +331,11 @@ namespace TFielLib {
       return 0;
     }
     public int TimeStampingResponseSearchinDigest(byte[] response, ref byte[] certificate, ref byte[] timeStampingToken, ref byte[] sign) {
-      byte[] ProtocoloOlder = {0x06, 0x09, 0x2a, 0x86, 0x48, 0x86, 0xf7,
+      byte[] oidSignedData = {0x06, 0x09, 0x2a, 0x86, 0x48, 0x86, 0xf7,
                                0x0d, 0x01, 0x07, 0x02};
-      byte[] ProtocoloNew = {0x06, 0x0b, 0x2a, 0x86, 0x48, 0x86, 0xf7, 0x0d,
+      byte[] oidTstInfo = {0x06, 0x0b, 0x2a, 0x86, 0x48, 0x86, 0xf7, 0x0d,
                              0x01, 0x09, 0x10, 0x01, 0x04};
-      byte[] Certificado = {0x02, 0x01, 0x03};
+      byte[] signedDataVersion = {0x02, 0x01, 0x03};
       TDer der = new TDer();
 
       response = der.DecodeItem(response);
@@ -349,37 +349,37 @@ namespace TFielLib {
       body = der.DecodeItem(body);
       byte[] protocol = null;
       der.Separate2Block(body, out protocol, out body);
-      if (!der.CompareArray(protocol, ProtocoloOlder)) return -8;
+      if (!der.CompareArray(protocol, oidSignedData)) return -8;
       body = der.DecodeItem(body);
       body = der.DecodeItem(body);
-      byte[] certificado = null;
-      der.Separate2Block(body, out certificado, out body);
-      if (!der.CompareArray(certificado, Certificado)) return -2;
-      byte[] nonce = null;
-      der.Separate2Block(body, out nonce, out body);
+      byte[] version = null;
+      der.Separate2Block(body, out version, out body);
+      if (!der.CompareArray(version, signedDataVersion)) return -2;
+      byte[] digestAlgorithms = null;
+      der.Separate2Block(body, out digestAlgorithms, out body);
       try {
-        nonce = der.DecodeItem(nonce);
+        digestAlgorithms = der.DecodeItem(digestAlgorithms);
       } catch { }
       timeStampingToken = null;
       der.Separate2Block(body, out timeStampingToken, out body);
       timeStampingToken = der.DecodeItem(timeStampingToken);
-      byte[] protCert = null;
-      der.Separate2Block(timeStampingToken, out protCert, out timeStampingToken);
-      if (!der.CompareArray(protCert, ProtocoloNew)) return -3;
+      byte[] contentType = null;
+      der.Separate2Block(timeStampingToken, out contentType, out timeStampingToken);
+      if (!der.CompareArray(contentType, oidTstInfo)) return -3;
       timeStampingToken = der.DecodeItem(timeStampingToken);
       timeStampingToken = der.DecodeItem(timeStampingToken);
       TPkcs1 pkcs1 = new TPkcs1();
       byte[] digest = pkcs1.Digest(timeStampingToken, TPkcs1.TDigest.Sha1);
       if (body[0] == 0xa0) {
-        byte[] codigo = null;
-        der.Separate2Block(body, out codigo, out body);
+        byte[] certificates = null;
+        der.Separate2Block(body, out certificates, out body);
         if (certificate == null)
-          certificate = der.DecodeItem(codigo);
+          certificate = der.DecodeItem(certificates);
       }
       body = der.DecodeItem(body);
       body = der.DecodeItem(body);
-      certificado = null;
-      der.Separate2Block(body, out certificado, out body);
+      version = null;
+      der.Separate2Block(body, out version, out body);
       byte[] signerId = null;
       der.Separate2Block(body, out signerId, out body);
       byte[] kindAlgorithm = null;

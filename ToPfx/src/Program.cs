@@ -18,7 +18,7 @@ namespace ToPfx
             {
                 FileStream f = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                 result = new byte[f.Length];
-                f.Read(result, 0, (int)result.Length);
+                f.Read(result, 0, result.Length);
                 f.Close();
             }
             catch
@@ -31,17 +31,17 @@ namespace ToPfx
 
         public static int Pkcs82Pfx(byte[] certificate, byte[] privateKey, string password, string newPassword, ref byte[] pfxBuffer, ref X509Certificate2 instance)
         {
-            X509Certificate2 request = null;
+            X509Certificate2 x509Certificate = null;
             try
             {
-                request = new X509Certificate2(certificate);
+                x509Certificate = new X509Certificate2(certificate);
             }
             catch
             {
                 
             }
 
-            if (request == null)
+            if (x509Certificate == null)
             {
                 return -1;
             }
@@ -87,10 +87,10 @@ namespace ToPfx
                 // The key travels from the Chilkat object to the .NET provider as XML, so it must
                 // be an RSA key; any other type makes this block return -5.
                 provider.FromXmlString(priKey);
-                request = request.CopyWithPrivateKey(provider);
-                pfxBuffer = request.Export(X509ContentType.Pfx, newPassword);      
+                x509Certificate = x509Certificate.CopyWithPrivateKey(provider);
+                pfxBuffer = x509Certificate.Export(X509ContentType.Pfx, newPassword);      
             
-                instance = request;
+                instance = x509Certificate;
             }
             catch (Exception)
             {
@@ -105,7 +105,7 @@ namespace ToPfx
             try
             {
                 FileStream f = new FileStream(fileName, FileMode.Create, FileAccess.Write);
-                f.Write(buffer, 0, (int)buffer.Length);
+                f.Write(buffer, 0, buffer.Length);
                 f.Close();
             }
             catch
