@@ -381,38 +381,38 @@ namespace TFielLib
 			byte[] iq = ObjTDer.EncodeInteger(0x02, RSAParams.InverseQ);		
 			
 			//se crea privatekeyinfo
-			byte[] a1 = ObjTDer.UnionBlocks(cero, module);
-			a1 = ObjTDer.UnionBlocks(a1, exponent);
-			a1 = ObjTDer.UnionBlocks(a1, d);
-			a1 = ObjTDer.UnionBlocks(a1, p);
-			a1 = ObjTDer.UnionBlocks(a1, q);
-			a1 = ObjTDer.UnionBlocks(a1, dp);
-			a1 = ObjTDer.UnionBlocks(a1, dq);
-			a1 = ObjTDer.UnionBlocks(a1, iq);
+			byte[] privateKeyInfo = ObjTDer.UnionBlocks(cero, module);
+			privateKeyInfo = ObjTDer.UnionBlocks(privateKeyInfo, exponent);
+			privateKeyInfo = ObjTDer.UnionBlocks(privateKeyInfo, d);
+			privateKeyInfo = ObjTDer.UnionBlocks(privateKeyInfo, p);
+			privateKeyInfo = ObjTDer.UnionBlocks(privateKeyInfo, q);
+			privateKeyInfo = ObjTDer.UnionBlocks(privateKeyInfo, dp);
+			privateKeyInfo = ObjTDer.UnionBlocks(privateKeyInfo, dq);
+			privateKeyInfo = ObjTDer.UnionBlocks(privateKeyInfo, iq);
 			
-			a1 = ObjTDer.EncodeItem( 0x30, 0x00, a1);
+			privateKeyInfo = ObjTDer.EncodeItem( 0x30, 0x00, privateKeyInfo);
 			
 			//ahora el sobre
-			byte[] a2 = ObjTDer.UnionBlocks(cero, TOids.RSAKeyEx);
-			a2 = ObjTDer.UnionBlocks(a2, ObjTDer.EncodeItem(0x04, 0x00, a1));
-			a2 = ObjTDer.EncodeItem(0x30, 0x00, a2);
+			byte[] privateKeyInfodata = ObjTDer.UnionBlocks(cero, TOids.RSAKeyEx);
+			privateKeyInfodata = ObjTDer.UnionBlocks(privateKeyInfodata, ObjTDer.EncodeItem(0x04, 0x00, privateKeyInfo));
+			privateKeyInfodata = ObjTDer.EncodeItem(0x30, 0x00, privateKeyInfodata);
 			
 
 			MD5CryptoServiceProvider oMD5 = new MD5CryptoServiceProvider();
 
 			//sal al azar; la llave sale de 2048 rondas de MD5 (PBES1)
-			byte[] keyDES8 = new byte[8]; 
-			new RNGCryptoServiceProvider().GetBytes(keyDES8);
+			byte[] salt = new byte[8]; 
+			new RNGCryptoServiceProvider().GetBytes(salt);
 			
-			byte[] keyDESB16 = ObjTDer.UnionBlocks(wordEncrypt, keyDES8);
-			byte[] md5 = oMD5.ComputeHash(keyDESB16);
+			byte[] passwordSalt = ObjTDer.UnionBlocks(wordEncrypt, salt);
+			byte[] md5 = oMD5.ComputeHash(passwordSalt);
 			for (int i = 1; i < 2048; i++)
 				md5 = oMD5.ComputeHash(md5);
 
 
 			//clave final y para la operacion
-			byte[] keyDES8B = new byte[8];
-			Array.Copy(md5, 0, keyDES8B, 0, 8);
+			byte[] key = new byte[8];
+			Array.Copy(md5, 0, key, 0, 8);
 			
 			//Control de paridad DES
 			for (int i = 0; i < 8; i++)
@@ -422,17 +422,17 @@ namespace TFielLib
 				{
 					int t = 1;
 					t <<= o;
-					if ((keyDES8B[i] & t) != 0)
+					if ((key[i] & t) != 0)
 						val++;
 				}
 				if (val % 2 == 0)
-					keyDES8B[i] = (byte)(keyDES8B[i] ^ 0x01);
+					key[i] = (byte)(key[i] ^ 0x01);
 
 			}
 			
 			//se saca el vector vi
-			byte[] VitKey = new byte[8];
-			Array.Copy(md5, 8, VitKey, 0, 8);
+			byte[] iv = new byte[8];
+			Array.Copy(md5, 8, iv, 0, 8);
 
 			//Rellenado de la oper
 			int cont = 0;
@@ -440,14 +440,14 @@ namespace TFielLib
 			//calculando el tamaño necesario
 			while (cont < 8)
 			{
-				if ((a2.Length + cont) % 8 == 0)
+				if ((privateKeyInfodata.Length + cont) % 8 == 0)
 					break;
 				cont++;
 			}
 			relleno = (cont == 0 ? 8 : cont);
-			byte[] subKey = new byte[a2.Length + relleno];
-			Array.Copy(a2, 0, subKey, 0, a2.Length);
-			cont = a2.Length;
+			byte[] subKey = new byte[privateKeyInfodata.Length + relleno];
+			Array.Copy(privateKeyInfodata, 0, subKey, 0, privateKeyInfodata.Length);
+			cont = privateKeyInfodata.Length;
 			while (cont < subKey.Length)
 			{
 				subKey[cont] = (byte)relleno;
@@ -458,7 +458,7 @@ namespace TFielLib
 			//ahora encryptando
 			DESCryptoServiceProvider DES = new DESCryptoServiceProvider();
 			DES.Padding = PaddingMode.None;
-			ICryptoTransform Encrypt = DES.CreateEncryptor(keyDES8B, VitKey);
+			ICryptoTransform Encrypt = DES.CreateEncryptor(key, iv);
 
 			byte[] encrypt = Encrypt.TransformFinalBlock(subKey, 0, subKey.Length);
 
@@ -466,11 +466,11 @@ namespace TFielLib
 
 
 			//de aqui hay que sacar la ultima oper
-			byte[] a3 = ObjTDer.EncodeItem(0x02, 0x00, new byte[] { 0x08, 0x00 });
-			byte[] a4 = ObjTDer.EncodeItem(0x04, 0x00, keyDES8);
-			byte[] a5 = ObjTDer.EncodeUnionBlocks(0x30, a4, a3);
-			a5 = ObjTDer.EncodeUnionBlocks(0x30, TOids.RSADesCbc, a5);
-			return ObjTDer.EncodeUnionBlocks(0x30, a5, encrypt);
+			byte[] iterationCount = ObjTDer.EncodeItem(0x02, 0x00, new byte[] { 0x08, 0x00 });
+			byte[] saltOctets = ObjTDer.EncodeItem(0x04, 0x00, salt);
+			byte[] encryptionAlgorithm = ObjTDer.EncodeUnionBlocks(0x30, saltOctets, iterationCount);
+			encryptionAlgorithm = ObjTDer.EncodeUnionBlocks(0x30, TOids.RSADesCbc, encryptionAlgorithm);
+			return ObjTDer.EncodeUnionBlocks(0x30, encryptionAlgorithm, encrypt);
 		}
 
 	}

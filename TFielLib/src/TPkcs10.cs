@@ -167,11 +167,11 @@ namespace TFielLib
             PrivateKey = GetPrivateKey(RSAParams, Encoding.ASCII.GetBytes(secretWord));
 
             XmlPrivateKey = RSA.ToXmlString(true);
-            byte[] evidenc = EncodeOids(oidData);
-            byte[] evidenc1 = EncodeChallengePassword(challengePassword);
-            Compendio = CreateCompendio(evidenc, PublicKey, evidenc1);
-            byte[] evidenc2 = SignData(kindSign, Compendio);
-            Requerimient = evidenc2 == null ? null : CreateRequeriment(kindSign, Compendio, evidenc2);
+            byte[] subjectDER = EncodeOids(oidData);
+            byte[] bChallenge = EncodeChallengePassword(challengePassword);
+            Compendio = CreateCompendio(subjectDER, PublicKey, bChallenge);
+            byte[] ReqSigned = SignData(kindSign, Compendio);
+            Requerimient = ReqSigned == null ? null : CreateRequeriment(kindSign, Compendio, ReqSigned);
         }
 
         public TPkcs10(int sizeKey, byte[] subject, byte[] challengePassword, string secretWord, byte kindSign)
@@ -181,27 +181,27 @@ namespace TFielLib
             PublicKey = GetPublicKey(RSAParams.Modulus, RSAParams.Exponent);
             PrivateKey = GetPrivateKey(RSAParams, Encoding.ASCII.GetBytes(secretWord));
 
-            byte[] evidenc = subject;
-            byte[] evidenc1 = EncodeChallengePassword(challengePassword);
+            byte[] subjectDER = subject;
+            byte[] bChallenge = EncodeChallengePassword(challengePassword);
 
-            Compendio = CreateCompendio(evidenc, PublicKey, evidenc1);
+            Compendio = CreateCompendio(subjectDER, PublicKey, bChallenge);
 
-            byte[] evidenc2 = SignData(kindSign, Compendio);
-            Requerimient = evidenc2 == null ? null : CreateRequeriment(kindSign, Compendio, evidenc2);
+            byte[] ReqSigned = SignData(kindSign, Compendio);
+            Requerimient = ReqSigned == null ? null : CreateRequeriment(kindSign, Compendio, ReqSigned);
         }
 
         public TPkcs10( byte[] subject, byte[] challengePassword, byte[] module, byte[] exponent )
         {
             PublicKey = GetPublicKey( module, exponent);
-            byte[] evidenc1 = EncodeChallengePassword(challengePassword);
-            Compendio = CreateCompendio(subject, PublicKey, evidenc1);
+            byte[] bChallenge = EncodeChallengePassword(challengePassword);
+            Compendio = CreateCompendio(subject, PublicKey, bChallenge);
         }
 
         public TPkcs10( byte[] subject, byte[] challengePassword, byte[] publicKey )
         {
 			PublicKey = publicKey;
-            byte[] evidenc1 = EncodeChallengePassword(challengePassword);
-            Compendio = CreateCompendio(subject, PublicKey, evidenc1);
+            byte[] bChallenge = EncodeChallengePassword(challengePassword);
+            Compendio = CreateCompendio(subject, PublicKey, bChallenge);
         }
 
         // So package can be create classic way
@@ -304,7 +304,7 @@ namespace TFielLib
             byte kindData;
 
             TDer der = new TDer();
-            byte[] evidenc = new byte[0];
+            byte[] subject = new byte[0];
 
 			for(int i = 0 ; i < oidData.Length ; i++ )
 			{
@@ -334,10 +334,10 @@ namespace TFielLib
 				byte[] value2 = der.EncodeItem(0x06, 0x00, GetBinName(oidData[i].Oid));
 				byte[] value3 = der.EncodeUnionBlocks(0x30, value2, value1);
 				byte[] value4 = der.EncodeItem(0x31, 0x00, value3);
-				evidenc = der.UnionBlocks( evidenc, value4);
+				subject = der.UnionBlocks( subject, value4);
 			}
 
-            return der.EncodeItem(0x30, 0x00, evidenc);
+            return der.EncodeItem(0x30, 0x00, subject);
         }
 
 
@@ -482,13 +482,13 @@ namespace TFielLib
 
         public string BytesToString(Byte kind, byte[] buffer)
         {
-            string evidenc = "";
+            string text = "";
 
             if (buffer == null)
-                return evidenc;
+                return text;
 
             if (buffer.Length <= 0)
-                return evidenc;
+                return text;
 
             if (kind == 30)
             {				
@@ -514,7 +514,7 @@ namespace TFielLib
 						else if( buffer[i] == 209)
 							strChar = "Ñ";
 
-						evidenc +=strChar;
+						text +=strChar;
 					}
 				}
 			}
@@ -542,7 +542,7 @@ namespace TFielLib
 						else if( buffer[i] == 209)
 							strChar = "Ñ";
 
-						evidenc +=strChar;
+						text +=strChar;
 					}
 				}
 			}
@@ -571,45 +571,45 @@ namespace TFielLib
 						else if( buffer[i] == 165)
 							strChar = "Ñ";
 
-						evidenc +=strChar;
+						text +=strChar;
 					}
 				}
 			}
             if (kind == 3)
             {
-                evidenc = Encoding.ASCII.GetString(buffer, 1, buffer.Length - 1);
+                text = Encoding.ASCII.GetString(buffer, 1, buffer.Length - 1);
             }
             if (kind == 12)
             {                
-                evidenc = Encoding.UTF8.GetString(buffer);
+                text = Encoding.UTF8.GetString(buffer);
             }
 
-            return evidenc;
+            return text;
         }
 
 		public static byte[] StringToBytes(string str )
 		{
-            byte[] evidenc = Encoding.ASCII.GetBytes(str);
+            byte[] bytes = Encoding.ASCII.GetBytes(str);
 
 			for(int i = 0 ; i < str.Length ; i++ )
 			{
 				if( str[i] == 'á')
-					evidenc[i]=0xe1;
+					bytes[i]=0xe1;
 				else if( str[i] == 'é')
-						evidenc[i]=0xe9;
+						bytes[i]=0xe9;
 				else if( str[i] == 'í')
-						evidenc[i]=0xed;
+						bytes[i]=0xed;
 				else if( str[i] == 'ó')
-						evidenc[i]=0xf3;
+						bytes[i]=0xf3;
 				else if( str[i] == 'ú')
-						evidenc[i]=0xfa;
+						bytes[i]=0xfa;
 				else if( str[i] == 'ñ')
-						evidenc[i]=0xf1;
+						bytes[i]=0xf1;
 				else if( str[i] == 'Ñ')
-						evidenc[i]=0xd1;				
+						bytes[i]=0xd1;				
 			}
 
-			return evidenc;
+			return bytes;
 		}        
 
         private byte[] GetPublicKey(byte[] module, byte[] exponent)
@@ -670,16 +670,16 @@ namespace TFielLib
             privateKeyInfodata = der.UnionBlocks(privateKeyInfodata, der.EncodeItem(0x04, 0x00, PrivateKeyInfo));
             privateKeyInfodata = der.EncodeItem(0x30, 0x00, privateKeyInfodata);            
             
-            TPkcs1 evidence = new TPkcs1();
+            TPkcs1 pkcs1 = new TPkcs1();
 
 
             // Random salt; the key comes from 2048 rounds of MD5 (PBES1)
-            byte[] temporalWordEncrypt = new byte[8];
-            new RNGCryptoServiceProvider().GetBytes(temporalWordEncrypt);
-            byte[] temporal = der.UnionBlocks(wordEncrypt, temporalWordEncrypt);
-			byte[] hash = evidence.Digest(temporal, TPkcs1.TDigest.Md5);
+            byte[] salt = new byte[8];
+            new RNGCryptoServiceProvider().GetBytes(salt);
+            byte[] passwordSalt = der.UnionBlocks(wordEncrypt, salt);
+			byte[] hash = pkcs1.Digest(passwordSalt, TPkcs1.TDigest.Md5);
             for (int i = 1; i < 2048; i++)
-                hash = evidence.Digest(hash, TPkcs1.TDigest.Md5);
+                hash = pkcs1.Digest(hash, TPkcs1.TDigest.Md5);
 
             // Key
             byte[] key = new byte[8];
@@ -702,8 +702,8 @@ namespace TFielLib
 			}
 
 			// Derivation Vector
-            byte[] iV = new byte[8];
-            Array.Copy(hash, 8, iV, 0, 8);
+            byte[] iv = new byte[8];
+            Array.Copy(hash, 8, iv, 0, 8);
 
             // DES Encrypt Cbc
             int numBytes=0;
@@ -713,24 +713,24 @@ namespace TFielLib
                     break;
             }
 
-            int evidence3 = numBytes == 0 ? 8 : numBytes ;
-            byte[] dataDes = new byte[privateKeyInfodata.Length + evidence3];
+            int padding = numBytes == 0 ? 8 : numBytes ;
+            byte[] dataDes = new byte[privateKeyInfodata.Length + padding];
             Array.Copy(privateKeyInfodata, 0, dataDes, 0, privateKeyInfodata.Length);
             for (numBytes = privateKeyInfodata.Length; numBytes < dataDes.Length; numBytes++)
             {
-                dataDes[numBytes] = Convert.ToByte(evidence3);
+                dataDes[numBytes] = Convert.ToByte(padding);
             }
             DESCryptoServiceProvider DES = new DESCryptoServiceProvider();
             DES.Padding = PaddingMode.None;
-            ICryptoTransform des = DES.CreateEncryptor(key, iV);
+            ICryptoTransform des = DES.CreateEncryptor(key, iv);
             byte[] privateKeyEncrypt = des.TransformFinalBlock(dataDes, 0, dataDes.Length);
             privateKeyEncrypt = der.EncodeItem(0x04, 0x00, privateKeyEncrypt);
 
-            byte[] x509EncryptedKeyInfo = der.EncodeItem(2, 0x00, new byte[2] {0x08, 0x00});
-            byte[] y509EncryptedKeyInfo = der.EncodeItem(0x04, 0x00, temporalWordEncrypt);
-            byte[] v509EncryptedKeyInfo = der.EncodeUnionBlocks(0x30, y509EncryptedKeyInfo, x509EncryptedKeyInfo);
-            v509EncryptedKeyInfo = der.EncodeUnionBlocks(0x30, RSADesCbc, v509EncryptedKeyInfo);
-            privateKeyInfodata = der.EncodeUnionBlocks(0x30, v509EncryptedKeyInfo, privateKeyEncrypt);
+            byte[] iterationCount = der.EncodeItem(2, 0x00, new byte[2] {0x08, 0x00});
+            byte[] saltOctets = der.EncodeItem(0x04, 0x00, salt);
+            byte[] encryptionAlgorithm = der.EncodeUnionBlocks(0x30, saltOctets, iterationCount);
+            encryptionAlgorithm = der.EncodeUnionBlocks(0x30, RSADesCbc, encryptionAlgorithm);
+            privateKeyInfodata = der.EncodeUnionBlocks(0x30, encryptionAlgorithm, privateKeyEncrypt);
 
             return privateKeyInfodata;
         }
@@ -742,8 +742,8 @@ namespace TFielLib
             Pkcs10Properties result = new Pkcs10Properties();
             result.Base64Pkcs10 = Convert.ToBase64String(bufferReq);
             result.PemPkcs10 = b64.Bin2PEM(bufferReq);
-            TPkcs1 evidenc = new TPkcs1();
-			result.HashPkcs10 = evidenc.Digest(bufferReq, TPkcs1.TDigest.Sha1);
+            TPkcs1 pkcs1 = new TPkcs1();
+			result.HashPkcs10 = pkcs1.Digest(bufferReq, TPkcs1.TDigest.Sha1);
 			result.Base64HashPkcs10 = Convert.ToBase64String(result.HashPkcs10);
             // quita la envoltura principal
             TDer der = new TDer();
@@ -780,13 +780,13 @@ namespace TFielLib
             try
             {
                 ArrayList arrayOids = new ArrayList();
-                byte[] evidenc1 = der.DecodeItem(result.SubjectBin);
+                byte[] subject = der.DecodeItem(result.SubjectBin);
 
                 byte[] bufferInf = null;
                 do
                 {
                     bufferInf = null;
-                    der.Separate2Block(evidenc1, out bufferInf, out evidenc1);
+                    der.Separate2Block(subject, out bufferInf, out subject);
 
                     if (bufferInf.Length <= 0)
                         break;
@@ -819,7 +819,7 @@ namespace TFielLib
                         oidData.kOid = kindOid.BitString;
 
                     arrayOids.Add(oidData);
-                } while (evidenc1.Length > 0);
+                } while (subject.Length > 0);
 				result.Oids = new OidData[arrayOids.Count];
 				for( int i = 0 ; i < arrayOids.Count ; i++ )
 				{
