@@ -125,20 +125,20 @@ namespace TFielLib
          trace = trace + "sizeOcsps: " + sizeOscps + "\n";
 
          // Each outer header takes a length equal to the sum of everything nested inside it. This
-         // sum must list exactly the parts written after the receipt header below. For example, if
+         // sum must list exactly the parts written after the signedDataSeq header below. For example, if
          // the contents add up to 300 bytes, the DER header is 30 82 01 2C, which is four bytes.
-         byte[] receipt = der.EncodeItem(0x30, Version.Length + tagDigest.Length + tagData.Length + Data.Length + rawCertificate.Length + sizeOscps + signerInfo.Length);
-         trace = trace + "Compendio sizeCompendio: " + receipt.Length + "\n";
+         byte[] signedDataSeq = der.EncodeItem(0x30, Version.Length + tagDigest.Length + tagData.Length + Data.Length + rawCertificate.Length + sizeOscps + signerInfo.Length);
+         trace = trace + "Compendio sizeCompendio: " + signedDataSeq.Length + "\n";
 
          // The explicit [0] wrapper holds the SEQUENCE, so its length also counts the SEQUENCE's
-         // own header (receipt.Length) on top of the inner contents.
-         byte[] tagComendio = der.EncodeItem(0xa0, receipt.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + rawCertificate.Length + sizeOscps + signerInfo.Length);
+         // own header (signedDataSeq.Length) on top of the inner contents.
+         byte[] tagComendio = der.EncodeItem(0xa0, signedDataSeq.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + rawCertificate.Length + sizeOscps + signerInfo.Length);
          trace = trace + "tagComendio: " + tagComendio.Length + "\n";
 
          // The outermost SEQUENCE holds the content-type prefix (SignedData) together with the [0]
          // wrapper and everything inside it. Adding or removing a written part means changing all
          // three sums.
-         byte[] all = der.EncodeItem(0x30, SignedData.Length + tagComendio.Length + receipt.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + rawCertificate.Length + sizeOscps +  signerInfo.Length);
+         byte[] all = der.EncodeItem(0x30, SignedData.Length + tagComendio.Length + signedDataSeq.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + rawCertificate.Length + sizeOscps +  signerInfo.Length);
          trace = trace + "heder: " + all.Length + "\n";
 
          MemoryStream stream = new MemoryStream();
@@ -151,7 +151,7 @@ namespace TFielLib
               stream.Write(all, 0, all.Length);
               stream.Write(SignedData, 0, SignedData.Length);
               stream.Write(tagComendio, 0, tagComendio.Length);
-              stream.Write(receipt, 0, receipt.Length);
+              stream.Write(signedDataSeq, 0, signedDataSeq.Length);
               stream.Write(Version, 0, Version.Length);
               stream.Write(tagDigest, 0, tagDigest.Length);
               stream.Write(tagData, 0, tagData.Length);
@@ -214,13 +214,13 @@ namespace TFielLib
          
          byte[] tagDigest = der.EncodeItem(0x31, 0x00, GetKindDigest(digest));
 
-         // This sum must match the parts written after the receipt header, from Version through
+         // This sum must match the parts written after the signedDataSeq header, from Version through
          // signerInfo.
-         byte[] receipt = der.EncodeItem(0x30, Version.Length + tagDigest.Length + tagData.Length + Data.Length + rawCertificate.Length + signerInfo.Length);
+         byte[] signedDataSeq = der.EncodeItem(0x30, Version.Length + tagDigest.Length + tagData.Length + Data.Length + rawCertificate.Length + signerInfo.Length);
 
-         byte[] tagComendio = der.EncodeItem(0xa0, receipt.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + rawCertificate.Length + signerInfo.Length);
+         byte[] tagComendio = der.EncodeItem(0xa0, signedDataSeq.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + rawCertificate.Length + signerInfo.Length);
 
-         byte[] all = der.EncodeItem(0x30, SignedData.Length + tagComendio.Length + receipt.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + rawCertificate.Length + signerInfo.Length);
+         byte[] all = der.EncodeItem(0x30, SignedData.Length + tagComendio.Length + signedDataSeq.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + rawCertificate.Length + signerInfo.Length);
 
          MemoryStream stream = new MemoryStream();
 
@@ -229,7 +229,7 @@ namespace TFielLib
             stream.Write(all, 0, all.Length);
             stream.Write(SignedData, 0, SignedData.Length);
             stream.Write(tagComendio, 0, tagComendio.Length);
-            stream.Write(receipt, 0, receipt.Length);
+            stream.Write(signedDataSeq, 0, signedDataSeq.Length);
             stream.Write(Version, 0, Version.Length);
             stream.Write(tagDigest, 0, tagDigest.Length);
             stream.Write(tagData, 0, tagData.Length);
@@ -297,11 +297,11 @@ namespace TFielLib
 
          int sizeOcsps = (bOscp == null) ? 0 : bOscp.Length;
 
-         byte[] receipt = der.EncodeItem(0x30, Version.Length + tagDigest.Length + tagData.Length + Data.Length + rawCertificate.Length + sizeOcsps + signerInfo.Length);
+         byte[] signedDataSeq = der.EncodeItem(0x30, Version.Length + tagDigest.Length + tagData.Length + Data.Length + rawCertificate.Length + sizeOcsps + signerInfo.Length);
 
-         byte[] tagComendio = der.EncodeItem(0xa0, receipt.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + rawCertificate.Length + sizeOcsps + signerInfo.Length);
+         byte[] tagComendio = der.EncodeItem(0xa0, signedDataSeq.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + rawCertificate.Length + sizeOcsps + signerInfo.Length);
 
-         byte[] all = der.EncodeItem(0x30, SignedData.Length + tagComendio.Length + receipt.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + rawCertificate.Length + sizeOcsps + signerInfo.Length);
+         byte[] all = der.EncodeItem(0x30, SignedData.Length + tagComendio.Length + signedDataSeq.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + rawCertificate.Length + sizeOcsps + signerInfo.Length);
 
          MemoryStream stream = new MemoryStream();
 
@@ -310,7 +310,7 @@ namespace TFielLib
                stream.Write(all, 0, all.Length);
                stream.Write(SignedData, 0, SignedData.Length);
                stream.Write(tagComendio, 0, tagComendio.Length);
-               stream.Write(receipt, 0, receipt.Length);
+               stream.Write(signedDataSeq, 0, signedDataSeq.Length);
                stream.Write(Version, 0, Version.Length);
                stream.Write(tagDigest, 0, tagDigest.Length);
                stream.Write(tagData, 0, tagData.Length);
@@ -405,11 +405,11 @@ namespace TFielLib
          byte[] tagData = der.EncodeItem(0x30, Data.Length + tagDataComendio.Length + tagDataDocument.Length + length);         
          byte[] tagDigest = der.EncodeItem(0x31, 0x00, GetKindDigest(digest));
 
-         byte[] receipt = der.EncodeItem(0x30, Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + signerInfo.Length);
+         byte[] signedDataSeq = der.EncodeItem(0x30, Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + signerInfo.Length);
 
-         byte[] tagComendio = der.EncodeItem(0xa0, receipt.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + signerInfo.Length);
+         byte[] tagComendio = der.EncodeItem(0xa0, signedDataSeq.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + signerInfo.Length);
 
-         byte[] all = der.EncodeItem(0x30, SignedData.Length + tagComendio.Length + receipt.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + signerInfo.Length);
+         byte[] all = der.EncodeItem(0x30, SignedData.Length + tagComendio.Length + signedDataSeq.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + signerInfo.Length);
 
          MemoryStream memoryStream = new MemoryStream();
 
@@ -418,7 +418,7 @@ namespace TFielLib
             memoryStream.Write(all, 0, all.Length);
             memoryStream.Write(SignedData, 0, SignedData.Length);
             memoryStream.Write(tagComendio, 0, tagComendio.Length);
-            memoryStream.Write(receipt, 0, receipt.Length);
+            memoryStream.Write(signedDataSeq, 0, signedDataSeq.Length);
             memoryStream.Write(Version, 0, Version.Length);
             memoryStream.Write(tagDigest, 0, tagDigest.Length);
             memoryStream.Write(tagData, 0, tagData.Length);
@@ -542,11 +542,11 @@ namespace TFielLib
          // the block is omitted.
          int osizeOcsps = (bOcsps == null) ? 0 : bOcsps.Length;
 
-         byte[] receipt = der.EncodeItem(0x30, Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + osizeOcsps+ signerInfo.Length);
+         byte[] signedDataSeq = der.EncodeItem(0x30, Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + osizeOcsps+ signerInfo.Length);
 
-         byte[] tagComendio = der.EncodeItem(0xa0, receipt.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + osizeOcsps+ signerInfo.Length);
+         byte[] tagComendio = der.EncodeItem(0xa0, signedDataSeq.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + osizeOcsps+ signerInfo.Length);
 
-         byte[] all = der.EncodeItem(0x30, SignedData.Length + tagComendio.Length + receipt.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + osizeOcsps + signerInfo.Length);
+         byte[] all = der.EncodeItem(0x30, SignedData.Length + tagComendio.Length + signedDataSeq.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + osizeOcsps + signerInfo.Length);
 
          MemoryStream memoryStream = new MemoryStream();
 
@@ -555,7 +555,7 @@ namespace TFielLib
             memoryStream.Write(all, 0, all.Length);
             memoryStream.Write(SignedData, 0, SignedData.Length);
             memoryStream.Write(tagComendio, 0, tagComendio.Length);
-            memoryStream.Write(receipt, 0, receipt.Length);
+            memoryStream.Write(signedDataSeq, 0, signedDataSeq.Length);
             memoryStream.Write(Version, 0, Version.Length);
             memoryStream.Write(tagDigest, 0, tagDigest.Length);
             memoryStream.Write(tagData, 0, tagData.Length);
@@ -659,11 +659,11 @@ namespace TFielLib
          byte[] tagData = der.EncodeItem(0x30, Data.Length + tagDataComendio.Length + tagDataDocument.Length + length);         
          byte[] tagDigest = der.EncodeItem(0x31, 0x00, GetKindDigest(digest));
 
-         byte[] receipt = der.EncodeItem(0x30, Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + signerInfo.Length);
+         byte[] signedDataSeq = der.EncodeItem(0x30, Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + signerInfo.Length);
 
-         byte[] tagComendio = der.EncodeItem(0xa0, receipt.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + signerInfo.Length);
+         byte[] tagComendio = der.EncodeItem(0xa0, signedDataSeq.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + signerInfo.Length);
 
-         byte[] all = der.EncodeItem(0x30, SignedData.Length + tagComendio.Length + receipt.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + signerInfo.Length);
+         byte[] all = der.EncodeItem(0x30, SignedData.Length + tagComendio.Length + signedDataSeq.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + signerInfo.Length);
 
          int state = 0x00;
          MemoryStream memoryStream = new MemoryStream();
@@ -673,7 +673,7 @@ namespace TFielLib
             memoryStream.Write(all, 0, all.Length);
             memoryStream.Write(SignedData, 0, SignedData.Length);
             memoryStream.Write(tagComendio, 0, tagComendio.Length);
-            memoryStream.Write(receipt, 0, receipt.Length);
+            memoryStream.Write(signedDataSeq, 0, signedDataSeq.Length);
             memoryStream.Write(Version, 0, Version.Length);
             memoryStream.Write(tagDigest, 0, tagDigest.Length);
             memoryStream.Write(tagData, 0, tagData.Length);
@@ -786,11 +786,11 @@ namespace TFielLib
 
          int sizeOcsps = (bocsps == null) ? 0 : bocsps.Length;
 
-         byte[] receipt = der.EncodeItem(0x30, Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + sizeOcsps + signerInfo.Length);
+         byte[] signedDataSeq = der.EncodeItem(0x30, Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + sizeOcsps + signerInfo.Length);
 
-         byte[] tagComendio = der.EncodeItem(0xa0, receipt.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + sizeOcsps + signerInfo.Length);
+         byte[] tagComendio = der.EncodeItem(0xa0, signedDataSeq.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + sizeOcsps + signerInfo.Length);
 
-         byte[] all = der.EncodeItem(0x30, SignedData.Length + tagComendio.Length + receipt.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + sizeOcsps +  signerInfo.Length);
+         byte[] all = der.EncodeItem(0x30, SignedData.Length + tagComendio.Length + signedDataSeq.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + sizeOcsps +  signerInfo.Length);
 
          int state = 0x00;
          MemoryStream memoryStream = new MemoryStream();
@@ -800,7 +800,7 @@ namespace TFielLib
             memoryStream.Write(all, 0, all.Length);
             memoryStream.Write(SignedData, 0, SignedData.Length);
             memoryStream.Write(tagComendio, 0, tagComendio.Length);
-            memoryStream.Write(receipt, 0, receipt.Length);
+            memoryStream.Write(signedDataSeq, 0, signedDataSeq.Length);
             memoryStream.Write(Version, 0, Version.Length);
             memoryStream.Write(tagDigest, 0, tagDigest.Length);
             memoryStream.Write(tagData, 0, tagData.Length);
@@ -899,11 +899,11 @@ namespace TFielLib
          byte[] tagData = der.EncodeItem(0x30, Data.Length + tagDataComendio.Length + tagDataDocument.Length + length);         
          byte[] tagDigest = der.EncodeItem(0x31, 0x00, GetKindDigest(digest));
 
-         byte[] receipt = der.EncodeItem(0x30, Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + signerInfo.Length);
+         byte[] signedDataSeq = der.EncodeItem(0x30, Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + signerInfo.Length);
 
-         byte[] tagComendio = der.EncodeItem(0xa0, receipt.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + signerInfo.Length);
+         byte[] tagComendio = der.EncodeItem(0xa0, signedDataSeq.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + signerInfo.Length);
 
-         byte[] all = der.EncodeItem(0x30, SignedData.Length + tagComendio.Length + receipt.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + signerInfo.Length);
+         byte[] all = der.EncodeItem(0x30, SignedData.Length + tagComendio.Length + signedDataSeq.Length + Version.Length + tagDigest.Length + tagData.Length + Data.Length + tagDataComendio.Length + tagDataDocument.Length + length + rawCertificate.Length + signerInfo.Length);
 
          MemoryStream memoryStream = new MemoryStream();
 
@@ -912,7 +912,7 @@ namespace TFielLib
             memoryStream.Write(all, 0, all.Length);
             memoryStream.Write(SignedData, 0, SignedData.Length);
             memoryStream.Write(tagComendio, 0, tagComendio.Length);
-            memoryStream.Write(receipt, 0, receipt.Length);
+            memoryStream.Write(signedDataSeq, 0, signedDataSeq.Length);
             memoryStream.Write(Version, 0, Version.Length);
             memoryStream.Write(tagDigest, 0, tagDigest.Length);
             memoryStream.Write(tagData, 0, tagData.Length);

@@ -39,14 +39,14 @@ namespace TFielLib
                 SignerInfos = oDer.UnionBlocks(SignerInfos, info.SignerInfos);
                 intKindDigest = info.KindDigest;
 
-                TPkcs7Information[] trans = GetInformation(info);
-                int state = trans[0].State;
+                TPkcs7Information[] information = GetInformation(info);
+                int state = information[0].State;
                 if (state != 0)
                     return null;
 
                 try
                 {
-                    byte[] pAuthenticated = oDer.DecodeItem(trans[0].AuthenticatedAttributes);
+                    byte[] pAuthenticated = oDer.DecodeItem(information[0].AuthenticatedAttributes);
                     while (true)
                     {
                         byte[] intProvAuthAtt = null;
@@ -99,12 +99,12 @@ namespace TFielLib
             byte[] pStrData = oDer.EncodeItem(0x30, (long)this.Data.Length);
             byte[] pArrayDigest = oDer.EncodeItem(0x31, 0x00, intKindDigest);
             int ilOcsp = Ocsps == null ? 0 : Ocsps.Length;
-            byte[] ssv3 = oDer.EncodeItem(0x30, (long)(this.Version.Length + pArrayDigest.Length +
+            byte[] signedDataSeq = oDer.EncodeItem(0x30, (long)(this.Version.Length + pArrayDigest.Length +
                 pStrData.Length + this.Data.Length + Certs.Length + ilOcsp + SignerInfos.Length));
-            byte[] sd = oDer.EncodeItem(0xA0, (long)(ssv3.Length + this.Version.Length + pArrayDigest.Length +
+            byte[] contentDataSeq = oDer.EncodeItem(0xA0, (long)(signedDataSeq.Length + this.Version.Length + pArrayDigest.Length +
                 pStrData.Length + this.Data.Length + Certs.Length + ilOcsp + SignerInfos.Length));
             byte[] daSIG = oDer.EncodeItem(0x30,
-                (long)(this.SignedData.Length + sd.Length + ssv3.Length + this.Version.Length + pArrayDigest.Length +
+                (long)(this.SignedData.Length + contentDataSeq.Length + signedDataSeq.Length + this.Version.Length + pArrayDigest.Length +
                 pStrData.Length + this.Data.Length + Certs.Length + ilOcsp + SignerInfos.Length));
 
             byte[] Bloques = null;
@@ -113,8 +113,8 @@ namespace TFielLib
             {
                 oMemory.Write(daSIG, 0, daSIG.Length);
                 oMemory.Write(this.SignedData, 0, this.SignedData.Length);
-                oMemory.Write(sd, 0, sd.Length);
-                oMemory.Write(ssv3, 0, ssv3.Length);
+                oMemory.Write(contentDataSeq, 0, contentDataSeq.Length);
+                oMemory.Write(signedDataSeq, 0, signedDataSeq.Length);
                 oMemory.Write(this.Version, 0, this.Version.Length);
                 oMemory.Write(pArrayDigest, 0, pArrayDigest.Length);
                 oMemory.Write(pStrData, 0, pStrData.Length);
@@ -167,15 +167,15 @@ namespace TFielLib
                 SignerInfos = oDer.UnionBlocks(SignerInfos, info.SignerInfos);
                 intKindDigest = info.KindDigest;
 
-                TPkcs7Information[] trans = GetInformation(info);
-                int state = trans[0].State;
+                TPkcs7Information[] information = GetInformation(info);
+                int state = information[0].State;
                 if (state != 0)
                     return null;
 
                 bool digestMatched = false;
                 try
                 {
-                    byte[] pAuthenticated = oDer.DecodeItem(trans[0].AuthenticatedAttributes);
+                    byte[] pAuthenticated = oDer.DecodeItem(information[0].AuthenticatedAttributes);
                     while (true)
                     {
                         byte[] intProvAuthAtt = null;
@@ -253,12 +253,12 @@ namespace TFielLib
                 (long)(this.Data.Length + pStrData.Length + Datos.Length + data.Length));
             byte[] pArrayDigest = oDer.EncodeItem(0x31, 0x00, intKindDigest);
             int ilOcsp = Ocsps == null ? 0 : Ocsps.Length;
-            byte[] ssv3 = oDer.EncodeItem(0x30,
+            byte[] signedDataSeq = oDer.EncodeItem(0x30,
                 (long)(this.Version.Length + pArrayDigest.Length + dataProv.Length + this.Data.Length + pStrData.Length
                 + Datos.Length + data.Length + Certs.Length + ilOcsp + SignerInfos.Length));
-            byte[] sd = oDer.EncodeItem(0xA0, (long)(ssv3.Length + this.Version.Length + pArrayDigest.Length + dataProv.Length +
+            byte[] contentDataSeq = oDer.EncodeItem(0xA0, (long)(signedDataSeq.Length + this.Version.Length + pArrayDigest.Length + dataProv.Length +
                 this.Data.Length + pStrData.Length + Datos.Length + data.Length + Certs.Length + ilOcsp + SignerInfos.Length));
-            byte[] daSIG = oDer.EncodeItem(0x30, (long)(this.SignedData.Length + sd.Length + ssv3.Length + this.Version.Length + pArrayDigest.Length + dataProv.Length +
+            byte[] daSIG = oDer.EncodeItem(0x30, (long)(this.SignedData.Length + contentDataSeq.Length + signedDataSeq.Length + this.Version.Length + pArrayDigest.Length + dataProv.Length +
                 this.Data.Length + pStrData.Length + Datos.Length + data.Length + Certs.Length + ilOcsp + SignerInfos.Length));
 
             byte[] Bloques = null;
@@ -267,8 +267,8 @@ namespace TFielLib
             {
                 oMemory.Write(daSIG, 0, daSIG.Length);
                 oMemory.Write(this.SignedData, 0, this.SignedData.Length);
-                oMemory.Write(sd, 0, sd.Length);
-                oMemory.Write(ssv3, 0, ssv3.Length);
+                oMemory.Write(contentDataSeq, 0, contentDataSeq.Length);
+                oMemory.Write(signedDataSeq, 0, signedDataSeq.Length);
                 oMemory.Write(this.Version, 0, this.Version.Length);
                 oMemory.Write(pArrayDigest, 0, pArrayDigest.Length);
                 oMemory.Write(dataProv, 0, dataProv.Length);
@@ -328,15 +328,15 @@ namespace TFielLib
                 SignerInfos = oDer.UnionBlocks(SignerInfos, info.SignerInfos);
                 intKindDigest = info.KindDigest;
 
-                TPkcs7Information[] trans = GetInformation(info);
-                int state = trans[0].State;
+                TPkcs7Information[] information = GetInformation(info);
+                int state = information[0].State;
                 if (state != 0)
                     return (state);
 
                 bool digestMatched = false;
                 try
                 {
-                    byte[] pAuthenticated = oDer.DecodeItem(trans[0].AuthenticatedAttributes);
+                    byte[] pAuthenticated = oDer.DecodeItem(information[0].AuthenticatedAttributes);
                     while (true)
                     {
                         byte[] intProvAuthAtt = null;
@@ -412,29 +412,29 @@ namespace TFielLib
             byte[] dataProv = oDer.EncodeItem(0x30, this.Data.Length + pStrData.Length + Datos.Length + lenData);
             byte[] pArrayDigest = oDer.EncodeItem(0x31, 0x00, intKindDigest);
             int ilOcsp = Ocsps == null ? 0 : Ocsps.Length;
-            byte[] ssv3 = oDer.EncodeItem(0x30,
+            byte[] signedDataSeq = oDer.EncodeItem(0x30,
                 this.Version.Length + pArrayDigest.Length + dataProv.Length + this.Data.Length
                 + pStrData.Length + Datos.Length + lenData + Certs.Length + ilOcsp + SignerInfos.Length);
-            byte[] sd = oDer.EncodeItem(0xA0, ssv3.Length + this.Version.Length + pArrayDigest.Length + dataProv.Length +
+            byte[] contentDataSeq = oDer.EncodeItem(0xA0, signedDataSeq.Length + this.Version.Length + pArrayDigest.Length + dataProv.Length +
                 this.Data.Length + pStrData.Length + Datos.Length + lenData + Certs.Length + ilOcsp + SignerInfos.Length);
-            byte[] daSIG = oDer.EncodeItem(0x30, this.SignedData.Length + sd.Length + ssv3.Length + this.Version.Length + pArrayDigest.Length + dataProv.Length +
+            byte[] daSIG = oDer.EncodeItem(0x30, this.SignedData.Length + contentDataSeq.Length + signedDataSeq.Length + this.Version.Length + pArrayDigest.Length + dataProv.Length +
                 this.Data.Length + pStrData.Length + Datos.Length + lenData + Certs.Length + ilOcsp + SignerInfos.Length);
 
             int ret = 0;
-            FileStream tar = null;
+            FileStream fsTarget = null;
             try
             {
-                tar = new FileStream(targetName, FileMode.Create, FileAccess.Write);
-                tar.Write(daSIG, 0, daSIG.Length);
-                tar.Write(this.SignedData, 0, this.SignedData.Length);
-                tar.Write(sd, 0, sd.Length);
-                tar.Write(ssv3, 0, ssv3.Length);
-                tar.Write(this.Version, 0, this.Version.Length);
-                tar.Write(pArrayDigest, 0, pArrayDigest.Length);
-                tar.Write(dataProv, 0, dataProv.Length);
-                tar.Write(this.Data, 0, this.Data.Length);
-                tar.Write(pStrData, 0, pStrData.Length);
-                tar.Write(Datos, 0, Datos.Length);
+                fsTarget = new FileStream(targetName, FileMode.Create, FileAccess.Write);
+                fsTarget.Write(daSIG, 0, daSIG.Length);
+                fsTarget.Write(this.SignedData, 0, this.SignedData.Length);
+                fsTarget.Write(contentDataSeq, 0, contentDataSeq.Length);
+                fsTarget.Write(signedDataSeq, 0, signedDataSeq.Length);
+                fsTarget.Write(this.Version, 0, this.Version.Length);
+                fsTarget.Write(pArrayDigest, 0, pArrayDigest.Length);
+                fsTarget.Write(dataProv, 0, dataProv.Length);
+                fsTarget.Write(this.Data, 0, this.Data.Length);
+                fsTarget.Write(pStrData, 0, pStrData.Length);
+                fsTarget.Write(Datos, 0, Datos.Length);
                 FileStream src = null;
                 try
                 {
@@ -445,7 +445,7 @@ namespace TFielLib
                     {
                         len = src.Read(buf, 0, buf.Length);
                         if (len > 0)
-                            tar.Write(buf, 0, len);
+                            fsTarget.Write(buf, 0, len);
                     } while (len >= buf.Length);
                 }
                 catch
@@ -460,10 +460,10 @@ namespace TFielLib
                 {
                 }
 
-                tar.Write(Certs, 0, Certs.Length);
+                fsTarget.Write(Certs, 0, Certs.Length);
                 if (Ocsps != null)
-                    tar.Write(Ocsps, 0, Ocsps.Length);
-                tar.Write(SignerInfos, 0, SignerInfos.Length);
+                    fsTarget.Write(Ocsps, 0, Ocsps.Length);
+                fsTarget.Write(SignerInfos, 0, SignerInfos.Length);
             }
             catch
             {
@@ -471,7 +471,7 @@ namespace TFielLib
             }
             try
             {
-                tar.Close();
+                fsTarget.Close();
             }
             catch
             {
@@ -517,15 +517,15 @@ namespace TFielLib
                 SignerInfos = oDer.UnionBlocks(SignerInfos, info.SignerInfos);
                 intKindDigest = info.KindDigest;
 
-                TPkcs7Information[] trans = GetInformation(info);
-                int state = trans[0].State;
+                TPkcs7Information[] information = GetInformation(info);
+                int state = information[0].State;
                 if (state != 0)
                     return (state);
 
                 bool digestMatched = false;
                 try
                 {
-                    byte[] pAuthenticated = oDer.DecodeItem(trans[0].AuthenticatedAttributes);
+                    byte[] pAuthenticated = oDer.DecodeItem(information[0].AuthenticatedAttributes);
                     while (true)
                     {
                         byte[] intProvAuthAtt = null;
@@ -605,29 +605,29 @@ namespace TFielLib
             byte[] dataProv = oDer.EncodeItem(0x30, this.Data.Length + pStrData.Length + Datos.Length + lenData);
             byte[] pArrayDigest = oDer.EncodeItem(0x31, 0x00, intKindDigest);
             int ilOcsp = Ocsps == null ? 0 : Ocsps.Length;
-            byte[] ssv3 = oDer.EncodeItem(0x30,
+            byte[] signedDataSeq = oDer.EncodeItem(0x30,
                 this.Version.Length + pArrayDigest.Length + dataProv.Length + this.Data.Length
                 + pStrData.Length + Datos.Length + lenData + Certs.Length + ilOcsp + SignerInfos.Length);
-            byte[] sd = oDer.EncodeItem(0xA0, ssv3.Length + this.Version.Length + pArrayDigest.Length + dataProv.Length +
+            byte[] contentDataSeq = oDer.EncodeItem(0xA0, signedDataSeq.Length + this.Version.Length + pArrayDigest.Length + dataProv.Length +
                 this.Data.Length + pStrData.Length + Datos.Length + lenData + Certs.Length + ilOcsp + SignerInfos.Length);
-            byte[] daSIG = oDer.EncodeItem(0x30, this.SignedData.Length + sd.Length + ssv3.Length + this.Version.Length + pArrayDigest.Length + dataProv.Length +
+            byte[] daSIG = oDer.EncodeItem(0x30, this.SignedData.Length + contentDataSeq.Length + signedDataSeq.Length + this.Version.Length + pArrayDigest.Length + dataProv.Length +
                 this.Data.Length + pStrData.Length + Datos.Length + lenData + Certs.Length + ilOcsp + SignerInfos.Length);
 
             int ret = 0;
-            FileStream tar = null;
+            FileStream fsTarget = null;
             try
             {
-                tar = new FileStream(targetName, FileMode.Create, FileAccess.Write);
-                tar.Write(daSIG, 0, daSIG.Length);
-                tar.Write(this.SignedData, 0, this.SignedData.Length);
-                tar.Write(sd, 0, sd.Length);
-                tar.Write(ssv3, 0, ssv3.Length);
-                tar.Write(this.Version, 0, this.Version.Length);
-                tar.Write(pArrayDigest, 0, pArrayDigest.Length);
-                tar.Write(dataProv, 0, dataProv.Length);
-                tar.Write(this.Data, 0, this.Data.Length);
-                tar.Write(pStrData, 0, pStrData.Length);
-                tar.Write(Datos, 0, Datos.Length);
+                fsTarget = new FileStream(targetName, FileMode.Create, FileAccess.Write);
+                fsTarget.Write(daSIG, 0, daSIG.Length);
+                fsTarget.Write(this.SignedData, 0, this.SignedData.Length);
+                fsTarget.Write(contentDataSeq, 0, contentDataSeq.Length);
+                fsTarget.Write(signedDataSeq, 0, signedDataSeq.Length);
+                fsTarget.Write(this.Version, 0, this.Version.Length);
+                fsTarget.Write(pArrayDigest, 0, pArrayDigest.Length);
+                fsTarget.Write(dataProv, 0, dataProv.Length);
+                fsTarget.Write(this.Data, 0, this.Data.Length);
+                fsTarget.Write(pStrData, 0, pStrData.Length);
+                fsTarget.Write(Datos, 0, Datos.Length);
                 FileStream src = null;
                 try
                 {
@@ -638,7 +638,7 @@ namespace TFielLib
                     {
                         len = src.Read(buf, 0, buf.Length);
                         if (len > 0)
-                            tar.Write(buf, 0, len);
+                            fsTarget.Write(buf, 0, len);
                     } while (len >= buf.Length);
                 }
                 catch
@@ -653,10 +653,10 @@ namespace TFielLib
                 {
                 }
 
-                tar.Write(Certs, 0, Certs.Length);
+                fsTarget.Write(Certs, 0, Certs.Length);
                 if (Ocsps != null)
-                    tar.Write(Ocsps, 0, Ocsps.Length);
-                tar.Write(SignerInfos, 0, SignerInfos.Length);
+                    fsTarget.Write(Ocsps, 0, Ocsps.Length);
+                fsTarget.Write(SignerInfos, 0, SignerInfos.Length);
             }
             catch
             {
@@ -664,7 +664,7 @@ namespace TFielLib
             }
             try
             {
-                tar.Close();
+                fsTarget.Close();
             }
             catch
             {
@@ -681,7 +681,7 @@ namespace TFielLib
             if (lenData <= 0)
                 return (-162);
             byte[] ocsps = null;
-            byte[] features = null;
+            byte[] certificates = null;
             byte[] signerInfos = null;
             byte[] intKindDigest = null;
 
@@ -705,15 +705,15 @@ namespace TFielLib
 
                 intKindDigest = info.KindDigest;
 
-                TPkcs7Information[] trans = GetInformation(info);
-                byte[] protoCert = trans[0].Certificate;
-                byte[] sign = oDer.EncodeItem(0x04, 0x00, trans[0].Sign);
-                string sellingTime = trans[0].DateTime;
-                string strData = trans[0].StrData;
-                string strSign = trans[0].StrSign;
-                byte[] ocsp = trans[0].Ocsp;
-                byte[] authenticatedAtt = trans[0].AuthenticatedAttributes;
-                int state = trans[0].State;
+                TPkcs7Information[] information = GetInformation(info);
+                byte[] protoCert = information[0].Certificate;
+                byte[] sign = oDer.EncodeItem(0x04, 0x00, information[0].Sign);
+                string sellingTime = information[0].DateTime;
+                string strData = information[0].StrData;
+                string strSign = information[0].StrSign;
+                byte[] ocsp = information[0].Ocsp;
+                byte[] authenticatedAtt = information[0].AuthenticatedAttributes;
+                int state = information[0].State;
                 if (state != 0)
                     return (state);
 
@@ -771,7 +771,7 @@ namespace TFielLib
 
                 TX509 x509 = new TX509();
                 TX509.CertificateProperties prop = x509.DecodeCertificate(protoCert);
-                features = oDer.UnionBlocks(features, protoCert);
+                certificates = oDer.UnionBlocks(certificates, protoCert);
 
                 byte[] signerInfo = SignerInfo(prop.IssuerBin, prop.Serie, dig, authenticatedAtt, sign);
                 signerInfos = oDer.UnionBlocks(signerInfos, signerInfo);
@@ -779,7 +779,7 @@ namespace TFielLib
                 ocsps = oDer.UnionBlocks(ocsps, ocsp);
             }
 
-            features = oDer.EncodeItem(0xA0, 0x00, features);
+            certificates = oDer.EncodeItem(0xA0, 0x00, certificates);
             signerInfos = oDer.EncodeItem(0x31, 0x00, signerInfos);
             ocsps = ocsps == null ? null : oDer.EncodeItem(0xA1, 0x00, ocsps);
 
@@ -788,13 +788,13 @@ namespace TFielLib
             byte[] dataProv = oDer.EncodeItem(0x30, this.Data.Length + pStrData.Length + Datos.Length + lenData);
             byte[] pArrayDigest = oDer.EncodeItem(0x31, 0x00, intKindDigest);
             int ilOcsp = ocsps == null ? 0 : ocsps.Length;
-            byte[] ssv3 = oDer.EncodeItem(0x30,
+            byte[] signedDataSeq = oDer.EncodeItem(0x30,
                 this.Version.Length + pArrayDigest.Length + dataProv.Length + this.Data.Length
-                + pStrData.Length + Datos.Length + lenData + features.Length + ilOcsp + signerInfos.Length);
-            byte[] sd = oDer.EncodeItem(0xA0, ssv3.Length + this.Version.Length + pArrayDigest.Length + dataProv.Length +
-                this.Data.Length + pStrData.Length + Datos.Length + lenData + features.Length + ilOcsp + signerInfos.Length);
-            byte[] daSIG = oDer.EncodeItem(0x30, this.SignedData.Length + sd.Length + ssv3.Length + this.Version.Length + pArrayDigest.Length + dataProv.Length +
-                this.Data.Length + pStrData.Length + Datos.Length + lenData + features.Length + ilOcsp + signerInfos.Length);
+                + pStrData.Length + Datos.Length + lenData + certificates.Length + ilOcsp + signerInfos.Length);
+            byte[] contentDataSeq = oDer.EncodeItem(0xA0, signedDataSeq.Length + this.Version.Length + pArrayDigest.Length + dataProv.Length +
+                this.Data.Length + pStrData.Length + Datos.Length + lenData + certificates.Length + ilOcsp + signerInfos.Length);
+            byte[] daSIG = oDer.EncodeItem(0x30, this.SignedData.Length + contentDataSeq.Length + signedDataSeq.Length + this.Version.Length + pArrayDigest.Length + dataProv.Length +
+                this.Data.Length + pStrData.Length + Datos.Length + lenData + certificates.Length + ilOcsp + signerInfos.Length);
 
             int ret = 0;
             FileStream os = null;
@@ -804,8 +804,8 @@ namespace TFielLib
                 os = new FileStream(targetName, FileMode.Create, FileAccess.Write);
                 os.Write(daSIG, 0, daSIG.Length);
                 os.Write(this.SignedData, 0, this.SignedData.Length);
-                os.Write(sd, 0, sd.Length);
-                os.Write(ssv3, 0, ssv3.Length);
+                os.Write(contentDataSeq, 0, contentDataSeq.Length);
+                os.Write(signedDataSeq, 0, signedDataSeq.Length);
                 os.Write(this.Version, 0, this.Version.Length);
                 os.Write(pArrayDigest, 0, pArrayDigest.Length);
                 os.Write(dataProv, 0, dataProv.Length);
@@ -838,7 +838,7 @@ namespace TFielLib
                 {
                 }
 
-                os.Write(features, 0, features.Length);
+                os.Write(certificates, 0, certificates.Length);
                 if (ocsps != null)
                     os.Write(ocsps, 0, ocsps.Length);
                 os.Write(signerInfos, 0, signerInfos.Length);
@@ -869,8 +869,8 @@ namespace TFielLib
             {
                 return (new TPkcs7V3Descript(-1));
             }
-            TItem mt = DecodeFileItem(ptr);
-            if (mt.Id != 48)
+            TItem item = DecodeFileItem(ptr);
+            if (item.Id != 48)
             {
                 try
                 {
@@ -882,8 +882,8 @@ namespace TFielLib
                 return (new TPkcs7V3Descript(-2));
             }
             TDer oDer = new TDer();
-            byte[] sd = DecodeFileBuffer(ptr);
-            if (!oDer.CompareArray(sd, SignedDataEx))
+            byte[] contentDataSeq = DecodeFileBuffer(ptr);
+            if (!oDer.CompareArray(contentDataSeq, SignedDataEx))
             {
                 try
                 {
@@ -894,8 +894,8 @@ namespace TFielLib
                 }
                 return (new TPkcs7V3Descript(-3));
             }
-            mt = DecodeFileItem(ptr);
-            if (mt.Id != 160)
+            item = DecodeFileItem(ptr);
+            if (item.Id != 160)
             {
                 try
                 {
@@ -906,8 +906,8 @@ namespace TFielLib
                 }
                 return (new TPkcs7V3Descript(-4));
             }
-            mt = DecodeFileItem(ptr);
-            if (mt.Id != 48)
+            item = DecodeFileItem(ptr);
+            if (item.Id != 48)
             {
                 try
                 {
@@ -918,8 +918,8 @@ namespace TFielLib
                 }
                 return (new TPkcs7V3Descript(-5));
             }
-            byte[] ssv3 = DecodeFileBuffer(ptr);
-            if (ssv3[0] != 1)
+            byte[] signedDataSeq = DecodeFileBuffer(ptr);
+            if (signedDataSeq[0] != 1)
             {
                 try
                 {
@@ -932,8 +932,8 @@ namespace TFielLib
             }
             int idsd = 0;
             byte[] pArrayDigest = DecodeFileBuffer(ptr);
-            mt = DecodeFileItem(ptr);
-            if (mt.Id != 48)
+            item = DecodeFileItem(ptr);
+            if (item.Id != 48)
             {
                 try
                 {
@@ -944,7 +944,7 @@ namespace TFielLib
                 }
                 return (new TPkcs7V3Descript(-8, pArrayDigest));
             }
-            if (mt.SizeBuffer == 0)
+            if (item.SizeBuffer == 0)
                 idsd++;
             byte[] dataProv = DecodeFileBuffer(ptr);
             if (!oDer.CompareArray(dataProv, DataEx))
@@ -958,10 +958,10 @@ namespace TFielLib
                 }
                 return (new TPkcs7V3Descript(-9, pArrayDigest));
             }
-            mt = DecodeFileItem(ptr);
-            if (mt.Id != 00)
+            item = DecodeFileItem(ptr);
+            if (item.Id != 00)
             {
-                if (mt.Id != 160)
+                if (item.Id != 160)
                 {
                     try
                     {
@@ -972,7 +972,7 @@ namespace TFielLib
                     }
                     return (new TPkcs7V3Descript(-10, pArrayDigest));
                 }
-                if (mt.SizeBuffer == 0)
+                if (item.SizeBuffer == 0)
                     idsd++;
                 FileStream fs = null;
                 try
@@ -992,10 +992,10 @@ namespace TFielLib
                     }
                     return (new TPkcs7V3Descript(-13, pArrayDigest));
                 }
-                mt = DecodeFileItem(ptr);
-                if (mt.Id == 04)
+                item = DecodeFileItem(ptr);
+                if (item.Id == 04)
                 {
-                    int flen = mt.SizeBuffer;
+                    int flen = item.SizeBuffer;
                     byte[] buf = new byte[flen >= 9000 ? 9000 : flen];
                     int tamBuf;
                     do
@@ -1043,7 +1043,7 @@ namespace TFielLib
                     for (int i = 0; i < idsd; i++)
                         DecodeFileBuffer(ptr);
                 }
-                if (mt.Id == 0x24)
+                if (item.Id == 0x24)
                 {
                     while (true)
                     {
@@ -1082,10 +1082,10 @@ namespace TFielLib
             byte[] Ocsps = null;
             while (true)
             {
-                mt = DecodeFileItem(ptr);
-                if (mt.Id == 160)
+                item = DecodeFileItem(ptr);
+                if (item.Id == 160)
                 {
-                    if (mt.SizeBuffer == 0)
+                    if (item.SizeBuffer == 0)
                     {
                         while (true)
                         {
@@ -1098,19 +1098,19 @@ namespace TFielLib
                     }
                     else
                     {
-                        Certs = new byte[mt.SizeBuffer];
+                        Certs = new byte[item.SizeBuffer];
                         try
                         {
-                            ptr.Read(Certs, 0, mt.SizeBuffer);
+                            ptr.Read(Certs, 0, item.SizeBuffer);
                         }
                         catch
                         {
                         }
                     }
                 }
-                else if (mt.Id == 161)
+                else if (item.Id == 161)
                 {
-                    if (mt.SizeBuffer == 0)
+                    if (item.SizeBuffer == 0)
                     {
                         while (true)
                         {
@@ -1123,19 +1123,19 @@ namespace TFielLib
                     }
                     else
                     {
-                        Ocsps = new byte[mt.SizeBuffer];
+                        Ocsps = new byte[item.SizeBuffer];
                         try
                         {
-                            ptr.Read(Ocsps, 0, mt.SizeBuffer);
+                            ptr.Read(Ocsps, 0, item.SizeBuffer);
                         }
                         catch
                         {
                         }
                     }
                 }
-                else if (mt.Id == 49)
+                else if (item.Id == 49)
                 {
-                    if (mt.SizeBuffer == 0)
+                    if (item.SizeBuffer == 0)
                     {
                         while (true)
                         {
@@ -1148,10 +1148,10 @@ namespace TFielLib
                     }
                     else
                     {
-                        SignerInfos = new byte[mt.SizeBuffer];
+                        SignerInfos = new byte[item.SizeBuffer];
                         try
                         {
-                            ptr.Read(SignerInfos, 0, mt.SizeBuffer);
+                            ptr.Read(SignerInfos, 0, item.SizeBuffer);
                         }
                         catch
                         {
