@@ -46,36 +46,36 @@ namespace TFielLib
 					string strSerial = dataTable.Rows[i].ItemArray[0].ToString();
                     string strDate = dataTable.Rows[i].ItemArray[1].ToString();
 
-					TDer th = new TDer();
+					TDer der = new TDer();
 
 					TSerial a_cert_revoc_serial = new TSerial(strSerial);
-					byte []aux = th.EncodeItem(2,0,a_cert_revoc_serial.serial);
+					byte []aux = der.EncodeItem(2,0,a_cert_revoc_serial.serial);
 
 					STime revDate = new STime(strDate, STime.KindDate.GMT);
 					byte []stimebin = revDate.EncodeDate();
 
-					aux = th.EncodeUnionBlocks(48,aux,stimebin);
-					revocateList = th.UnionBlocks(revocateList, aux);
+					aux = der.EncodeUnionBlocks(48,aux,stimebin);
+					revocateList = der.UnionBlocks(revocateList, aux);
 				}
 			}
 			if(revocateList != null)
 			{
-				TDer th = new TDer();
-				revocateList = 	th.EncodeItem(48,0,revocateList);
+				TDer der = new TDer();
+				revocateList = 	der.EncodeItem(48,0,revocateList);
 			}
 		}
 
 		public TCrl(byte []dataCrl)
 		{
-			TDer th = new TDer();
+			TDer der = new TDer();
 
-			byte []pubKeyInfo = th.DecodeItem(dataCrl);
-			th.Separate2Block(pubKeyInfo, out Compendio, out CrlSign);
+			byte []pubKeyInfo = der.DecodeItem(dataCrl);
+			der.Separate2Block(pubKeyInfo, out Compendio, out CrlSign);
 
 			byte []tipoClave = null;
-			byte []aux = th.DecodeItem(Compendio);
+			byte []aux = der.DecodeItem(Compendio);
 
-			th.Separate2Block(aux, out tipoClave, out aux);
+			der.Separate2Block(aux, out tipoClave, out aux);
 			if(tipoClave[0] != 0x02)
 			{
 				return;
@@ -86,16 +86,16 @@ namespace TFielLib
 			byte []nDate = null;
 			byte []xDate = null;
 
-			th.Separate2Block(aux, out tmpOidDigest, out aux);
-			th.Separate2Block(aux, out monoUsuario, out aux);
-			th.Separate2Block(aux, out nDate, out aux);
+			der.Separate2Block(aux, out tmpOidDigest, out aux);
+			der.Separate2Block(aux, out monoUsuario, out aux);
+			der.Separate2Block(aux, out nDate, out aux);
 
 			if(nDate[0] != 0x17)
 			{
 				return;
 			}
 
-			th.Separate2Block(aux, out xDate, out aux);
+			der.Separate2Block(aux, out xDate, out aux);
 			if(xDate[0] != 0x17)
 			{
 				return;
@@ -106,7 +106,7 @@ namespace TFielLib
 			DateTimeNext = GetDate(xDate);
 
 			byte []cert_revoc = null;
-			th.Separate2Block(aux, out revocateList, out cert_revoc);
+			der.Separate2Block(aux, out revocateList, out cert_revoc);
 			if(revocateList[0] == 0xa0)
 			{
 				cert_revoc = revocateList;
@@ -115,21 +115,21 @@ namespace TFielLib
 
 			if(cert_revoc != null)
 			{
-				cert_revoc = th.DecodeItem(cert_revoc);
-				cert_revoc = th.DecodeItem(cert_revoc);
+				cert_revoc = der.DecodeItem(cert_revoc);
+				cert_revoc = der.DecodeItem(cert_revoc);
 				byte []see = null;
-				th.Separate2Block(cert_revoc, out see, out cert_revoc);
+				der.Separate2Block(cert_revoc, out see, out cert_revoc);
 				if(see != null)
 				{
-					see = th.DecodeItem(see);
+					see = der.DecodeItem(see);
 					byte []extension_valor = null;
-					th.Separate2Block(see, out extension_valor, out see);
-					if(th.CompareArray(extension_valor, NoCrlEx))
+					der.Separate2Block(see, out extension_valor, out see);
+					if(der.CompareArray(extension_valor, NoCrlEx))
 					{
-						see = th.DecodeItem(see);
+						see = der.DecodeItem(see);
 						if(see[0] == 0x02)
 						{
-							see = th.DecodeItem(see);
+							see = der.DecodeItem(see);
 						}
 					}
 				}
@@ -194,57 +194,57 @@ namespace TFielLib
 			STime stimeNext = new STime(next, STime.KindDate.GMT);
 			byte []timeNext = stimeNext.EncodeDate();
 
-			TDer th = new TDer();
+			TDer der = new TDer();
 
-			byte []aux = th.LongToBytes(noCrl);
-			aux = th.EncodeInteger(0x02, aux);
-			aux = th.EncodeItem(0x04, 0, aux);
+			byte []aux = der.LongToBytes(noCrl);
+			aux = der.EncodeInteger(0x02, aux);
+			aux = der.EncodeItem(0x04, 0, aux);
 
-			byte []extension_no_crl = th.EncodeUnionBlocks(0x30, NoCrlEx, aux);
+			byte []extension_no_crl = der.EncodeUnionBlocks(0x30, NoCrlEx, aux);
 
 			byte []no_crl = null;
-			no_crl = th.UnionBlocks(no_crl, extension_no_crl);
-			no_crl = th.EncodeItem(0x30, 0, no_crl);
-			no_crl = th.EncodeItem(0xa0, 0, no_crl);
+			no_crl = der.UnionBlocks(no_crl, extension_no_crl);
+			no_crl = der.EncodeItem(0x30, 0, no_crl);
+			no_crl = der.EncodeItem(0xa0, 0, no_crl);
 
-			Compendio = th.UnionBlocks(VerCrlEx, oidDigest);
-			Compendio = th.UnionBlocks(Compendio, subject);
-			Compendio = th.UnionBlocks(Compendio, timeNow);
-			Compendio = th.UnionBlocks(Compendio, timeNext);
+			Compendio = der.UnionBlocks(VerCrlEx, oidDigest);
+			Compendio = der.UnionBlocks(Compendio, subject);
+			Compendio = der.UnionBlocks(Compendio, timeNow);
+			Compendio = der.UnionBlocks(Compendio, timeNext);
 
 			if(revocateList != null)
 			{
-				Compendio = th.UnionBlocks(Compendio, this.revocateList);
+				Compendio = der.UnionBlocks(Compendio, this.revocateList);
 			}
 
-			Compendio = th.UnionBlocks(Compendio, no_crl);
+			Compendio = der.UnionBlocks(Compendio, no_crl);
 
-			Compendio = th.EncodeItem(48, 0, Compendio);
+			Compendio = der.EncodeItem(48, 0, Compendio);
 			return Compendio;
 		}
 
 		public byte []CreateCrl(byte []compendioSigned)
 		{
-			TDer th = new TDer();
-			byte []signature = th.EncodeItem(0x03, 0x01, compendioSigned);
+			TDer der = new TDer();
+			byte []signature = der.EncodeItem(0x03, 0x01, compendioSigned);
 
-			byte []aux = th.UnionBlocks(Compendio, oidDigest);
-			return th.EncodeUnionBlocks(0x30, aux, signature);
+			byte []aux = der.UnionBlocks(Compendio, oidDigest);
+			return der.EncodeUnionBlocks(0x30, aux, signature);
 		}
 
 		public RevocateCert []GetRevocateList()
 		{
 			ArrayList arrayList = new ArrayList();
-			TDer th;
+			TDer der;
 			byte []Lista, Items;
 			try
 			{
-				th = new TDer();
-				Lista = th.DecodeItem(revocateList);
+				der = new TDer();
+				Lista = der.DecodeItem(revocateList);
 				do
 				{
 					Items = null;
-					th.Separate2Block(Lista, out Items, out Lista);
+					der.Separate2Block(Lista, out Items, out Lista);
 					if(Items != null)
 					{
 						arrayList.Add(Items);

@@ -26,20 +26,20 @@ namespace TFielLib
 			if(digestValue==null)
 				return null;
 			
-			X509Certificate2 pfr = new X509Certificate2(pfx,password);
-			if(pfr==null)
+			X509Certificate2 certificate = new X509Certificate2(pfx,password);
+			if(certificate==null)
 				return null;
 
 
 			byte[] authenticatedAttributes = AuthenticatedAttributes(GetDateZ(),digestValue,data,signedData);
 			authenticatedAttributes[0] = 0x31;
 
-			byte[] signature = objPkcs1.Signature(pfr,authenticatedAttributes,digest);
+			byte[] signature = objPkcs1.Signature(certificate,authenticatedAttributes,digest);
 			if(signature==null)
 				return null;
 
 			TX509 objTX509 							= new TX509();
-			TX509.CertificateProperties 		objCertificateProperties= objTX509.DecodeCertificate(pfr.RawData);
+			TX509.CertificateProperties 		objCertificateProperties= objTX509.DecodeCertificate(certificate.RawData);
 
 			//Sube DER
 			byte[] ocsp = GetOcspExt(objCertificateProperties.Serie,extended);
@@ -49,7 +49,7 @@ namespace TFielLib
 			TDer objTDer = new TDer();
 			//Bajar DER
 
-			byte[] certificates = objTDer.EncodeItem(0xa0,0x00,pfr.RawData);
+			byte[] certificates = objTDer.EncodeItem(0xa0,0x00,certificate.RawData);
 			byte[] ocsps;
 			if(ocsp.Length==0)	ocsps = null;
 			else				ocsps = objTDer.EncodeItem(0xa1,0x00,ocsp);
@@ -86,13 +86,13 @@ namespace TFielLib
 
 			//Internal CONTEXT::0 OVERHEAD
 			byte[] primerContext = objTDer.EncodeItem(0xa0,signedSequence.Length + Version.Length + digestAlgorithms.Length + contentInfo.Length +Data.Length + cs.Length + octet.Length + dt + certificates.Length + certLen + signerInfo.Length);
-			byte[] segundoContext = objTDer.EncodeItem(0x30,this.SignedData.Length + primerContext.Length + signedSequence.Length   + Version.Length + digestAlgorithms.Length + contentInfo.Length +Data.Length + cs.Length + octet.Length + dt + certificates.Length + certLen + signerInfo.Length);
+			byte[] outerSequence = objTDer.EncodeItem(0x30,this.SignedData.Length + primerContext.Length + signedSequence.Length   + Version.Length + digestAlgorithms.Length + contentInfo.Length +Data.Length + cs.Length + octet.Length + dt + certificates.Length + certLen + signerInfo.Length);
 
 			//Creación del Pkcs7
 			MemoryStream outputPkcs7	= new MemoryStream();
 			try
 			{
-				outputPkcs7.Write(segundoContext,0,segundoContext.Length);
+				outputPkcs7.Write(outerSequence,0,outerSequence.Length);
 				outputPkcs7.Write(SignedData,0,SignedData.Length);
 				outputPkcs7.Write(primerContext,0,primerContext.Length);
 				outputPkcs7.Write(signedSequence,0,signedSequence.Length);
@@ -163,13 +163,13 @@ namespace TFielLib
 
 			//Internal CONTEXT::0 OVERHEAD
 			byte[] primerContext = objTDer.EncodeItem(0xa0,signedData.Length + Version.Length + digestAlgorithms.Length + contentInfo.Length +Data.Length + cs.Length + octet.Length + dt + certificates.Length + signerInfo.Length);
-			byte[] segundoContext = objTDer.EncodeItem(0x30,this.SignedData.Length + primerContext.Length + signedData.Length   + Version.Length + digestAlgorithms.Length + contentInfo.Length +Data.Length + cs.Length + octet.Length + dt + certificates.Length + signerInfo.Length);
+			byte[] outerSequence = objTDer.EncodeItem(0x30,this.SignedData.Length + primerContext.Length + signedData.Length   + Version.Length + digestAlgorithms.Length + contentInfo.Length +Data.Length + cs.Length + octet.Length + dt + certificates.Length + signerInfo.Length);
 
 			//Creación del Pkcs7
 			MemoryStream outputPkcs7	= new MemoryStream();
 			try
 			{
-				outputPkcs7.Write(segundoContext,0,segundoContext.Length);
+				outputPkcs7.Write(outerSequence,0,outerSequence.Length);
 				outputPkcs7.Write(SignedData,0,SignedData.Length);
 				outputPkcs7.Write(primerContext,0,primerContext.Length);
 				outputPkcs7.Write(signedData,0,signedData.Length);
@@ -239,13 +239,13 @@ namespace TFielLib
 
 			//Internal CONTEXT::0 OVERHEAD
 			byte[] primerContext = objTDer.EncodeItem(0xa0,signedData.Length + Version.Length + digestAlgorithms.Length + contentInfo.Length +Data.Length + cs.Length + octet.Length + dt + certificates.Length + signerInfo.Length);
-			byte[] segundoContext = objTDer.EncodeItem(0x30,this.SignedData.Length + primerContext.Length + signedData.Length   + Version.Length + digestAlgorithms.Length + contentInfo.Length +Data.Length + cs.Length + octet.Length + dt + certificates.Length + signerInfo.Length);
+			byte[] outerSequence = objTDer.EncodeItem(0x30,this.SignedData.Length + primerContext.Length + signedData.Length   + Version.Length + digestAlgorithms.Length + contentInfo.Length +Data.Length + cs.Length + octet.Length + dt + certificates.Length + signerInfo.Length);
 
 			//Creación del Pkcs7
 			MemoryStream outputPkcs7	= new MemoryStream();
 			try
 			{
-				outputPkcs7.Write(segundoContext,0,segundoContext.Length);
+				outputPkcs7.Write(outerSequence,0,outerSequence.Length);
 				outputPkcs7.Write(SignedData,0,SignedData.Length);
 				outputPkcs7.Write(primerContext,0,primerContext.Length);
 				outputPkcs7.Write(signedData,0,signedData.Length);
@@ -330,13 +330,13 @@ namespace TFielLib
 
 			//Internal CONTEXT::0 OVERHEAD
 			byte[] primerContext = objTDer.EncodeItem(0xa0,signedSequence.Length + Version.Length + digestAlgorithms.Length + contentInfo.Length +Data.Length + cs.Length + octet.Length + dt + certificates.Length + signerInfo.Length);
-			byte[] segundoContext = objTDer.EncodeItem(0x30,this.SignedData.Length + primerContext.Length + signedSequence.Length   + Version.Length + digestAlgorithms.Length + contentInfo.Length +Data.Length + cs.Length + octet.Length + dt  + certificates.Length + signerInfo.Length);
+			byte[] outerSequence = objTDer.EncodeItem(0x30,this.SignedData.Length + primerContext.Length + signedSequence.Length   + Version.Length + digestAlgorithms.Length + contentInfo.Length +Data.Length + cs.Length + octet.Length + dt  + certificates.Length + signerInfo.Length);
 
 			//Creación del Pkcs7
 			MemoryStream outputPkcs7	= new MemoryStream();
 			try
 			{
-				outputPkcs7.Write(segundoContext,0,segundoContext.Length);
+				outputPkcs7.Write(outerSequence,0,outerSequence.Length);
 				outputPkcs7.Write(SignedData,0,SignedData.Length);
 				outputPkcs7.Write(primerContext,0,primerContext.Length);
 				outputPkcs7.Write(signedSequence,0,signedSequence.Length);
@@ -432,13 +432,13 @@ namespace TFielLib
 
 			//Internal CONTEXT::0 OVERHEAD
 			byte[] primerContext = objTDer.EncodeItem(0xa0,signedSequence.Length + Version.Length + digestAlgorithms.Length + contentInfo.Length +Data.Length + cs.Length + octet.Length + dt + certificates.Length +certLen+ signerInfo.Length);
-			byte[] segundoContext = objTDer.EncodeItem(0x30,this.SignedData.Length + primerContext.Length + signedSequence.Length   + Version.Length + digestAlgorithms.Length + contentInfo.Length +Data.Length + cs.Length + octet.Length + dt  + certificates.Length +certLen+ signerInfo.Length);
+			byte[] outerSequence = objTDer.EncodeItem(0x30,this.SignedData.Length + primerContext.Length + signedSequence.Length   + Version.Length + digestAlgorithms.Length + contentInfo.Length +Data.Length + cs.Length + octet.Length + dt  + certificates.Length +certLen+ signerInfo.Length);
 
 			//Creación del Pkcs7
 			MemoryStream outputPkcs7	= new MemoryStream();
 			try
 			{
-				outputPkcs7.Write(segundoContext,0,segundoContext.Length);
+				outputPkcs7.Write(outerSequence,0,outerSequence.Length);
 				outputPkcs7.Write(SignedData,0,SignedData.Length);
 				outputPkcs7.Write(primerContext,0,primerContext.Length);
 				outputPkcs7.Write(signedSequence,0,signedSequence.Length);
@@ -691,7 +691,7 @@ namespace TFielLib
 			                                           contentInfo.Length +Data.Length + cs.Length + octet.Length + dt + 
 			                                           certificates.Length + signerInfos.Length);
 			
-			byte[] segundoContext = objTDer.EncodeItem(0x30,this.SignedData.Length + primerContext.Length + signedSequence.Length   + 
+			byte[] outerSequence = objTDer.EncodeItem(0x30,this.SignedData.Length + primerContext.Length + signedSequence.Length   + 
 			                                           Version.Length + digestAlgorithms.Length + contentInfo.Length + 
 			                                           Data.Length + cs.Length + octet.Length + dt + certificates.Length + 
 			                                           signerInfos.Length);
@@ -703,7 +703,7 @@ namespace TFielLib
 			try
 			{
 				outputPkcs7 = new FileStream(fileTargetName,FileMode.Create,FileAccess.Write);
-				outputPkcs7.Write(segundoContext,0,segundoContext.Length);
+				outputPkcs7.Write(outerSequence,0,outerSequence.Length);
 				outputPkcs7.Write(SignedData,0,SignedData.Length);
 				outputPkcs7.Write(primerContext,0,primerContext.Length);
 				outputPkcs7.Write(signedSequence,0,signedSequence.Length);
@@ -825,7 +825,7 @@ namespace TFielLib
 			                                           contentInfo.Length +Data.Length + cs.Length + octet.Length + dt + 
 			                                           certificates.Length + lgTam + signerInfos.Length);
 			
-			byte[] segundoContext = objTDer.EncodeItem(0x30,this.SignedData.Length + primerContext.Length + signedSequence.Length   + 
+			byte[] outerSequence = objTDer.EncodeItem(0x30,this.SignedData.Length + primerContext.Length + signedSequence.Length   + 
 			                                           Version.Length + digestAlgorithms.Length + contentInfo.Length + 
 			                                           Data.Length + cs.Length + octet.Length + dt + certificates.Length + 
 			                                           lgTam + signerInfos.Length);
@@ -837,7 +837,7 @@ namespace TFielLib
 			try
 			{
 				outputPkcs7 = new FileStream(fileTargetName,FileMode.Create,FileAccess.Write);
-				outputPkcs7.Write(segundoContext,0,segundoContext.Length);
+				outputPkcs7.Write(outerSequence,0,outerSequence.Length);
 				outputPkcs7.Write(SignedData,0,SignedData.Length);
 				outputPkcs7.Write(primerContext,0,primerContext.Length);
 				outputPkcs7.Write(signedSequence,0,signedSequence.Length);
@@ -951,7 +951,7 @@ namespace TFielLib
 			                                           contentInfo.Length +Data.Length + cs.Length + octet.Length + dt + 
 			                                           certificates.Length + signerInfos.Length);
 			
-			byte[] segundoContext = objTDer.EncodeItem(0x30,this.SignedData.Length + primerContext.Length + signedSequence.Length   + 
+			byte[] outerSequence = objTDer.EncodeItem(0x30,this.SignedData.Length + primerContext.Length + signedSequence.Length   + 
 			                                           Version.Length + digestAlgorithms.Length + contentInfo.Length + 
 			                                           Data.Length + cs.Length + octet.Length + dt + certificates.Length + 
 			                                           signerInfos.Length);
@@ -963,7 +963,7 @@ namespace TFielLib
 			try
 			{
 				outputPkcs7 = new FileStream(fileTargetName,FileMode.Create,FileAccess.Write);
-				outputPkcs7.Write(segundoContext,0,segundoContext.Length);
+				outputPkcs7.Write(outerSequence,0,outerSequence.Length);
 				outputPkcs7.Write(SignedData,0,SignedData.Length);
 				outputPkcs7.Write(primerContext,0,primerContext.Length);
 				outputPkcs7.Write(signedSequence,0,signedSequence.Length);

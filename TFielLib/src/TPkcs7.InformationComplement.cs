@@ -37,8 +37,8 @@ namespace TFielLib
                 return new TPkcs7V3Descript(-6);
             der.Separate2Block(temp2, out temp, out temp2);
             byte[] version = der.DecodeItem(temp);
-            byte[] computer = null;
-            der.Separate2Block(temp2, out computer, out temp2);
+            byte[] digestAlgorithms = null;
+            der.Separate2Block(temp2, out digestAlgorithms, out temp2);
             byte[] certificates = null;
             byte[] ocsps = null;
             byte[] signerInfos = null;
@@ -100,9 +100,9 @@ namespace TFielLib
             byte[] version = der.DecodeItem(temp);
             der.Separate2Block(temp2, out temp, out temp2);
             try {
-                byte[] computer = null;
+                byte[] contentType = null;
                 temp = der.DecodeItem(temp);
-                der.Separate2Block(temp, out computer, out information);
+                der.Separate2Block(temp, out contentType, out information);
                 information = der.DecodeItem(information);
                 information = der.DecodeItem(information);
             }
@@ -191,7 +191,7 @@ namespace TFielLib
             byte[] temp3 = null;
             byte[] bindata2;
             byte[] signAlgorithm = null;
-            byte[] mac = null;
+            byte[] signature = null;
             //recorre los signerinfo
             while (true) {
                 block = null;
@@ -252,13 +252,13 @@ namespace TFielLib
                     listDigest.Add(null);
 
                 signAlgorithm = null;
-                mac = null;
+                signature = null;
                 if (temp2 != null && temp2.Length > 0 && temp2[0] == 0x30) {
                     der.Separate2Block(temp2, out signAlgorithm, out temp2);
                 }
                 if (temp2 != null && temp2.Length > 0 && temp2[0] == 0x04) {
-                    der.Separate2Block(temp2, out mac, out temp2);
-                    mac = der.DecodeItem(mac);
+                    der.Separate2Block(temp2, out signature, out temp2);
+                    signature = der.DecodeItem(signature);
                 }
                 byte[] algSeal = temp2;
                 if (notCert >= listCert.Count)
@@ -269,14 +269,14 @@ namespace TFielLib
                 autAttrib[0] = 49;
                 TPkcs1 rsa = new TPkcs1();
                 int nIndex = -4;
-                nIndex = rsa.Verify(cert, autAttrib, mac, TPkcs1.TDigest.Sha1);
+                nIndex = rsa.Verify(cert, autAttrib, signature, TPkcs1.TDigest.Sha1);
                 if (nIndex != 0)
-                    nIndex = rsa.Verify(cert, autAttrib, mac, TPkcs1.TDigest.Sha256);
+                    nIndex = rsa.Verify(cert, autAttrib, signature, TPkcs1.TDigest.Sha256);
                 if (nIndex != 0)
-                    nIndex = rsa.Verify(cert, autAttrib, mac, TPkcs1.TDigest.Sha384);
+                    nIndex = rsa.Verify(cert, autAttrib, signature, TPkcs1.TDigest.Sha384);
                 if (nIndex != 0)
-                    nIndex = rsa.Verify(cert, autAttrib, mac, TPkcs1.TDigest.Sha512);
-                listSign.Add(mac);
+                    nIndex = rsa.Verify(cert, autAttrib, signature, TPkcs1.TDigest.Sha512);
+                listSign.Add(signature);
                 listState.Add(nIndex);
                 listSeal.Add(algSeal);
 

@@ -532,11 +532,11 @@ namespace TFielLib
 
 		#region Funciones para convertir certificado pkcs8 a pkcs12
 		public int Pkcs82Pfx(byte[] certificate, byte[] privateKey, string password, string newPassword, ref byte[] pfxBuffer, ref X509Certificate2 instance) {
-			X509Certificate2 uskey = null;
+			X509Certificate2 x509Certificate = null;
 			try {
-				uskey = new X509Certificate2(certificate);
+				x509Certificate = new X509Certificate2(certificate);
 			}catch {}
-			if(uskey == null)
+			if(x509Certificate == null)
 				return -1;
 			if(privateKey == null)
 				return -2;
@@ -549,18 +549,18 @@ namespace TFielLib
 				pfxBuffer = null;
 				RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
 				rsa.FromXmlString(key);			//establece la llave privada al rsa
-				uskey = uskey.CopyWithPrivateKey(rsa);		//establece el rsa al certificado
-				pfxBuffer = uskey.Export(X509ContentType.Pfx,newPassword);
-				instance = uskey;
+				x509Certificate = x509Certificate.CopyWithPrivateKey(rsa);		//establece el rsa al certificado
+				pfxBuffer = x509Certificate.Export(X509ContentType.Pfx,newPassword);
+				instance = x509Certificate;
 			}catch {return -5;}
 			return 0;
 		}
 		public int Pkcs82Pfx(byte[] certificate, byte[] privateKey, ref X509Certificate2 instance) {
-			X509Certificate2 uskey = null;
+			X509Certificate2 x509Certificate = null;
 			try {
-				uskey = new X509Certificate2(certificate);
+				x509Certificate = new X509Certificate2(certificate);
 			}catch {}
-			if(uskey == null)
+			if(x509Certificate == null)
 				return -1;
 			if(privateKey == null)
 				return -2;
@@ -572,18 +572,18 @@ namespace TFielLib
 			try {
 				RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
 				rsa.FromXmlString(key);			//establece la llave privada al rsa
-				uskey = uskey.CopyWithPrivateKey(rsa);		//establece el rsa al certificado
-				uskey.Export(X509ContentType.Pfx,"12121212");
-				instance = uskey;
+				x509Certificate = x509Certificate.CopyWithPrivateKey(rsa);		//establece el rsa al certificado
+				x509Certificate.Export(X509ContentType.Pfx,"12121212");
+				instance = x509Certificate;
 			}catch {return -5;}
 			return 0;
 		}
 		public int Pkcs82Pfx(byte[] certificate, byte[] privateKey, string password, string newPassword, ref byte[] pfxBuffer) {
-			X509Certificate2 uskey = null;
+			X509Certificate2 x509Certificate = null;
 			try {
-				uskey = new X509Certificate2(certificate);
+				x509Certificate = new X509Certificate2(certificate);
 			}catch {}
-			if(uskey == null)
+			if(x509Certificate == null)
 				return -1;
 			if(privateKey == null)
 				return -2;
@@ -596,8 +596,8 @@ namespace TFielLib
 				pfxBuffer = null;
 				RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
 				rsa.FromXmlString(key);		//establece la llave privada al rsa
-				uskey = uskey.CopyWithPrivateKey(rsa);		//establece el rsa al certificado
-				pfxBuffer = uskey.Export(X509ContentType.Pfx,newPassword);
+				x509Certificate = x509Certificate.CopyWithPrivateKey(rsa);		//establece el rsa al certificado
+				pfxBuffer = x509Certificate.Export(X509ContentType.Pfx,newPassword);
 			}catch {return -5;}
 			return 0;
 		}
