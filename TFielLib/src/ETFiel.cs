@@ -1,7 +1,7 @@
 namespace TFielLib
 {
 	/// <summary>
-	/// Códigos de estado de las operaciones de firma, los mismos que sus gemelas regresan como literales.
+	/// Códigos de estado de las operaciones de firma.
 	/// </summary>
 	public enum ETFiel
 	{

@@ -7,11 +7,11 @@ namespace TFielLib
 {
 	public partial class TPkcs7
 	{
-		// AÒsade una firma ?
+		// Añade una firma
 		public int AddSign(string filePkcs7Name, string fileTargetName, byte[] pfx, string password, TPkcs1.TDigest digest,
 			string data, string signedData, string fileTmp, TExtended extended)
 		{
-			// Dà imos lectura al contenido del Pkcs#7 y lo descomponemos
+			// Damos lectura al contenido del Pkcs#7 y lo descomponemos
 			TPkcs7V3Descript pkcs7 = DecodePkcs7(filePkcs7Name, fileTmp);
 			if (pkcs7.State != 0)
 				return pkcs7.State;
@@ -118,12 +118,12 @@ namespace TFielLib
 			return error;
 		}
 
-		// AÒsade una firma ?
+		// Añade una firma
 		public int AddSign(string filePkcs7Name, string fileTargetName, X509Certificate2 context, string data, 
 			string signedData, string fileTmp)
 		{
 			const TPkcs1.TDigest Digest = TPkcs1.TDigest.Sha1;
-			// Dà imos lectura al contenido del Pkcs#7 y lo descomponemos
+			// Damos lectura al contenido del Pkcs#7 y lo descomponemos
 			TPkcs7V3Descript pkcs7 = DecodePkcs7(filePkcs7Name, fileTmp);
 			if (pkcs7.State != (int)ETFiel.Correcto)
 				return pkcs7.State;
@@ -140,7 +140,7 @@ namespace TFielLib
 			    return (int)ETFiel.FirmaConClaveIncorrecta;
 			TDer der = new TDer();
  
-			// Seleccionamos pertinentemente los origenes de informaciÃÆ'Ë?n
+			// Seleccionamos pertinentemente los origenes de información
 			TX509.CertificateProperties certificateProperties = new TX509().DecodeCertificate(context.RawData);
 			signedAttributes[0] = (byte)0xA0;
 			byte[] certificates = der.EncodeUnionBlocks(0xA0, pkcs7.Certificates, context.RawData);
@@ -220,12 +220,12 @@ namespace TFielLib
 			return error;
 		}
 
-		// AÒsade una firma ?
+		// Añade una firma
 		public int AddSign(string filePkcs7Name, string fileTargetName, X509Certificate2 context, string data, 
 			string signedData, string fileTmp, TExtended extended)
 		{
 			const TPkcs1.TDigest Digest = TPkcs1.TDigest.Sha1;
-			// Dà imos lectura al contenido del Pkcs#7 y lo descomponemos
+			// Damos lectura al contenido del Pkcs#7 y lo descomponemos
 			TPkcs7V3Descript pkcs7 = DecodePkcs7(filePkcs7Name, fileTmp);
 			if (pkcs7.State != (int)ETFiel.Correcto)
 				return pkcs7.State;
@@ -329,11 +329,11 @@ namespace TFielLib
 			return error;
 		}
 
-		// AÒsade una firma ?
+		// Añade una firma
 		public int AddSign(string filePkcs7Name, string fileTargetName, X509Certificate2 context, 
 			TPkcs1.TDigest digest, string data, string signedData, string fileTmp)
 		{
-			// Dà imos lectura al contenido del Pkcs#7 y lo descomponemos
+			// Damos lectura al contenido del Pkcs#7 y lo descomponemos
 			TPkcs7V3Descript pkcs7 = DecodePkcs7(filePkcs7Name, fileTmp);
 			if (pkcs7.State != (int)ETFiel.Correcto)
 				return pkcs7.State;
@@ -350,7 +350,7 @@ namespace TFielLib
 			    return (int)ETFiel.FirmaConClaveIncorrecta;
 			TDer der = new TDer();
  
-			// Seleccionamos pertinentemente los origenes de informaciÃÆ'Ë?n
+			// Seleccionamos pertinentemente los origenes de información
 			TX509.CertificateProperties certificateProperties = new TX509().DecodeCertificate(context.RawData);
 			signedAttributes[0] = (byte)0xA0;
 			byte[] certificates = der.EncodeUnionBlocks(0xA0, pkcs7.Certificates, context.RawData);
@@ -430,11 +430,11 @@ namespace TFielLib
 			return error;
 		}
 
-		// AÒsade una firma ?
+		// Añade una firma
 		public int AddSign(string filePkcs7Name, string fileTargetName, X509Certificate2 context,
 			TPkcs1.TDigest digest, string data, string signedData, string fileTmp, TExtended extended)
 		{
-			// Dà imos lectura al contenido del Pkcs#7 y lo descomponemos
+			// Damos lectura al contenido del Pkcs#7 y lo descomponemos
 			TPkcs7V3Descript pkcs7 = DecodePkcs7(filePkcs7Name, fileTmp);
 			if (pkcs7.State != (int)ETFiel.Correcto)
 				return pkcs7.State;
@@ -539,11 +539,11 @@ namespace TFielLib
 			return error;
 		}
 
-		// AÒsade una firma ?
+		// Añade una firma
 		public int AddSign(byte[] pkcs7, ref byte[] newPkcs7, X509Certificate2 context,
 			TPkcs1.TDigest digest, string data, string signedData, TExtended extended)
 		{
-			// Dà imos lectura al contenido del Pkcs#7 y lo descomponemos
+			// Damos lectura al contenido del Pkcs#7 y lo descomponemos
 			byte[] fileTmp = null;
 			TPkcs7V3Descript pkcs7Descript = DecodePkcs7(pkcs7, ref fileTmp);
 			if (pkcs7Descript.State != (int)ETFiel.Correcto)
@@ -625,7 +625,7 @@ namespace TFielLib
 			return error;
 		}
 
-		// AÒsade una firma ?
+		// Añade una firma
 		public int AddSign(byte[] pkcs7, ref byte[] newPkcs7, byte[] pfx, 
 			string password, TPkcs1.TDigest digest, string data, string signedData, TExtended extended)
 		{
@@ -634,7 +634,7 @@ namespace TFielLib
 			if (x509Cer == null)
 				return (int)ETFiel.Criptográfico;
 
-			// Dà imos lectura al contenido del Pkcs#7 y lo descomponemos
+			// Damos lectura al contenido del Pkcs#7 y lo descomponemos
 			byte[] fileTmp = null;
 			TPkcs7V3Descript pkcs7Descript = DecodePkcs7(pkcs7, ref fileTmp);
 			if (pkcs7Descript.State != (int)ETFiel.Correcto)
@@ -715,11 +715,11 @@ namespace TFielLib
 			return error;
 		}
 
-		// AÒsade una firma 
+		// Añade una firma
 		public byte[] AddSign(byte[] pkcs7, byte[] messageDigest, X509Certificate2 pfx,
 			TPkcs1.TDigest digest, string data, string signedData)
 		{
-			// Dà imos lectura al contenido del Pkcs#7 y lo descomponemos
+			// Damos lectura al contenido del Pkcs#7 y lo descomponemos
 			TPkcs7V3Descript pkcs7Descript = DecodePkcs7(pkcs7);
 			if (pkcs7Descript.State != (int)ETFiel.Correcto)
                 return null;
@@ -739,11 +739,11 @@ namespace TFielLib
 				certificateProperties.IssuerBin, certificateProperties.Serie, certificates, null, pkcs7Descript);
 		}
 
-		// AÒsade una firma 
+		// Añade una firma
 		public byte[] AddSign(byte[] pkcs7, byte[] messageDigest, X509Certificate2 pfx,
 			TPkcs1.TDigest digest, string data, string signedData, TExtended extended)
 		{
-			// Dà imos lectura al contenido del Pkcs#7 y lo descomponemos
+			// Damos lectura al contenido del Pkcs#7 y lo descomponemos
 			TPkcs7V3Descript pkcs7Descript = DecodePkcs7(pkcs7);
 			if (pkcs7Descript.State != (int)ETFiel.Correcto)
                 return null;

@@ -18,13 +18,13 @@ namespace TFielLib
             TX509 tX509 = new TX509();
             X509Certificate2 Certificate = tX509.Certificate(cnSerie);
             if (Certificate == null)
-                return -32; // -0x20 incompatible certificate
+                return (int)ETFiel.Criptográfico; // -0x20 incompatible certificate
 
             byte[] AuthenticatedAttributes = this.AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(Certificate, AuthenticatedAttributes, TPkcs1.TDigest.Sha1);
             if (Signature == null)
-                return -24; // Error al firmar
+                return (int)ETFiel.FirmaConClaveIncorrecta; // Error al firmar
             else
             {
                 TX509.CertificateProperties prop = tX509.DecodeCertificate(Certificate.RawData);
@@ -46,13 +46,13 @@ namespace TFielLib
             TX509 tX509 = new TX509();
             X509Certificate2 Certificate = tX509.Certificate(cnSerie);
             if (Certificate == null)
-                return -32; // -0x20 incompatible certificate
+                return (int)ETFiel.Criptográfico; // -0x20 incompatible certificate
 
             byte[] AuthenticatedAttributes = this.AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(Certificate, AuthenticatedAttributes, digest);
             if (Signature == null)
-                return -24; // Error al firmar
+                return (int)ETFiel.FirmaConClaveIncorrecta; // Error al firmar
             else
             {
                 TX509.CertificateProperties prop = tX509.DecodeCertificate(Certificate.RawData);
@@ -74,20 +74,20 @@ namespace TFielLib
             TX509 tX509 = new TX509();
             X509Certificate2 Certificate = tX509.Certificate(cnSerie);
             if (Certificate == null)
-                return -32; // -0x20 incompatible certificate
+                return (int)ETFiel.Criptográfico; // -0x20 incompatible certificate
 
             byte[] AuthenticatedAttributes = this.AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(Certificate, AuthenticatedAttributes, digest);
             if (Signature == null)
-                return -24; // Error al firmar
+                return (int)ETFiel.FirmaConClaveIncorrecta; // Error al firmar
             else
             {
                 TX509.CertificateProperties prop = tX509.DecodeCertificate(Certificate.RawData);
                 byte[] OcspExt = GetOcspExt(prop.Serie, extended);
                 if (OcspExt == null)
                 {
-                    return -64;
+                    return (int)ETFiel.FaltanExtensionesOcsp;
                 }
                 TDer Der = new TDer();
                 byte[] _OcspExt = (OcspExt.Length != 0) ? Der.EncodeItem((byte)0xA1, (byte)0, OcspExt) : null;
@@ -109,13 +109,13 @@ namespace TFielLib
 
             X509Certificate2 Certificate = new X509Certificate2(pfx, password);
             if (Certificate == null)
-                return -32; // -0x20 incompatible certificate
+                return (int)ETFiel.Criptográfico; // -0x20 incompatible certificate
 
             byte[] AuthenticatedAttributes = this.AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(Certificate, AuthenticatedAttributes, TPkcs1.TDigest.Sha1);
             if (Signature == null)
-                return -24; // Error al firmar
+                return (int)ETFiel.FirmaConClaveIncorrecta; // Error al firmar
             else
             {
                 TX509 tX509 = new TX509();
@@ -136,13 +136,13 @@ namespace TFielLib
 
             X509Certificate2 Certificate = new X509Certificate2(pfx, password);
             if (Certificate == null)
-                return -32; // -0x20 incompatible certificate
+                return (int)ETFiel.Criptográfico; // -0x20 incompatible certificate
 
             byte[] AuthenticatedAttributes = this.AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(Certificate, AuthenticatedAttributes, digest);
             if (Signature == null)
-                return -24; // Error al firmar
+                return (int)ETFiel.FirmaConClaveIncorrecta; // Error al firmar
             else
             {
                 TX509 tX509 = new TX509();
@@ -163,13 +163,13 @@ namespace TFielLib
 
             X509Certificate2 Certificate = new X509Certificate2(pfx, password);
             if (Certificate == null)
-                return -32; // -0x20 incompatible certificate
+                return (int)ETFiel.Criptográfico; // -0x20 incompatible certificate
 
             byte[] AuthenticatedAttributes = this.AuthenticatedAttributes(GetDateZ(), MessageDigest, data, signedData);
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(Certificate, AuthenticatedAttributes, digest);
             if (Signature == null)
-                return -24; // Error al firmar
+                return (int)ETFiel.FirmaConClaveIncorrecta; // Error al firmar
             else
             {
                 TX509 tX509 = new TX509();
@@ -177,7 +177,7 @@ namespace TFielLib
                 byte[] OcspExt = GetOcspExt(prop.Serie, extended);
                 if (OcspExt == null)
                 {
-                    return -64;
+                    return (int)ETFiel.FaltanExtensionesOcsp;
                 }
                 TDer Der = new TDer();
                 byte[] _OcspExt = (OcspExt.Length != 0) ? Der.EncodeItem((byte)0xA1, (byte)0, OcspExt) : null;
@@ -200,7 +200,7 @@ namespace TFielLib
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(context, AuthenticatedAttributes, TPkcs1.TDigest.Sha1);
             if (Signature == null)
-                return -24; // Error al firmar
+                return (int)ETFiel.FirmaConClaveIncorrecta; // Error al firmar
             else
             {
                 TX509 tX509 = new TX509();
@@ -223,7 +223,7 @@ namespace TFielLib
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(context, AuthenticatedAttributes, digest);
             if (Signature == null)
-                return -24; // Error al firmar
+                return (int)ETFiel.FirmaConClaveIncorrecta; // Error al firmar
             else
             {
                 TX509 tX509 = new TX509();
@@ -246,7 +246,7 @@ namespace TFielLib
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(context, AuthenticatedAttributes, digest);
             if (Signature == null)
-                return -24; // Error al firmar
+                return (int)ETFiel.FirmaConClaveIncorrecta; // Error al firmar
             else
             {
                 TX509 tX509 = new TX509();
@@ -254,7 +254,7 @@ namespace TFielLib
                 byte[] OcspServer = GetOcspExt(prop.Serie, extended);
                 if (OcspServer == null)
                 {
-                    return -64;
+                    return (int)ETFiel.FaltanExtensionesOcsp;
                 }
                 TDer Der = new TDer();
                 byte[] _OcspServer = (OcspServer.Length != 0) ? Der.EncodeItem((byte)0xA1, (byte)0, OcspServer) : null;
@@ -276,7 +276,7 @@ namespace TFielLib
             AuthenticatedAttributes[0] = 0x31;
             byte[] Signature = Pkcs1.Signature(context, AuthenticatedAttributes, digest);
             if (Signature == null)
-                return -24; // Error al firmar
+                return (int)ETFiel.FirmaConClaveIncorrecta; // Error al firmar
             else
             {
                 TX509 tX509 = new TX509();
@@ -284,7 +284,7 @@ namespace TFielLib
                 byte[] OcspServer = GetOcspExt(prop.Serie, extended);
                 if (OcspServer == null)
                 {
-                    return -64;
+                    return (int)ETFiel.FaltanExtensionesOcsp;
                 }
                 TDer Der = new TDer();
                 byte[] _OcspServer = (OcspServer.Length != 0) ? Der.EncodeItem((byte)0xA1, (byte)0, OcspServer) : null;

@@ -481,7 +481,7 @@ namespace TFielLib
 			TX509 objTX509					= new TX509();
 			X509Certificate2	pfx			= objTX509.Certificate(cnSerie);
 			if(pfx==null)	
-				return -32;
+				return (int)ETFiel.Criptográfico;
 
 			TPkcs1 objPkcs1				= new TPkcs1();
 			byte[] digestValue 			= objPkcs1.Digest(fileTmp,TPkcs1.TDigest.Sha1);
@@ -491,7 +491,7 @@ namespace TFielLib
 
 			byte[] signature = objPkcs1.Signature(pfx,authenticatedAttributes,TPkcs1.TDigest.Sha1);
 			if(signature==null)
-				return -24;	
+				return (int)ETFiel.FirmaConClaveIncorrecta;	
 	
 			TDer objTDer = new TDer();
 
@@ -528,7 +528,7 @@ namespace TFielLib
 			TX509 objTX509					= new TX509();
 			X509Certificate2	pfx			= objTX509.Certificate(cnSerie);
 			if(pfx==null)	
-				return -32;
+				return (int)ETFiel.Criptográfico;
 
 			TPkcs1 objPkcs1				= new TPkcs1();
 			byte[] digestValue 			= objPkcs1.Digest(fileTmp,digest);
@@ -538,7 +538,7 @@ namespace TFielLib
 
 			byte[] signature = objPkcs1.Signature(pfx,authenticatedAttributes,digest);
 			if(signature==null)
-				return -24;	
+				return (int)ETFiel.FirmaConClaveIncorrecta;	
 	
 			TDer objTDer = new TDer();
 
@@ -576,7 +576,7 @@ namespace TFielLib
 			TX509 objTX509					= new TX509();
 			X509Certificate2	pfx			= objTX509.Certificate(cnSerie);
 			if(pfx==null)	
-				return -32;
+				return (int)ETFiel.Criptográfico;
 
 			TPkcs1 objPkcs1				= new TPkcs1();
 			byte[] digestValue 			= objPkcs1.Digest(fileTmp,digest);
@@ -586,13 +586,13 @@ namespace TFielLib
 
 			byte[] signature = objPkcs1.Signature(pfx,authenticatedAttributes,digest);
 			if(signature==null)
-				return -24;	
+				return (int)ETFiel.FirmaConClaveIncorrecta;	
 
 			TX509.CertificateProperties objCertificateProperties = objTX509.DecodeCertificate(pfx.RawData);
 			
 			byte[] ocsp = GetOcspExt(objCertificateProperties.Serie,extended);
 			if(ocsp==null)
-				return -64;
+				return (int)ETFiel.FaltanExtensionesOcsp;
 
 			TDer objTDer = new TDer();
 
@@ -631,7 +631,7 @@ namespace TFielLib
 
 			X509Certificate2	pfr			= new X509Certificate2(pfx,password);
 			if(pfr==null)	
-				return -32;
+				return (int)ETFiel.Criptográfico;
 
 			TPkcs1 objPkcs1				= new TPkcs1();
 			byte[] digestValue 			= objPkcs1.Digest(fileTmp,TPkcs1.TDigest.Sha1);
@@ -641,7 +641,7 @@ namespace TFielLib
 
 			byte[] signature = objPkcs1.Signature(pfr,authenticatedAttributes,TPkcs1.TDigest.Sha1);
 			if(signature==null)
-				return -24;	
+				return (int)ETFiel.FirmaConClaveIncorrecta;	
 	
 			TDer objTDer = new TDer();
 			TX509 objTX509 = new TX509();
@@ -667,7 +667,7 @@ namespace TFielLib
 				SignedDocument = new FileStream(fileTmp,FileMode.Open,FileAccess.Read);
 				dt = SignedDocument.Length;	//data length
 			}
-			catch	{	return -34;	}
+			catch	{	return (int)ETFiel.FicheroIntermedioInaccesible;	}
 
 
 			//OCTET STRING Overhead
@@ -756,7 +756,7 @@ namespace TFielLib
 
 			X509Certificate2	pfr			= new X509Certificate2(pfx,password);
 			if(pfr==null)	
-				return -32;
+				return (int)ETFiel.Criptográfico;
 
 			TPkcs1 objPkcs1				= new TPkcs1();
 			byte[] digestValue 			= objPkcs1.Digest(fileTmp,TPkcs1.TDigest.Sha1);
@@ -766,13 +766,13 @@ namespace TFielLib
 
 			byte[] signature = objPkcs1.Signature(pfr,authenticatedAttributes,TPkcs1.TDigest.Sha1);
 			if(signature==null)
-				return -24;	
+				return (int)ETFiel.FirmaConClaveIncorrecta;	
 
 			TX509 objTX509 = new TX509();
 			TX509.CertificateProperties objCertificateProperties = objTX509.DecodeCertificate(pfr.RawData);
 			byte[] ocsp = GetOcspExt(objCertificateProperties.Serie,extended);
 			if(ocsp==null)
-				return -64;
+				return (int)ETFiel.FaltanExtensionesOcsp;
 
 			TDer objTDer = new TDer();
 
@@ -799,7 +799,7 @@ namespace TFielLib
 				SignedDocument = new FileStream(fileTmp,FileMode.Open,FileAccess.Read);
 				dt = SignedDocument.Length;	//data length
 			}
-			catch	{	return -34;	}
+			catch	{	return (int)ETFiel.FicheroIntermedioInaccesible;	}
 
 
 			//OCTET STRING Overhead
@@ -891,7 +891,7 @@ namespace TFielLib
 
 			X509Certificate2	pfr			= new X509Certificate2(pfx,password);
 			if(pfr==null)	
-				return -32;
+				return (int)ETFiel.Criptográfico;
 
 			TPkcs1 objPkcs1				= new TPkcs1();
 			byte[] digestValue 			= objPkcs1.Digest(fileTmp,digest);
@@ -901,7 +901,7 @@ namespace TFielLib
 
 			byte[] signature = objPkcs1.Signature(pfr,authenticatedAttributes,digest);
 			if(signature==null)
-				return -24;	
+				return (int)ETFiel.FirmaConClaveIncorrecta;	
 	
 			TDer objTDer = new TDer();
 			TX509 objTX509 = new TX509();
@@ -927,7 +927,7 @@ namespace TFielLib
 				SignedDocument = new FileStream(fileTmp,FileMode.Open,FileAccess.Read);
 				dt = SignedDocument.Length;	//data length
 			}
-			catch	{	return -34;	}
+			catch	{	return (int)ETFiel.FicheroIntermedioInaccesible;	}
 
 
 			//OCTET STRING Overhead

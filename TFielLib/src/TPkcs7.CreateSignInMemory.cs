@@ -624,7 +624,7 @@ namespace TFielLib
          byte[] signature = pkcs1.Signature(pfx, authenticatedAttributes, digest);
 
          if (signature == null)
-            return -24;
+            return (int)ETFiel.FirmaConClaveIncorrecta;
 
          TDer der = new TDer();
 
@@ -651,7 +651,7 @@ namespace TFielLib
          catch(Exception error)
          {
             error.ToString();
-            return -34;
+            return (int)ETFiel.FicheroIntermedioInaccesible;
          }
 
          byte[] tagDataDocument = der.EncodeItem(0x04, length);
@@ -740,7 +740,7 @@ namespace TFielLib
          byte[] signature = pkcs1.Signature(pfx, authenticatedAttributes, digest);
 
          if (signature == null)
-              return -24;
+              return (int)ETFiel.FirmaConClaveIncorrecta;
 
 
          TX509 rx509 = new TX509();
@@ -751,7 +751,7 @@ namespace TFielLib
          // This check runs after the digest and signature, so -64 is only reported once both of
          // those have succeeded.
          if (ocsp == null)
-              return -64;
+              return (int)ETFiel.FaltanExtensionesOcsp;
 
          TDer der = new TDer();
 
@@ -776,7 +776,7 @@ namespace TFielLib
          catch(Exception error)
          {
             error.ToString();
-            return -34;
+            return (int)ETFiel.FicheroIntermedioInaccesible;
          }
 
          byte[] tagDataDocument = der.EncodeItem(0x04, length);

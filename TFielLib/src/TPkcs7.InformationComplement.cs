@@ -538,7 +538,7 @@ namespace TFielLib
                 lDigest = fsDigest.Length;
                     }
             catch {
-                return -34;
+                return (int)ETFiel.FicheroIntermedioInaccesible;
                     }
 
             byte[] Dig = der.EncodeItem(4, lDigest);
@@ -607,7 +607,7 @@ namespace TFielLib
                 lDigest = fsDigest.Length;
             }
             catch {
-                return -34;
+                return (int)ETFiel.FicheroIntermedioInaccesible;
             }
 
             byte[] Dig = der.EncodeItem(4, lDigest);
@@ -720,7 +720,7 @@ namespace TFielLib
                 lDigest = fsDigest.Length;
             }
             catch {
-                return -34;
+                return (int)ETFiel.FicheroIntermedioInaccesible;
             }
 
             byte[] Dig = der.EncodeItem(4, lDigest);
@@ -790,7 +790,7 @@ namespace TFielLib
                 lDigest = fsDigest.Length;
             }
             catch {
-                return -34;
+                return (int)ETFiel.FicheroIntermedioInaccesible;
             }
 
             byte[] Dig = der.EncodeItem(4, lDigest);
