@@ -300,22 +300,22 @@ namespace TFielLib
         public byte[] Signature(string cn, byte[] buffer, TDigest digest)
         {
             TX509 x509 = new TX509();
-            X509Certificate2 ifd = x509.Certificate(cn);
-            if (ifd == null)
+            X509Certificate2 certificate = x509.Certificate(cn);
+            if (certificate == null)
                 return null;
 
-            byte[] signature = Signature(ifd, buffer, digest);
+            byte[] signature = Signature(certificate, buffer, digest);
             return signature;
         }
 
         public byte[] Signature(byte[] pfx, string password, byte[] buffer, TDigest digest)
         {
             TX509 x509 = new TX509();
-            X509Certificate2 ifd = new X509Certificate2(pfx, password);
-            if (ifd == null)
+            X509Certificate2 certificate = new X509Certificate2(pfx, password);
+            if (certificate == null)
                 return null;
 
-            byte[] signature = Signature(ifd, buffer, digest);
+            byte[] signature = Signature(certificate, buffer, digest);
             return signature;
         }
 
