@@ -56,20 +56,20 @@ public class TOcsp
 		X509Certificate2 cert = new X509Certificate2(bufferCert); 
 
 		byte[] issuerName = DigestBuffer(cert.SubjectName.RawData, kindDigest);
-		issuerName = der.EncodeItem((byte)4, 0, issuerName);
+		issuerName = der.EncodeItem(4, 0, issuerName);
 
 		byte[] issuerKey = DigestBuffer(cert.PublicKey.EncodedKeyValue.RawData, kindDigest);
-		issuerKey = der.EncodeItem((byte)4, 0, issuerKey);
+		issuerKey = der.EncodeItem(4, 0, issuerKey);
 
-		byte[] serieCert = der.EncodeItem((byte)2, 0, serie);
+		byte[] serieCert = der.EncodeItem(2, 0, serie);
 
 		byte[] extCertId = der.UnionBlocks(oidDigest, issuerName);
 		extCertId = der.UnionBlocks(extCertId, issuerKey);
 		extCertId = der.UnionBlocks(extCertId, serieCert);
-		extCertId = der.EncodeItem((byte)48, 0, extCertId);
-		extCertId = der.EncodeItem((byte)48, 0, extCertId);
+		extCertId = der.EncodeItem(48, 0, extCertId);
+		extCertId = der.EncodeItem(48, 0, extCertId);
 	
-		return der.EncodeItem((byte)48, 0, extCertId);
+		return der.EncodeItem(48, 0, extCertId);
 	}
 	
 	private byte[] GetExtensions (int nowSeconds)
@@ -80,14 +80,14 @@ public class TOcsp
 		byte[] now = der.LongToBytes(nowSeconds);
 		
 		byte[] dateNow = DigestBuffer(now, 1);
-		dateNow = der.EncodeItem((byte)4, 0, dateNow);
-		dateNow = der.EncodeItem((byte)4, 0, dateNow);
+		dateNow = der.EncodeItem(4, 0, dateNow);
+		dateNow = der.EncodeItem(4, 0, dateNow);
 		
 		byte[] extArchiv = der.UnionBlocks(extArchivOid, dateNow);
-		extArchiv = der.EncodeItem((byte)48, 0, extArchiv);
-		extArchiv = der.EncodeItem((byte)48, 0, extArchiv);
+		extArchiv = der.EncodeItem(48, 0, extArchiv);
+		extArchiv = der.EncodeItem(48, 0, extArchiv);
 		
-		return der.EncodeItem((byte)162, 0, extArchiv);
+		return der.EncodeItem(162, 0, extArchiv);
 	}
 
 	public byte[] RequestOCSP (byte[] authorityCertificates, byte[] serie, int now)
@@ -97,9 +97,9 @@ public class TOcsp
 
 		TDer der = new TDer();
 		byte[] ocsp = der.UnionBlocks(bufferId, bufferExtensions);
-		ocsp = der.EncodeItem((byte)48, 0, ocsp);
+		ocsp = der.EncodeItem(48, 0, ocsp);
 		
-		return der.EncodeItem((byte)48, 0, ocsp);
+		return der.EncodeItem(48, 0, ocsp);
 	}
 	
 	public byte[] RequestOCSP (byte[] authorityCertificates, byte[] serie, int now, byte kindDigest)
@@ -109,9 +109,9 @@ public class TOcsp
 
 		TDer der = new TDer();
 		byte[] ocsp = der.UnionBlocks(bufferId, bufferExtensions);
-		ocsp = der.EncodeItem((byte)48, 0, ocsp);
+		ocsp = der.EncodeItem(48, 0, ocsp);
 		
-		return der.EncodeItem((byte)48, 0, ocsp);
+		return der.EncodeItem(48, 0, ocsp);
 	}
 
 	public class TOcspState
@@ -146,7 +146,7 @@ public class TOcsp
 		byte[] sha1Obj = {6, 9, 43, 6, 1, 5, 5, 7, 48, 1, 1};
 		TDer der = new TDer();
 
-		if(response[0] != (byte)48)
+		if(response[0] != 48)
 		{
 			return new TOcspState(-133, "No tiene el formato necesario");
 		}
@@ -162,7 +162,7 @@ public class TOcsp
 			return new TOcspState(-133, "Ver no soportada |1| Ocsp");
 		}
 		
-		if(blockInt[2] != (byte)0x00)
+		if(blockInt[2] != 0x00)
 		{
 			return new TOcspState(-133, "Ver no soportada |2| Ocsp");
 		}
@@ -262,7 +262,7 @@ public class TOcsp
 		byte[] stateResp = null;
 		der.Separate2Block(blockResp, out stateResp, out blockResp);
 		
-		if(stateResp[0] != (byte)0x80)
+		if(stateResp[0] != 0x80)
 		{
 			stateResp = der.DecodeItem(stateResp);
 
@@ -567,7 +567,7 @@ public class TOcsp
 			Stream responseStrm = httpResp.GetResponseStream ();
 
 			byte resp = (byte)responseStrm.ReadByte();
-			if(resp != (byte)48)
+			if(resp != 48)
 			{
 				return new TOcspState(-38, 
                                       "Error en la respuesta Ocsp");
@@ -600,7 +600,7 @@ public class TOcsp
 			SaveLog("Ya se tiene el tamano");
 			
 			TDer der = new TDer();
-			response = der.EncodeItem((byte)48, 0, response);
+			response = der.EncodeItem(48, 0, response);
 			SaveLog("ya se decodifico");
 
 			TOcspState ocspState = DecodeResponse(response, authorityCertificate, GetCertId(authorityCertificate, serie, 2));
@@ -672,7 +672,7 @@ public class TOcsp
 		Stream responseStrm = httpResp.GetResponseStream ();
 
 		byte resp = (byte)responseStrm.ReadByte();
-		if(resp != (byte)48)
+		if(resp != 48)
 		{
 			return new TOcspState(-38, 
                                               "Error en la respuesta Ocsp");
@@ -700,7 +700,7 @@ public class TOcsp
 		httpResp.Close();
 		
 		TDer der = new TDer();
-		response = der.EncodeItem((byte)48, 0, response);
+		response = der.EncodeItem(48, 0, response);
 
 		TOcspState state = DecodeResponse(response, authorityCertificate, GetCertId(authorityCertificate, serie, kindDigest));
 		state.Response = response;
@@ -773,7 +773,7 @@ public class TOcsp
 		Stream responseStrm = httpResp.GetResponseStream ();
 
 		byte resp = (byte)responseStrm.ReadByte();
-		if(resp != (byte)48)
+		if(resp != 48)
 		{
 			return new TOcspState(-38,
                                               "Error en la respuesta Ocsp");
@@ -801,7 +801,7 @@ public class TOcsp
 		httpResp.Close();
 		
 		TDer der = new TDer();
-		response = der.EncodeItem((byte)48, 0, response);
+		response = der.EncodeItem(48, 0, response);
 
 		TOcspState state = DecodeResponse(response, authorityCertificate, GetCertId(authorityCertificate, serie, kindDigest));
 		state.Response = response;
@@ -846,7 +846,7 @@ public class TOcsp
 
 		if(der.CompareArray(oidResp, oidOcsp))
 		{
-			if(content[0] == (byte)134)
+			if(content[0] == 134)
 			{	
 				content = der.DecodeItem(content);
 				resp = Encoding.ASCII.GetString(content);

@@ -25,7 +25,7 @@ namespace TFielLib
 			// Obtenemos los Atributos Firmados y
 			// generamos la firma de los Atributos con la firma en x509Cer
 			byte[] signedAttributes = AuthenticatedAttributes(GetDateZ(), documentDigest, data, signedData);
-			signedAttributes[0] = (byte)0x31;
+			signedAttributes[0] = 0x31;
 			byte[] signature = pkcs1.Signature(x509Cer, signedAttributes, digest);
 			if (signature == null)
 			    return (int)ETFiel.FirmaConClaveIncorrecta;
@@ -37,8 +37,8 @@ namespace TFielLib
 			TDer der = new TDer();
 			byte[] certificates = der.EncodeUnionBlocks(0xA0, pkcs7.Certificates, x509Cer.RawData);
 			byte[] bufferToWrite = der.EncodeUnionBlocks(0xA1, pkcs7.Ocsps, (extendedValues.Length == 0) ? null : extendedValues);
-			signedAttributes[0] = (byte)0xA0;
-			signature = der.EncodeItem((byte)0x04, 0, signature);
+			signedAttributes[0] = 0xA0;
+			signature = der.EncodeItem(0x04, 0, signature);
 			byte[] signerInfo = SignerInfo(certificateProperties.IssuerBin, certificateProperties.Serie,
 				digest, signedAttributes, signature, extended);
 			byte[] signerInfos = der.EncodeUnionBlocks(0x31, pkcs7.SignerInfos, signerInfo);
@@ -95,9 +95,9 @@ namespace TFielLib
 				int lIdx = 0;
 				do
 				{
-					lIdx = fsTmp.Read(longStreamBuffer, 0, (int)longStreamBuffer.Length);
+					lIdx = fsTmp.Read(longStreamBuffer, 0, longStreamBuffer.Length);
 					if (lIdx > 0)
-						fsTarget.Write(longStreamBuffer, 0, (int)lIdx);
+						fsTarget.Write(longStreamBuffer, 0, lIdx);
 				} while (lIdx >= longStreamBuffer.Length);
 
 				fsTarget.Write(certificates, 0, certificates.Length);
@@ -134,7 +134,7 @@ namespace TFielLib
 			// Obtenemos los Atributos Firmados y
 			// generamos la firma de los Atributos con la firma en Context
 			byte[] signedAttributes = AuthenticatedAttributes(GetDateZ(), documentDigest, data, signedData);
-			signedAttributes[0] = (byte)0x31;
+			signedAttributes[0] = 0x31;
 			byte[] signature = pkcs1.Signature(context, signedAttributes, Digest);
 			if (signature == null)
 			    return (int)ETFiel.FirmaConClaveIncorrecta;
@@ -142,9 +142,9 @@ namespace TFielLib
  
 			// Seleccionamos pertinentemente los origenes de información
 			TX509.CertificateProperties certificateProperties = new TX509().DecodeCertificate(context.RawData);
-			signedAttributes[0] = (byte)0xA0;
+			signedAttributes[0] = 0xA0;
 			byte[] certificates = der.EncodeUnionBlocks(0xA0, pkcs7.Certificates, context.RawData);
-			signature = der.EncodeItem((byte)0x04, 0, signature);
+			signature = der.EncodeItem(0x04, 0, signature);
 			byte[] signerInfo = SignerInfo(certificateProperties.IssuerBin, certificateProperties.Serie, Digest, signedAttributes, signature);
 			byte[] signerInfos = der.EncodeUnionBlocks(0x31, pkcs7.SignerInfos, signerInfo);
 
@@ -199,9 +199,9 @@ namespace TFielLib
 				int lIdx = 0;
 				do
 				{
-					lIdx = fsTmp.Read(longStreamBuffer, 0, (int)longStreamBuffer.Length);
+					lIdx = fsTmp.Read(longStreamBuffer, 0, longStreamBuffer.Length);
 					if (lIdx > 0)
-						fsTarget.Write(longStreamBuffer, 0, (int)lIdx);
+						fsTarget.Write(longStreamBuffer, 0, lIdx);
 				} while (lIdx >= longStreamBuffer.Length);
 
 				fsTarget.Write(certificates, 0, certificates.Length);
@@ -236,7 +236,7 @@ namespace TFielLib
 			// Obtenemos los Atributos Firmados y
 			// generamos la firma de los Atributos con la firma en Context
 			byte[] signedAttributes = AuthenticatedAttributes(GetDateZ(), documentDigest, data, signedData);
-			signedAttributes[0] = (byte)0x31;
+			signedAttributes[0] = 0x31;
 			byte[] signature = pkcs1.Signature(context, signedAttributes, Digest);
 			if (signature == null)
 			    return (int)ETFiel.FirmaConClaveIncorrecta;
@@ -248,8 +248,8 @@ namespace TFielLib
 			TDer der = new TDer();
 			byte[] certificates = der.EncodeUnionBlocks(0xA0, pkcs7.Certificates, context.RawData);
 			byte[] bufferToWrite = der.EncodeUnionBlocks(0xA1, pkcs7.Ocsps, (extendedValues.Length == 0)? null : extendedValues);
-			signedAttributes[0] = (byte)0xA0;
-			signature = der.EncodeItem((byte)0x04, 0, signature);
+			signedAttributes[0] = 0xA0;
+			signature = der.EncodeItem(0x04, 0, signature);
 			byte[] signerInfo = SignerInfo(certificateProperties.IssuerBin, certificateProperties.Serie,
 				Digest, signedAttributes, signature, extended);
 			byte[] signerInfos = der.EncodeUnionBlocks(0x31, pkcs7.SignerInfos, signerInfo);
@@ -306,9 +306,9 @@ namespace TFielLib
 				int lIdx = 0;
 				do
 				{
-					lIdx = fsTmp.Read(longStreamBuffer, 0, (int)longStreamBuffer.Length);
+					lIdx = fsTmp.Read(longStreamBuffer, 0, longStreamBuffer.Length);
 					if (lIdx > 0)
-						fsTarget.Write(longStreamBuffer, 0, (int)lIdx);
+						fsTarget.Write(longStreamBuffer, 0, lIdx);
 				} while (lIdx >= longStreamBuffer.Length);
 
 				fsTarget.Write(certificates, 0, certificates.Length);
@@ -344,7 +344,7 @@ namespace TFielLib
 			// Obtenemos los Atributos Firmados y
 			// generamos la firma de los Atributos con la firma en Context
 			byte[] signedAttributes = AuthenticatedAttributes(GetDateZ(), documentDigest, data, signedData);
-			signedAttributes[0] = (byte)0x31;
+			signedAttributes[0] = 0x31;
 			byte[] signature = pkcs1.Signature(context, signedAttributes, digest);
 			if (signature == null)
 			    return (int)ETFiel.FirmaConClaveIncorrecta;
@@ -352,9 +352,9 @@ namespace TFielLib
  
 			// Seleccionamos pertinentemente los origenes de información
 			TX509.CertificateProperties certificateProperties = new TX509().DecodeCertificate(context.RawData);
-			signedAttributes[0] = (byte)0xA0;
+			signedAttributes[0] = 0xA0;
 			byte[] certificates = der.EncodeUnionBlocks(0xA0, pkcs7.Certificates, context.RawData);
-			signature = der.EncodeItem((byte)0x04, 0, signature);
+			signature = der.EncodeItem(0x04, 0, signature);
 			byte[] signerInfo = SignerInfo(certificateProperties.IssuerBin, certificateProperties.Serie, digest, signedAttributes, signature);
 			byte[] signerInfos = der.EncodeUnionBlocks(0x31, pkcs7.SignerInfos, signerInfo);
 
@@ -409,9 +409,9 @@ namespace TFielLib
 				int lIdx = 0;
 				do
 				{
-					lIdx = fsTmp.Read(longStreamBuffer, 0, (int)longStreamBuffer.Length);
+					lIdx = fsTmp.Read(longStreamBuffer, 0, longStreamBuffer.Length);
 					if (lIdx > 0)
-						fsTarget.Write(longStreamBuffer, 0, (int)lIdx);
+						fsTarget.Write(longStreamBuffer, 0, lIdx);
 				} while (lIdx >= longStreamBuffer.Length);
 
 				fsTarget.Write(certificates, 0, certificates.Length);
@@ -446,7 +446,7 @@ namespace TFielLib
 			// Obtenemos los Atributos Firmados y
 			// generamos la firma de los Atributos con la firma en Context
 			byte[] signedAttributes = AuthenticatedAttributes(GetDateZ(), documentDigest, data, signedData);
-			signedAttributes[0] = (byte)0x31;
+			signedAttributes[0] = 0x31;
 			byte[] signature = pkcs1.Signature(context, signedAttributes, digest);
 			if (signature == null)
 			    return (int)ETFiel.FirmaConClaveIncorrecta;
@@ -458,8 +458,8 @@ namespace TFielLib
 			TDer der = new TDer();
 			byte[] certificates = der.EncodeUnionBlocks(0xA0, pkcs7.Certificates, context.RawData);
 			byte[] bufferToWrite = der.EncodeUnionBlocks(0xA1, pkcs7.Ocsps, (extendedValues.Length == 0) ? null : extendedValues);
-			signedAttributes[0] = (byte)0xA0;
-			signature = der.EncodeItem((byte)0x04, 0, signature);
+			signedAttributes[0] = 0xA0;
+			signature = der.EncodeItem(0x04, 0, signature);
 			byte[] signerInfo = SignerInfo(certificateProperties.IssuerBin, certificateProperties.Serie,
 				digest, signedAttributes, signature, extended);
 			byte[] signerInfos = der.EncodeUnionBlocks(0x31, pkcs7.SignerInfos, signerInfo);
@@ -516,9 +516,9 @@ namespace TFielLib
 				int lIdx = 0;
 				do
 				{
-					lIdx = fsTmp.Read(longStreamBuffer, 0, (int)longStreamBuffer.Length);
+					lIdx = fsTmp.Read(longStreamBuffer, 0, longStreamBuffer.Length);
 					if (lIdx > 0)
-						fsTarget.Write(longStreamBuffer, 0, (int)lIdx);
+						fsTarget.Write(longStreamBuffer, 0, lIdx);
 				} while (lIdx >= longStreamBuffer.Length);
 
 				fsTarget.Write(certificates, 0, certificates.Length);
@@ -555,7 +555,7 @@ namespace TFielLib
 			// Obtenemos los Atributos Firmados y
 			// generamos la firma de los Atributos con la firma en Context
 			byte[] signedAttributes = AuthenticatedAttributes(GetDateZ(), documentDigest, data, signedData);
-			signedAttributes[0] = (byte)0x31;
+			signedAttributes[0] = 0x31;
 			byte[] signature = pkcs1.Signature(context, signedAttributes, digest);
 			if (signature == null)
 			    return (int)ETFiel.FirmaConClaveIncorrecta;
@@ -567,8 +567,8 @@ namespace TFielLib
 			TDer der = new TDer();
 			byte[] certificates = der.EncodeUnionBlocks(0xA0, pkcs7Descript.Certificates, context.RawData);
 			byte[] bufferToWrite = der.EncodeUnionBlocks(0xA1, pkcs7Descript.Ocsps, (extendedValues.Length == 0) ? null : extendedValues);
-			signedAttributes[0] = (byte)0xA0;
-			signature = der.EncodeItem((byte)0x04, 0, signature);
+			signedAttributes[0] = 0xA0;
+			signature = der.EncodeItem(0x04, 0, signature);
 			byte[] signerInfo = SignerInfo(certificateProperties.IssuerBin, certificateProperties.Serie,
 				digest, signedAttributes, signature, extended);
 			byte[] signerInfos = der.EncodeUnionBlocks(0x31, pkcs7Descript.SignerInfos, signerInfo);
@@ -645,7 +645,7 @@ namespace TFielLib
 			// Obtenemos los Atributos Firmados y
 			// generamos la firma de los Atributos con la firma en x509Cer
 			byte[] signedAttributes = AuthenticatedAttributes(GetDateZ(), documentDigest, data, signedData);
-			signedAttributes[0] = (byte)0x31;
+			signedAttributes[0] = 0x31;
 			byte[] signature = pkcs1.Signature(x509Cer, signedAttributes, digest);
 			if (signature == null)
 				return (int)ETFiel.FirmaConClaveIncorrecta;
@@ -657,8 +657,8 @@ namespace TFielLib
 			TDer der = new TDer();
 			byte[] certificates = der.EncodeUnionBlocks(0xA0, pkcs7Descript.Certificates, x509Cer.RawData);
 			byte[] bufferToWrite = der.EncodeUnionBlocks(0xA1, pkcs7Descript.Ocsps, (extendedValues.Length == 0) ? null : extendedValues);
-			signedAttributes[0] = (byte)0xA0;
-			signature = der.EncodeItem((byte)0x04, 0, signature);
+			signedAttributes[0] = 0xA0;
+			signature = der.EncodeItem(0x04, 0, signature);
 			byte[] signerInfo = SignerInfo(certificateProperties.IssuerBin, certificateProperties.Serie,
 				digest, signedAttributes, signature, extended);
 			byte[] signerInfos = der.EncodeUnionBlocks(0x31, pkcs7Descript.SignerInfos, signerInfo);
@@ -727,7 +727,7 @@ namespace TFielLib
 			// Obtenemos los Atributos Firmados y
 			// generamos la firma de los Atributos con la firma en pfx
 			byte[] signedAttributes = AuthenticatedAttributes(GetDateZ(), messageDigest, data, signedData);
-			signedAttributes[0] = (byte)0x31;
+			signedAttributes[0] = 0x31;
 			byte[] signature = pkcs1.Signature(pfx, signedAttributes, digest);
 			if (signature == null)
 			    return null;
@@ -751,7 +751,7 @@ namespace TFielLib
 			// Obtenemos los Atributos Firmados y
 			// generamos la firma de los Atributos con la firma en pfx
 			byte[] signedAttributes = AuthenticatedAttributes(GetDateZ(), messageDigest, data, signedData);
-			signedAttributes[0] = (byte)0x31;
+			signedAttributes[0] = 0x31;
 			byte[] signature = pkcs1.Signature(pfx, signedAttributes, digest);
 			if (signature == null)
 			    return null;
@@ -777,7 +777,7 @@ namespace TFielLib
 				return null;
 			// Obtenemos los Atributos Firmados y
 			byte[] signedAttributes = AuthenticatedAttributes(strDateTime, documentDigest, ".", ".");
-			signedAttributes[0] = (byte)0x31;
+			signedAttributes[0] = 0x31;
 			return signedAttributes;
 		}
 
@@ -789,7 +789,7 @@ namespace TFielLib
 				strDateTime = GetDateZ();
 
 			byte[] attributeSequence = AuthenticatedAttributes(strDateTime, messageDigest, ".", ".");
-			attributeSequence[0] = (byte)0x31;
+			attributeSequence[0] = 0x31;
 			return attributeSequence;
 		}
 

@@ -28,7 +28,7 @@ namespace TFielLib
             else
             {
                 TX509.CertificateProperties prop = tX509.DecodeCertificate(Certificate.RawData);
-                byte[] _Certificate = new TDer().EncodeItem((byte)0xA0, (byte)0, Certificate.RawData);
+                byte[] _Certificate = new TDer().EncodeItem(0xA0, 0, Certificate.RawData);
 
                 return ComplementSign(AuthenticatedAttributes, Signature, TPkcs1.TDigest.Sha1, prop.IssuerBin, prop.Serie, fileName, _Certificate, null, fileTargetName);
             }
@@ -56,7 +56,7 @@ namespace TFielLib
             else
             {
                 TX509.CertificateProperties prop = tX509.DecodeCertificate(Certificate.RawData);
-                byte[] _Certificate = new TDer().EncodeItem((byte)0xA0, (byte)0, Certificate.RawData);
+                byte[] _Certificate = new TDer().EncodeItem(0xA0, 0, Certificate.RawData);
 
                 return ComplementSign(AuthenticatedAttributes, Signature, digest, prop.IssuerBin, prop.Serie, fileName, _Certificate, null, fileTargetName);
             }
@@ -90,9 +90,9 @@ namespace TFielLib
                     return (int)ETFiel.FaltanExtensionesOcsp;
                 }
                 TDer Der = new TDer();
-                byte[] _OcspExt = (OcspExt.Length != 0) ? Der.EncodeItem((byte)0xA1, (byte)0, OcspExt) : null;
+                byte[] _OcspExt = (OcspExt.Length != 0) ? Der.EncodeItem(0xA1, 0, OcspExt) : null;
 
-                byte[] _Certificate = Der.EncodeItem((byte)0xA0, (byte)0, Certificate.RawData);
+                byte[] _Certificate = Der.EncodeItem(0xA0, 0, Certificate.RawData);
 
                 return ComplementSign(AuthenticatedAttributes, Signature, digest, prop.IssuerBin, prop.Serie, fileName, _Certificate, _OcspExt, fileTargetName, extended);
             }
@@ -120,7 +120,7 @@ namespace TFielLib
             {
                 TX509 tX509 = new TX509();
                 TX509.CertificateProperties prop = tX509.DecodeCertificate(Certificate.RawData);
-                byte[] _Certificate = new TDer().EncodeItem((byte)0xA0, (byte)0, Certificate.RawData);
+                byte[] _Certificate = new TDer().EncodeItem(0xA0, 0, Certificate.RawData);
 
                 return ComplementSign(AuthenticatedAttributes, Signature, TPkcs1.TDigest.Sha1, prop.IssuerBin, prop.Serie, fileName, _Certificate, null, fileTargetName);
             }
@@ -147,7 +147,7 @@ namespace TFielLib
             {
                 TX509 tX509 = new TX509();
                 TX509.CertificateProperties prop = tX509.DecodeCertificate(Certificate.RawData);
-                byte[] _Certificate = new TDer().EncodeItem((byte)0xA0, (byte)0, Certificate.RawData);
+                byte[] _Certificate = new TDer().EncodeItem(0xA0, 0, Certificate.RawData);
 
                 return ComplementSign(AuthenticatedAttributes, Signature, digest, prop.IssuerBin, prop.Serie, fileName, _Certificate, null, fileTargetName);
             }
@@ -180,9 +180,9 @@ namespace TFielLib
                     return (int)ETFiel.FaltanExtensionesOcsp;
                 }
                 TDer Der = new TDer();
-                byte[] _OcspExt = (OcspExt.Length != 0) ? Der.EncodeItem((byte)0xA1, (byte)0, OcspExt) : null;
+                byte[] _OcspExt = (OcspExt.Length != 0) ? Der.EncodeItem(0xA1, 0, OcspExt) : null;
 
-                byte[] _Certificate = Der.EncodeItem((byte)0xA0, (byte)0, Certificate.RawData);
+                byte[] _Certificate = Der.EncodeItem(0xA0, 0, Certificate.RawData);
 
                 return ComplementSign(AuthenticatedAttributes, Signature, digest, prop.IssuerBin, prop.Serie, fileName, _Certificate, _OcspExt, fileTargetName, extended);
             }
@@ -205,7 +205,7 @@ namespace TFielLib
             {
                 TX509 tX509 = new TX509();
                 TX509.CertificateProperties prop = tX509.DecodeCertificate(context.RawData);
-                byte[] _Certificate = new TDer().EncodeItem((byte)0xA0, (byte)0, context.RawData);
+                byte[] _Certificate = new TDer().EncodeItem(0xA0, 0, context.RawData);
 
                 return ComplementSign(AuthenticatedAttributes, Signature, TPkcs1.TDigest.Sha1, prop.IssuerBin, prop.Serie, fileName, _Certificate, null, fileTargetName);
             }
@@ -228,7 +228,7 @@ namespace TFielLib
             {
                 TX509 tX509 = new TX509();
                 TX509.CertificateProperties prop = tX509.DecodeCertificate(context.RawData);
-                byte[] _Certificate = new TDer().EncodeItem((byte)0xA0, (byte)0, context.RawData);
+                byte[] _Certificate = new TDer().EncodeItem(0xA0, 0, context.RawData);
 
                 return ComplementSign(AuthenticatedAttributes, Signature, digest, prop.IssuerBin, prop.Serie, fileName, _Certificate, null, fileTargetName);
             }
@@ -257,8 +257,8 @@ namespace TFielLib
                     return (int)ETFiel.FaltanExtensionesOcsp;
                 }
                 TDer Der = new TDer();
-                byte[] _OcspServer = (OcspServer.Length != 0) ? Der.EncodeItem((byte)0xA1, (byte)0, OcspServer) : null;
-                byte[] _Certificate = Der.EncodeItem((byte)0xA0, (byte)0, context.RawData);
+                byte[] _OcspServer = (OcspServer.Length != 0) ? Der.EncodeItem(0xA1, 0, OcspServer) : null;
+                byte[] _Certificate = Der.EncodeItem(0xA0, 0, context.RawData);
 
                 return ComplementSign(AuthenticatedAttributes, Signature, digest, prop.IssuerBin, prop.Serie, fileName, _Certificate, _OcspServer, fileTargetName, extended);
             }
@@ -287,8 +287,8 @@ namespace TFielLib
                     return (int)ETFiel.FaltanExtensionesOcsp;
                 }
                 TDer Der = new TDer();
-                byte[] _OcspServer = (OcspServer.Length != 0) ? Der.EncodeItem((byte)0xA1, (byte)0, OcspServer) : null;
-                byte[] _Certificate = Der.EncodeItem((byte)0xA0, (byte)0, context.RawData);
+                byte[] _OcspServer = (OcspServer.Length != 0) ? Der.EncodeItem(0xA1, 0, OcspServer) : null;
+                byte[] _Certificate = Der.EncodeItem(0xA0, 0, context.RawData);
 
                 return ComplementSign(AuthenticatedAttributes, Signature, digest, prop.IssuerBin, prop.Serie, _Certificate, _OcspServer, fileTargetName, extended);
             }
@@ -311,20 +311,20 @@ namespace TFielLib
             TDer Der = new TDer();
             TX509 tX509 = new TX509();
             TX509.CertificateProperties prop = tX509.DecodeCertificate(Certificate.RawData);
-            byte[] _Certificate = Der.EncodeItem((byte)0xA0, (byte)0, Certificate.RawData);
-            byte[] _Signature = Der.EncodeItem((byte)0x04, (byte)0, Signature);
+            byte[] _Certificate = Der.EncodeItem(0xA0, 0, Certificate.RawData);
+            byte[] _Signature = Der.EncodeItem(0x04, 0, Signature);
             AuthenticatedAttributes[0] = 0x0a0;
             byte[] _SignerInfo = SignerInfo(prop.IssuerBin, prop.Serie, digest, AuthenticatedAttributes, _Signature);
-            _SignerInfo = Der.EncodeItem((byte)0x31, (byte)0, _SignerInfo);
+            _SignerInfo = Der.EncodeItem(0x31, 0, _SignerInfo);
 
-            byte[] Data = Der.EncodeItem((byte)0x30, (long)this.Data.Length);
+            byte[] Data = Der.EncodeItem(0x30, this.Data.Length);
 
-            byte[] KindDigest = Der.EncodeItem((byte)0x31, (byte)0, GetKindDigest(digest));
-            byte[] _Version = Der.EncodeItem((byte)0x30, (long)(this.Version.Length + KindDigest.Length +
+            byte[] KindDigest = Der.EncodeItem(0x31, 0, GetKindDigest(digest));
+            byte[] _Version = Der.EncodeItem(0x30, (long)(this.Version.Length + KindDigest.Length +
                                                                 Data.Length + this.Data.Length + _Certificate.Length + _SignerInfo.Length));
-            byte[] _SignedData = Der.EncodeItem((byte)0xa0, (long)(_Version.Length + this.Version.Length + KindDigest.Length +
+            byte[] _SignedData = Der.EncodeItem(0xa0, (long)(_Version.Length + this.Version.Length + KindDigest.Length +
                                                                    Data.Length + this.Data.Length + _Certificate.Length + _SignerInfo.Length));
-            byte[] contentInfoData = Der.EncodeItem((byte)0x30, (long)(this.SignedData.Length + _SignedData.Length + _Version.Length + this.Version.Length + KindDigest.Length +
+            byte[] contentInfoData = Der.EncodeItem(0x30, (long)(this.SignedData.Length + _SignedData.Length + _Version.Length + this.Version.Length + KindDigest.Length +
                                                                        Data.Length + this.Data.Length + _Certificate.Length + _SignerInfo.Length));
 
             MemoryStream ms = new MemoryStream();
@@ -370,29 +370,29 @@ namespace TFielLib
             if (OcspServer == null)
                 throw new ArgumentException("-0x21", "Ocsp");
 
-            byte[] _Certificate = Der.EncodeItem((byte)0xA0, (byte)0, Certificate.RawData);
-            byte[] _OcspServer = (OcspServer.Length != 0) ? Der.EncodeItem((byte)0xA1, (byte)0, OcspServer) : null;
+            byte[] _Certificate = Der.EncodeItem(0xA0, 0, Certificate.RawData);
+            byte[] _OcspServer = (OcspServer.Length != 0) ? Der.EncodeItem(0xA1, 0, OcspServer) : null;
             AuthenticatedAttributes[0] = 0x0a0;
-            byte[] _Signature = Der.EncodeItem((byte)0x04, (byte)0, Signature);
+            byte[] _Signature = Der.EncodeItem(0x04, 0, Signature);
             byte[] _SignerInfo = SignerInfo(prop.IssuerBin, prop.Serie, digest, AuthenticatedAttributes, _Signature, extended);
             try
             {
-                _SignerInfo = Der.EncodeItem((byte)0x31, (byte)0, _SignerInfo);
+                _SignerInfo = Der.EncodeItem(0x31, 0, _SignerInfo);
             }
             catch { }
 
             if (_SignerInfo == null)
                 throw new ArgumentException("-0x22", "TimeStamping");
 
-            byte[] Data = Der.EncodeItem((byte)0x30, (long)this.Data.Length);
+            byte[] Data = Der.EncodeItem(0x30, this.Data.Length);
 
-            byte[] KindDigest = Der.EncodeItem((byte)0x31, (byte)0, GetKindDigest(digest));
+            byte[] KindDigest = Der.EncodeItem(0x31, 0, GetKindDigest(digest));
             int OcspServerLength = (_OcspServer == null) ? 0 : _OcspServer.Length;
-            byte[] _Version = Der.EncodeItem((byte)0x30, (long)(this.Version.Length + KindDigest.Length +
+            byte[] _Version = Der.EncodeItem(0x30, (long)(this.Version.Length + KindDigest.Length +
                                                                 Data.Length + this.Data.Length + _Certificate.Length + OcspServerLength + _SignerInfo.Length));
-            byte[] _SignedData = Der.EncodeItem((byte)0xa0, (long)(_Version.Length + this.Version.Length + KindDigest.Length +
+            byte[] _SignedData = Der.EncodeItem(0xa0, (long)(_Version.Length + this.Version.Length + KindDigest.Length +
                                                                    Data.Length + this.Data.Length + _Certificate.Length + OcspServerLength + _SignerInfo.Length));
-            byte[] contentInfoData = Der.EncodeItem((byte)0x30, (long)(this.SignedData.Length + _SignedData.Length + _Version.Length + this.Version.Length + KindDigest.Length +
+            byte[] contentInfoData = Der.EncodeItem(0x30, (long)(this.SignedData.Length + _SignedData.Length + _Version.Length + this.Version.Length + KindDigest.Length +
                                                                        Data.Length + this.Data.Length + _Certificate.Length + OcspServerLength + _SignerInfo.Length));
 
 
@@ -448,18 +448,18 @@ namespace TFielLib
             // Preparamos los datos
             TX509 tX509 = new TX509();
             TX509.CertificateProperties prop = tX509.DecodeCertificate(certificate);
-            byte[] _Certificate = Der.EncodeItem((byte)0xA0, (byte)0, prop.Certificate);
+            byte[] _Certificate = Der.EncodeItem(0xA0, 0, prop.Certificate);
             authenticatedAttributes[0] = 0x0a0;
-            sign = Der.EncodeItem((byte)0x04, (byte)0, sign);
+            sign = Der.EncodeItem(0x04, 0, sign);
             byte[] _SignerInfo = SignerInfo(prop.IssuerBin, prop.Serie, alg, authenticatedAttributes, sign);
-            _SignerInfo = Der.EncodeItem((byte)0x31, (byte)0, _SignerInfo);
+            _SignerInfo = Der.EncodeItem(0x31, 0, _SignerInfo);
 
             // Construimos los datos firmados.
-            byte[] _Data = Der.EncodeItem((byte)0x30, (long)Data.Length);
-            byte[] KindDigest = Der.EncodeItem((byte)0x31, (byte)0, GetKindDigest(alg));
-            byte[] _Version = Der.EncodeItem((byte)0x30, (long)(Version.Length + KindDigest.Length + _Data.Length + Data.Length + _Certificate.Length + _SignerInfo.Length));
-            byte[] _SignedData = Der.EncodeItem((byte)0xa0, (long)(_Version.Length + Version.Length + KindDigest.Length + _Data.Length + Data.Length + _Certificate.Length + _SignerInfo.Length));
-            byte[] contentInfoSigned_Data = Der.EncodeItem((byte)0x30, (long)(SignedData.Length + _SignedData.Length + _Version.Length + Version.Length + KindDigest.Length + _Data.Length + Data.Length + _Certificate.Length + _SignerInfo.Length));
+            byte[] _Data = Der.EncodeItem(0x30, Data.Length);
+            byte[] KindDigest = Der.EncodeItem(0x31, 0, GetKindDigest(alg));
+            byte[] _Version = Der.EncodeItem(0x30, (long)(Version.Length + KindDigest.Length + _Data.Length + Data.Length + _Certificate.Length + _SignerInfo.Length));
+            byte[] _SignedData = Der.EncodeItem(0xa0, (long)(_Version.Length + Version.Length + KindDigest.Length + _Data.Length + Data.Length + _Certificate.Length + _SignerInfo.Length));
+            byte[] contentInfoSigned_Data = Der.EncodeItem(0x30, (long)(SignedData.Length + _SignedData.Length + _Version.Length + Version.Length + KindDigest.Length + _Data.Length + Data.Length + _Certificate.Length + _SignerInfo.Length));
 
             MemoryStream ms = new MemoryStream();
             try
@@ -513,20 +513,20 @@ namespace TFielLib
             // Preparamos los datos
             TX509 tX509 = new TX509();
             TX509.CertificateProperties prop = tX509.DecodeCertificate(certificate);
-            byte[] _Certificate = Der.EncodeItem((byte)0xA0, (byte)0, prop.Certificate);
-            byte[] _OcspServer = (ocsp.Length != 0) ? Der.EncodeItem((byte)0xA1, (byte)0, ocsp) : null;
+            byte[] _Certificate = Der.EncodeItem(0xA0, 0, prop.Certificate);
+            byte[] _OcspServer = (ocsp.Length != 0) ? Der.EncodeItem(0xA1, 0, ocsp) : null;
             authenticatedAttributes[0] = 0x0a0;
-            sign = Der.EncodeItem((byte)0x04, (byte)0, sign);
+            sign = Der.EncodeItem(0x04, 0, sign);
             byte[] _SignerInfo = SignerInfo(prop.IssuerBin, prop.Serie, alg, authenticatedAttributes, sign);
-            _SignerInfo = Der.EncodeItem((byte)0x31, (byte)0, _SignerInfo);
+            _SignerInfo = Der.EncodeItem(0x31, 0, _SignerInfo);
 
             // Construimos los datos firmados.
-            byte[] _Data = Der.EncodeItem((byte)0x30, (long)Data.Length);
-            byte[] KindDigest = Der.EncodeItem((byte)0x31, (byte)0, GetKindDigest(alg));
+            byte[] _Data = Der.EncodeItem(0x30, Data.Length);
+            byte[] KindDigest = Der.EncodeItem(0x31, 0, GetKindDigest(alg));
             int OcspServerLength = (_OcspServer == null) ? 0 : _OcspServer.Length;
-            byte[] _Version = Der.EncodeItem((byte)0x30, (long)(Version.Length + KindDigest.Length + _Data.Length + Data.Length + _Certificate.Length + OcspServerLength + _SignerInfo.Length));
-            byte[] _SignedData = Der.EncodeItem((byte)0xa0, (long)(_Version.Length + Version.Length + KindDigest.Length + _Data.Length + Data.Length + _Certificate.Length + OcspServerLength + _SignerInfo.Length));
-            byte[] contentInfoSigned_Data = Der.EncodeItem((byte)0x30, (long)(SignedData.Length + _SignedData.Length + _Version.Length + Version.Length + KindDigest.Length + _Data.Length + Data.Length + _Certificate.Length + OcspServerLength + _SignerInfo.Length));
+            byte[] _Version = Der.EncodeItem(0x30, (long)(Version.Length + KindDigest.Length + _Data.Length + Data.Length + _Certificate.Length + OcspServerLength + _SignerInfo.Length));
+            byte[] _SignedData = Der.EncodeItem(0xa0, (long)(_Version.Length + Version.Length + KindDigest.Length + _Data.Length + Data.Length + _Certificate.Length + OcspServerLength + _SignerInfo.Length));
+            byte[] contentInfoSigned_Data = Der.EncodeItem(0x30, (long)(SignedData.Length + _SignedData.Length + _Version.Length + Version.Length + KindDigest.Length + _Data.Length + Data.Length + _Certificate.Length + OcspServerLength + _SignerInfo.Length));
 
             MemoryStream ms = new MemoryStream();
             try
@@ -587,20 +587,20 @@ namespace TFielLib
             // Preparamos los datos
             TX509 tX509 = new TX509();
             TX509.CertificateProperties prop = tX509.DecodeCertificate(certificate);
-            byte[] _Certificate = Der.EncodeItem((byte)0xA0, (byte)0, prop.Certificate);
-            byte[] _OcspServer = (ocsp.Length != 0) ? Der.EncodeItem((byte)0xA1, (byte)0, ocsp) : null;
+            byte[] _Certificate = Der.EncodeItem(0xA0, 0, prop.Certificate);
+            byte[] _OcspServer = (ocsp.Length != 0) ? Der.EncodeItem(0xA1, 0, ocsp) : null;
             authenticatedAttributes[0] = 0x0a0;
-            sign = Der.EncodeItem((byte)0x04, (byte)0, sign);
+            sign = Der.EncodeItem(0x04, 0, sign);
             byte[] _SignerInfo = SignerInfo(prop.IssuerBin, prop.Serie, alg, authenticatedAttributes, sign, extended);
-            _SignerInfo = Der.EncodeItem((byte)0x31, (byte)0, _SignerInfo);
+            _SignerInfo = Der.EncodeItem(0x31, 0, _SignerInfo);
 
             // Construimos los datos firmados.
-            byte[] _Data = Der.EncodeItem((byte)0x30, (long)Data.Length);
-            byte[] KindDigest = Der.EncodeItem((byte)0x31, (byte)0, GetKindDigest(alg));
+            byte[] _Data = Der.EncodeItem(0x30, Data.Length);
+            byte[] KindDigest = Der.EncodeItem(0x31, 0, GetKindDigest(alg));
             int OcspServerLength = (_OcspServer == null) ? 0 : _OcspServer.Length;
-            byte[] _Version = Der.EncodeItem((byte)0x30, (long)(Version.Length + KindDigest.Length + _Data.Length + Data.Length + _Certificate.Length + OcspServerLength + _SignerInfo.Length));
-            byte[] _SignedData = Der.EncodeItem((byte)0xa0, (long)(_Version.Length + Version.Length + KindDigest.Length + _Data.Length + Data.Length + _Certificate.Length + OcspServerLength + _SignerInfo.Length));
-            byte[] contentInfoSigned_Data = Der.EncodeItem((byte)0x30, (long)(SignedData.Length + _SignedData.Length + _Version.Length + Version.Length + KindDigest.Length + _Data.Length + Data.Length + _Certificate.Length + OcspServerLength + _SignerInfo.Length));
+            byte[] _Version = Der.EncodeItem(0x30, (long)(Version.Length + KindDigest.Length + _Data.Length + Data.Length + _Certificate.Length + OcspServerLength + _SignerInfo.Length));
+            byte[] _SignedData = Der.EncodeItem(0xa0, (long)(_Version.Length + Version.Length + KindDigest.Length + _Data.Length + Data.Length + _Certificate.Length + OcspServerLength + _SignerInfo.Length));
+            byte[] contentInfoSigned_Data = Der.EncodeItem(0x30, (long)(SignedData.Length + _SignedData.Length + _Version.Length + Version.Length + KindDigest.Length + _Data.Length + Data.Length + _Certificate.Length + OcspServerLength + _SignerInfo.Length));
 
             MemoryStream ms = new MemoryStream();
             try

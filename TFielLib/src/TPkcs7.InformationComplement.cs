@@ -527,7 +527,7 @@ namespace TFielLib
             string fileTargetName) {
             ocsps = ocsps == null ? new byte[0] : ocsps;
             TDer der = new TDer();
-            authenticatedAttributes[0] = (byte)0xA0;
+            authenticatedAttributes[0] = 0xA0;
             sign = der.EncodeItem(4, 0, sign);
             byte[] signer = SignerInfo(issuerBin, serie, digest, authenticatedAttributes, sign);
             signer = der.EncodeItem(49, 0, signer);
@@ -594,7 +594,7 @@ namespace TFielLib
         private int ComplementSign(byte[] authenticatedAttributes, byte[] sign, TPkcs1.TDigest digest, byte[] issuerBin, byte[] serie, string fileName, byte[] certificates, byte[] ocsps, string fileTargetName, TExtended extended) {
             ocsps = ocsps == null ? new byte[0] : ocsps;
             TDer der = new TDer();
-            authenticatedAttributes[0] = (byte)0xA0;
+            authenticatedAttributes[0] = 0xA0;
             sign = der.EncodeItem(4, 0, sign);
             byte[] signer = SignerInfo(issuerBin, serie, digest, authenticatedAttributes, sign, extended);
             if (signer == null)
@@ -665,7 +665,7 @@ namespace TFielLib
         private int ComplementSign(byte[] authenticatedAttributes, byte[] sign, TPkcs1.TDigest digest, byte[] issuerBin, byte[] serie, byte[] certificates, byte[] ocsps, string fileTargetName, TExtended extended) {
             ocsps = ocsps == null ? new byte[0] : ocsps;
             TDer der = new TDer();
-            authenticatedAttributes[0] = (byte)0xA0;
+            authenticatedAttributes[0] = 0xA0;
             sign = der.EncodeItem(4, 0, sign);
             byte[] signer = SignerInfo(issuerBin, serie, digest, authenticatedAttributes, sign, extended);
             if (signer == null)
@@ -709,7 +709,7 @@ namespace TFielLib
             byte[] serie, byte[] certificates, byte[] ocsps, TPkcs7V3Descript pkcs7V3Descript, string fileTmp, string fileTargetName) {
             ocsps = ocsps == null ? new byte[0] : ocsps;
             TDer der = new TDer();
-            authenticatedAttributes[0] = (byte)0xA0;
+            authenticatedAttributes[0] = 0xA0;
             sign = der.EncodeItem(4, 0, sign);
             byte[] signer = SignerInfo(issuerBin, serie, digest, authenticatedAttributes, sign);
             byte[] otroSigners = der.EncodeUnionBlocks(49, pkcs7V3Descript.SignerInfos, signer);
@@ -777,7 +777,7 @@ namespace TFielLib
             byte[] serie, byte[] certificates, byte[] ocsps, TPkcs7V3Descript pkcs7V3Descript, string fileTmp, string fileTargetName, TExtended extended) {
             ocsps = ocsps == null ? new byte[0] : ocsps;
             TDer der = new TDer();
-            authenticatedAttributes[0] = (byte)0xA0;
+            authenticatedAttributes[0] = 0xA0;
             sign = der.EncodeItem(4, 0, sign);
             byte[] signer = SignerInfo(issuerBin, serie, digest, authenticatedAttributes, sign, extended);
             if (signer == null)
@@ -848,7 +848,7 @@ namespace TFielLib
         private byte[] ComplementAddSign(byte[] authenticatedAttributes, byte[] sign, TPkcs1.TDigest digest, byte[] issuerBin, byte[] serie, byte[] certificates, byte[] ocsps, TPkcs7V3Descript pkcs7V3Descript) {
             ocsps = ocsps == null ? new byte[0] : ocsps;
             TDer der = new TDer();
-            authenticatedAttributes[0] = (byte)0xA0;
+            authenticatedAttributes[0] = 0xA0;
             sign = der.EncodeItem(4, 0, sign);
             byte[] signer = SignerInfo(issuerBin, serie, digest, authenticatedAttributes, sign);
             byte[] otroSigners = der.EncodeUnionBlocks(49, pkcs7V3Descript.SignerInfos, signer);
